@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Core.Enum.Documents;
+using Dallanix.Elasticsearch.Interfaces;
+using Dallanix.Elasticsearch.Models;
+using Dallanix.Elasticsearch.Validators;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
+using Nest;
+using Newtonsoft.Json;
+using Core.Integrations;
+using Core.Exceptions;
+using Core.Globals;
+using Core.Helpers.Utilities;
+
+namespace Dallanix.Elasticsearch
+{
+    public class DocumentESHandler : BaseESDataHandler<DocumentESModel>, IDocumentESHandler<DocumentESModel>
+    {
+        private IntegrityCheckESHandler _integrityCheckESHandler;
+        public DocumentESHandler(IESDBContext context, IntegrityCheckESHandler integrityCheckESHandler) : base(context)
+        {
+            this._integrityCheckESHandler = integrityCheckESHandler;
+        }
+
+        public DocumentESHandler(IESDBContext context, long companyId, IntegrityCheckESHandler integrityCheckESHandler) : base(context, companyId)
+        {
+            this._integrityCheckESHandler = integrityCheckESHandler;
+        }
+
+        protected override IndexDocumentType GetIndexType()
+        {
+            return IndexDocumentType.DocumentEsModel;
+        }
+
+        protected override Fields GetFields()
+        {
+            throw new NotSupportedException();
+        }
+
+
+        public virtual async Task<bool> DeleteAsync(DocumentTypes documentTypes, Int64 id)
+        {
+            return await DeleteAsync(documentTypes, new List<Int64>() { id });
+        }
+
+        public virtual async Task<bool> DeleteAsync(DocumentTypes documentTypes, IEnumerable<Int64> id)
+        {
+            return await Task.Run(() => Delete(documentTypes, id));
+        }
+
+        protected virtual bool Delete(DocumentTypes documentTypes, IEnumerable<Int64> id)
+        {
+            // A company id of zero means no company was bound by the constructor, and the alias
+            // and routing below depend on it.
+            if (_companyId == 0)
+            {
+                throw new Exception("Dallanix.Elasticsearch: companyid = 0");
+            }
+
+            // An empty or null id list counts as a successful delete, and no request is sent to
+            // Elasticsearch.
+            if (id == null || id.Count() == 0)
+            {
+                return true;
+            }
+
+            var isCreatedAlias = false;
+
+            //1.Check if alias(by companyId) exists
+            var response = this._db.AliasExists(s => s.Name(this._companyId.ToString()));
+
+            //2. if not create a new Alias to that company shard
+            isCreatedAlias = response.IsValid;
+            // When the alias is missing it is created with the company id as both its name and
+            // routing value, filtered on companyId, so the delete below runs only against that
+            // company's shard and documents. If the existence check itself fails, no alias is
+            // created and the delete is skipped.
+            if (response.IsValid && !response.Exists)
+            {
+                isCreatedAlias = this._db.Alias(a => a.Add(add => add
+                .Alias(this._companyId.ToString()).Routing(this._companyId.ToString())
+                .Filter<DocumentESModel>(f => f.Term(t => t.Field(new Field("companyId")).Value(this._companyId.ToString())))
+                )).IsValid;
+            }
+
+            // This is true when the alias already existed or was just created. A failed check or a
+            // failed creation returns false without deleting anything.
+            if (isCreatedAlias)
+            {
+                var dbrequest = new DeleteByQueryRequest(GetIndexPath(), typeof(DocumentESModel));
+
+                // Both terms must match, so only documents of the given type whose DocumentId is
+                // in the list are removed. The enum's numeric value is sent as a string, e.g. type
+                // 3 becomes "3".
+                dbrequest.Query = new BoolQuery()
+                {
+                    Must = new QueryContainer[]
+                     {
+                        new TermQuery()
+                        {
+                            Field = Infer.Field<DocumentESModel>(c=>c.DocumentType),
+                            Value = ((int)documentTypes).ToString()
+                        },
+                        new TermsQuery()
+                        {
+                            Field = Infer.Field<DocumentESModel>(c=>c.DocumentId),
+                            Terms = id.Select(s=>s.ToString()).ToList()
+                        }
+
+                     }
+                };
+
+                var response0 = this._db.DeleteByQuery(dbrequest);
+
+                if (!response0.IsValid)
+                {
+                    Logger.Write("Elastic search Delete item error: " + response0.DebugInformation);
+                }
+                return response0.IsValid;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Deletes here must always name a document type, because ids are unique only within a
+        /// type.
+        /// </summary>
+        protected override bool Delete(IEnumerable<long> id)
+        {
+            throw new Exception("Delete document, please use 'DeleteAsync(DocumentTypes documentTypes, long id)' or ' DeleteAsync(DocumentTypes documentTypes, IEnumerable<long> id)'");
+        }
+        public List<DocumentESModel> Search(SimpleESDocumentQuery docQuery)
+        {
+            ISearchResponse<DocumentESModel> response;
+            // With no fields chosen, this does a contains-style wildcard match on documentSerial.
+            // Results are sorted by score, and the page size falls back to 0 when it is unset.
+            if (docQuery.Fields == null || docQuery.Fields.Count() == 0)
+            {
+                response = this._db.Search<DocumentESModel>(s => s
+                .Index(GetIndexPath())
+                .Query(q => q.QueryString(qs => qs
+                .Fields("documentSerial").Query("*" + docQuery.QueryString + "*"))
+                )
+                .PostFilter(pf => pf.Term("documentType", ((int)docQuery.DocumentType)))
+                .Size(docQuery.PageSize.GetValueOrDefault())
+                .TrackScores()
+                .Sort(sort => sort
+                        .Descending("_score")
+                    )
+                );
+
+            }
+            else
+            {
+                response = this._db.Search<DocumentESModel>(s => s
+                .Index(GetIndexPath())
+                .Query(q => q.SimpleQueryString(qs => qs
+                .DefaultOperator(Operator.Or)
+                .Fields(docQuery.Fields.ToArray())
+                .AnalyzeWildcard(true)
+                .Query(docQuery.QueryString))
+                )
+                .PostFilter(pf => pf.Term("documentType", ((int)docQuery.DocumentType)))
+                );
+            }
+
+            List<DocumentESModel> documentESsModels = new List<DocumentESModel>();
+            // A failed search is logged and an empty list is returned instead of throwing.
+            if (response.IsValid)
+            {
+                documentESsModels = response.Documents.ToList();
+            }
+            else
+            {
+                Logger.Write(response.OriginalException);
+            }
+
+            return documentESsModels;
+        }
+
+        public DocumentESModel FindByDocumentId(DocumentTypes type, long id)
+        {
+            // The stored document id joins the numeric document type and the record id with an
+            // underscore. For example, type 2 and id 15 give "2_15".
+            var docid = ((int)type).ToString() + "_" + id.ToString();
+            // Reads directly from the index named by the company id, using the lowercased index
+            // type name as the document type.
+            var getrequest = new GetRequest(string.Format("{0}", this._companyId.ToString()), IndexDocumentType.DocumentEsModel.ToString().ToLower(), docid);
+            return this._db.Get<DocumentESModel>(getrequest).Source;
+        }
+
+        /// <summary>
+        /// Each reference is added to this document's ReferencedByMe list. The referenced document
+        /// gets the same entry in ReferencedToMe and is saved. The passed document itself is only
+        /// changed in memory, so the caller must save it.
+        /// </summary>
+        public bool LinkDocumentESReference(ref DocumentESModel _doc, List<DocumentReferenceESModel> documentReferences)
+        {
+            bool isSuccess = false;
+
+            foreach (var item in documentReferences)
+            {
+                _doc.ReferencedByMe.Add(item);
+
+                var _docRef = this.FindByDocumentId(item.ReferenceDocumentType, item.ReferenceId);
+                if (_docRef != null)
+                {
+                    _docRef.ReferencedToMe.Add(item);
+                    isSuccess = this.Update(_docRef);
+                }
+                else
+                    isSuccess = true;
+
+            }
+
+            return isSuccess;
+        }
+        /// <summary>
+        /// With no filter, every reference in both directions is removed. With a filter, only the
+        /// references matching by DocumentReferenceComparer are removed. Counterpart documents are
+        /// updated here, but the passed document is only changed in memory. A null document returns
+        /// false.
+        /// </summary>
+        public bool UnlinkDocumentESReference(ref DocumentESModel _doc, List<DocumentReferenceESModel> documentReferences = null)
+        {
+            if (_doc != null)
+            {
+                // These copies let the loops below remove entries from the document's lists while
+                // iterating.
+                List<DocumentReferenceESModel> toDelete = _doc.ReferencedToMe != null ? new List<DocumentReferenceESModel>(_doc.ReferencedToMe) : new List<DocumentReferenceESModel>();
+                List<DocumentReferenceESModel> toDeleteRE = _doc.ReferencedByMe != null ? new List<DocumentReferenceESModel>(_doc.ReferencedByMe) : new List<DocumentReferenceESModel>();
+
+                //filter
+                if (documentReferences != null)
+                {
+                    toDelete = _doc.ReferencedToMe.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
+                    toDeleteRE = _doc.ReferencedByMe.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
+                }
+
+                //Remove reference to document
+                foreach (var refEs in toDelete)
+                {
+                    // This removes every incoming entry from the same source document. The source
+                    // document then drops its outgoing entry to this reference id.
+                    _doc.ReferencedToMe.RemoveAll(r => r.DocumentId == refEs.DocumentId);
+                    var _docRefTo = this.FindByDocumentId(refEs.DocumentType, refEs.DocumentId);
+                    if (_docRefTo != null)
+                    {
+                        _docRefTo.ReferencedByMe.RemoveAll(r => r.ReferenceId == refEs.ReferenceId);
+                        this.Update(_docRefTo);
+                    }
+                }
+
+                foreach (var refEs in toDeleteRE)
+                {
+                    // This removes every outgoing entry to the same target. The target document
+                    // then drops its incoming entry from this document id.
+                    _doc.ReferencedByMe.RemoveAll(r => r.ReferenceId == refEs.ReferenceId);
+                    var _docRefBy = this.FindByDocumentId(refEs.ReferenceDocumentType, refEs.ReferenceId);
+                    if (_docRefBy != null)
+                    {
+                        _docRefBy.ReferencedToMe.RemoveAll(r => r.DocumentId == refEs.DocumentId);
+                        this.Update(_docRefBy);
+                    }
+                }
+
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The search uses Size(1), so this returns the number of documents fetched, not a total
+        /// hit count. A failed search rethrows the client's original exception.
+        /// </summary>
+        public long Count(DocumentTypes _documentTypes)
+        {  
+            var response =  _db.Search<DocumentESModel>(s => s
+                .Index(GetIndexPath())
+                .Query(q => q
+                    .Term(t=>t
+                        .Field(f=>(int)f.DocumentType == (int)_documentTypes)
+                    )
+                )
+                .Size(1)
+            );
+
+            if (response.IsValid)
+            {
+                return response.Documents.Count();
+            }
+            else throw response.OriginalException;
+        }
+
+        protected override IList<ISort> GetSortQuery(IEnumerable<SortOptions> sorts)
+        {
+            return null;
+        }
+
+        protected override QueryContainer GetFilterQuery(IEnumerable<FilterOptions> filters)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// All three must hold: the company alias exists, the index type exists, and the integrity
+        /// check reports this document type as ready.
+        /// </summary>
+        public bool IsTakeEs(DocumentTypes _documentTypes)
+        {
+            //1.Check if alias(by companyId) exists
+            var response = this._db.AliasExists(s => s.Name(this._companyId.ToString()));
+
+            bool isCreatedAlias = response.IsValid && response.Exists;
+
+            //2. If index exists
+            bool isReady = this.IsTypeExist(IndexDocumentType.DocumentEsModel);
+
+            return isCreatedAlias && isReady && this.IsReady(_documentTypes);
+        }
+
+        /// <summary>
+        /// Readiness depends on the document type, so the overload without a type is blocked.
+        /// </summary>
+        public override bool IsTakeEs()
+        {
+            throw new Exception("IsTakeEs document, please use 'IsTakeEs(DocumentTypes _documentTypes)'");
+        }
+
+        protected bool IsReady(DocumentTypes _documentTypes)
+        {
+            return this._integrityCheckESHandler.IsDocumentReady(_documentTypes);
+
+        }
+
+        /// <summary>
+        /// Without a document type, the index is always reported as not ready.
+        /// </summary>
+        protected override bool IsReady()
+        {
+            return false;
+
+        }
+
+    }
+
+
+}
