@@ -14,7 +14,7 @@ namespace Dallanix.Elasticsearch
     /// filtered on CompanyId, so writes and reads only reach that company's documents.
     /// </summary>
     public abstract class BaseESDataHandler<T> : IESHandler<T>
-        where T : ESModel
+        where T : ESModel, IESModel
     {
         protected ElasticClient _db;
         protected long _companyId;
@@ -305,8 +305,8 @@ namespace Dallanix.Elasticsearch
 
         public virtual List<T> Search(string query, SimpleQuery option = null)
         {
-            // The option argument is read directly here and by the query builder, so it must not
-            // be null despite its default.
+            // A null option stands for the defaults.
+            option = option ?? new SimpleQuery();
             SearchRequest<T> _request = new SearchRequest<T>(GetIndexPath())
             {
                 Query = QueryContainerSearch(query, GetFields(), option),
@@ -517,7 +517,7 @@ namespace Dallanix.Elasticsearch
         {
             // The filter query comes first; free text is added with AND only when both the text
             // and the fields are given.
-            QueryContainer _queryContainer = GetFilterQuery(option.Filter);
+            QueryContainer _queryContainer = GetFilterQuery((option ?? new SimpleQuery()).Filter);
             if (!string.IsNullOrEmpty(query) && fields != null)
             {
                 _queryContainer &= new SimpleQueryStringQuery()

@@ -156,9 +156,8 @@ namespace Dallanix.Elasticsearch
 
             ISearchResponse<ContactESModel> searchResponse;
 
-            // This branch runs only for null or empty input. A whitespace-only query fails the
-            // IsNullOrEmpty part and goes to the full-text branch.
-            if (string.IsNullOrEmpty(query) && string.IsNullOrWhiteSpace(query))
+            // A null, empty or whitespace-only query lists the contacts of these types.
+            if (string.IsNullOrEmpty(query) || string.IsNullOrWhiteSpace(query))
             {
                 searchResponse = _db.Search<ContactESModel>(s => s
                     .Index(GetIndexPath())
@@ -208,8 +207,8 @@ namespace Dallanix.Elasticsearch
         {
             ISearchResponse<ContactESModel> searchResponse;
 
-            // As in SearchContact, whitespace-only input goes to the full-text branch.
-            if (string.IsNullOrEmpty(query) && string.IsNullOrWhiteSpace(query))
+            // As in SearchContact, a blank query lists the contacts.
+            if (string.IsNullOrEmpty(query) || string.IsNullOrWhiteSpace(query))
             {
                 searchResponse = _db.Search<ContactESModel>(s => s
                     .Index(GetIndexPath())
@@ -291,7 +290,7 @@ namespace Dallanix.Elasticsearch
                 // Each requested column maps to its keyword subfield where one exists, so sorting
                 // uses the whole unanalysed value. Column names are matched case-insensitively,
                 // and a name not listed here adds no sort.
-                SortOrder sort_order = sort.sortOrder == OrderBy.DESC ? SortOrder.Ascending : SortOrder.Descending;
+                SortOrder sort_order = sort.sortOrder == OrderBy.ASCENDING ? SortOrder.Ascending : SortOrder.Descending;
                 Field field = null;
                 var sort_column_name = sort.name;
 
@@ -414,7 +413,7 @@ namespace Dallanix.Elasticsearch
             }
             else
             {
-                _integrityCheckESHandler.UpdateReadyStatus(IndexDocumentType.ContactEsModel, true, true, 0);
+                _integrityCheckESHandler.UpdateReadyStatus(IndexDocumentType.ContactEsModel, isReady, true, 0);
             }
             
         }

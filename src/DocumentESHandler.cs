@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Core.Enum.Documents;
 using Dallanix.Elasticsearch.Interfaces;
 using Dallanix.Elasticsearch.Models;
-using Dallanix.Elasticsearch.Validators;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Nest;
 using Newtonsoft.Json;
-using Core.Integrations;
-using Core.Exceptions;
-using Core.Globals;
-using Core.Helpers.Utilities;
 
 namespace Dallanix.Elasticsearch
 {
@@ -136,7 +130,7 @@ namespace Dallanix.Elasticsearch
         {
             ISearchResponse<DocumentESModel> response;
             // With no fields chosen, this does a contains-style wildcard match on documentSerial.
-            // Results are sorted by score, and the page size falls back to 0 when it is unset.
+            // Results are sorted by score, and an unset page size takes the default page size.
             if (docQuery.Fields == null || docQuery.Fields.Count() == 0)
             {
                 response = this._db.Search<DocumentESModel>(s => s
@@ -145,7 +139,7 @@ namespace Dallanix.Elasticsearch
                 .Fields("documentSerial").Query("*" + docQuery.QueryString + "*"))
                 )
                 .PostFilter(pf => pf.Term("documentType", ((int)docQuery.DocumentType)))
-                .Size(docQuery.PageSize.GetValueOrDefault())
+                .Size(GetSizeQuery(docQuery))
                 .TrackScores()
                 .Sort(sort => sort
                         .Descending("_score")
@@ -273,26 +267,12 @@ namespace Dallanix.Elasticsearch
         }
 
         /// <summary>
-        /// The search uses Size(1), so this returns the number of documents fetched, not a total
-        /// hit count. A failed search rethrows the client's original exception.
+        /// Counts the company's documents of this type. A failed count rethrows the client's
+        /// original exception.
         /// </summary>
         public long Count(DocumentTypes _documentTypes)
         {  
-            var response =  _db.Search<DocumentESModel>(s => s
-                .Index(GetIndexPath())
-                .Query(q => q
-                    .Term(t=>t
-                        .Field(f=>(int)f.DocumentType == (int)_documentTypes)
-                    )
-                )
-                .Size(1)
-            );
-
-            if (response.IsValid)
-            {
-                return response.Documents.Count();
-            }
-            else throw response.OriginalException;
+            return CountRequest(new TermQuery { Field = Infer.Field<DocumentESModel>(f => f.DocumentType), Value = (int)_documentTypes });
         }
 
         protected override IList<ISort> GetSortQuery(IEnumerable<SortOptions> sorts)

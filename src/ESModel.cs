@@ -19,14 +19,13 @@ namespace Dallanix.Elasticsearch
     {
         /// <summary>
         /// Converts the string Id to a number, returning 0 whenever parsing fails. For example,
-        /// "123" gives 123, while "abc", null, or "3000000000" (beyond int range even though the
-        /// result is long) all give 0. A result of 0 therefore cannot be told apart from a failed
-        /// parse.
+        /// "123" gives 123 and "3000000000" gives 3000000000, while "abc" or null give 0. A result
+        /// of 0 therefore cannot be told apart from a failed parse.
         /// </summary>
         public static long GetId(this ESModel esModel)
         {
-            int documentId;
-            var parseResult = int.TryParse(esModel.Id, out documentId);
+            long documentId;
+            var parseResult = long.TryParse(esModel.Id, out documentId);
             if (parseResult)
             {
                 return documentId;

@@ -28,6 +28,21 @@ namespace Dallanix.Elasticsearch
             return IndexDocumentType.IntegrityCheckESModel;
         }
 
+        protected override Fields GetFields()
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override IList<ISort> GetSortQuery(IEnumerable<SortOptions> sorts)
+        {
+            return null;
+        }
+
+        protected override QueryContainer GetFilterQuery(IEnumerable<FilterOptions> filters)
+        {
+            return null;
+        }
+
         public IntegrityCheckESModel FindOne()
         {
             // Fetches by id GetIndexPath(). Any invalid response, including a missing record, is

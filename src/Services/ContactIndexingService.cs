@@ -1,6 +1,5 @@
 using Elasticsearch.Net;
 using Dallanix.Elasticsearch;
-using Dallanix.Models.Mongo;
 using Dallanix.Elasticsearch.Handlers.Mongo;
 using Dallanix.Elasticsearch.Models.Mongo;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
@@ -175,13 +174,14 @@ namespace Dallanix.Elasticsearch.Services
         }
 
         /// <summary>
-        /// Writes the found entry back unchanged; no status is set here.
+        /// Marks the contact section of the found entry as Success.
         /// </summary>
         public void MarkIndexAsDone()
         {
             AutoIndex q = _queueHandler.FindByCompanyId(_companyId);
             if (q != null)
             {
+                q.Contact.Status = IndexStatus.Success;
                 _queueHandler.UpdateDocument(_companyId, q);
             }
         }

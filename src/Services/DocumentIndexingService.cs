@@ -1,5 +1,4 @@
 using Elasticsearch.Net;
-using Dallanix.Models.Mongo;
 using Dallanix.Elasticsearch.Handlers.Mongo;
 using Dallanix.Elasticsearch.Models.Mongo;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
@@ -172,6 +171,7 @@ namespace Dallanix.Elasticsearch.Services
             AutoIndex q = _queueHandler.FindByCompanyId(_companyId);
             if (q != null)
             {
+                q.Document.Status = IndexStatus.Success;
                 _queueHandler.UpdateDocument(_companyId, q);
             }
         }

@@ -1,6 +1,5 @@
 using Elasticsearch.Net;
 using Dallanix.Elasticsearch;
-using Dallanix.Models.Mongo;
 using Dallanix.Elasticsearch.Handlers.Mongo;
 using Dallanix.Elasticsearch.Models.Mongo;
 using Microsoft.Practices.EnterpriseLibrary.Logging;

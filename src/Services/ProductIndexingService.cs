@@ -201,13 +201,14 @@ namespace Dallanix.Elasticsearch.Services
         }
 
         /// <summary>
-        /// Writes the record back unchanged; no status is set here.
+        /// Marks the product section of the found record as Success.
         /// </summary>
         public void MarkIndexAsDone()
         {
             var index = _queueHandler.FindByCompanyId(_companyId);
             if (index != null)
             {
+                index.Product.Status = IndexStatus.Success;
                 _queueHandler.UpdateDocument(_companyId, index);
             }
         }

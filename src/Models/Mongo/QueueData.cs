@@ -1,4 +1,5 @@
 using Dallanix.Elasticsearch.Interfaces.Mongo;
+using MongoDB.Bson.Serialization.Attributes;
 using System;
 
 namespace Dallanix.Elasticsearch.Models.Mongo
@@ -6,6 +7,7 @@ namespace Dallanix.Elasticsearch.Models.Mongo
     /// <summary>
     /// Example implementation of the Mongo save data
     /// </summary>
+    [BsonIgnoreExtraElements]
     public class QueueData<T>: IQueueData<T> where T:class
     {
         /// <summary>

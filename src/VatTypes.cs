@@ -1,3 +1,6 @@
 namespace Dallanix.Elasticsearch
 {
+    public enum VatTypes
+    {
+    }
 }

@@ -1,0 +1,7 @@
+namespace Dallanix.Elasticsearch
+{
+    public enum ContactGroups
+    {
+        All
+    }
+}

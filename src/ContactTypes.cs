@@ -1,0 +1,11 @@
+namespace Dallanix.Elasticsearch
+{
+    public enum ContactTypes
+    {
+        ALL,
+        PERSON,
+        BOTH,
+        SUPPLIER,
+        SHIP_FROM
+    }
+}

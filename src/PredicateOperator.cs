@@ -1,0 +1,8 @@
+namespace Dallanix.Elasticsearch
+{
+    public enum PredicateOperator
+    {
+        And,
+        Or
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dallanix.Elasticsearch
+{
+    public enum ProductDiscountTypes
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dallanix.Elasticsearch
+{
+    public class SortOptions
+    {
+        public string name { get; set; }
+        public OrderBy sortOrder { get; set; }
+    }
+}

@@ -1,0 +1,1606 @@
+// In-memory stand-in for an Elasticsearch 5.x node, for this library's tests and example.
+// Speaks HTTP/1.1 on 127.0.0.1, keeps indices, mappings, aliases and documents in memory, evaluates the
+// queries and painless update scripts the library sends against the stored sources.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Servers
+{
+    public class ElasticsearchServer
+    {
+        private static readonly string[] NumericTypes = { "long", "integer", "short", "byte", "double", "float", "half_float", "scaled_float" };
+        private readonly object _sync = new object();
+        private readonly Dictionary<string, Index> _indices = new Dictionary<string, Index>();
+        private readonly Dictionary<string, Alias> _aliases = new Dictionary<string, Alias>();
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
+        private readonly int _requestedPort;
+        private TcpListener _listener;
+        private Thread _acceptThread;
+        private long _sequence;
+
+        public ElasticsearchServer(int port)
+        {
+            _requestedPort = port;
+        }
+
+        public int Port { get; private set; }
+
+        public void Start()
+        {
+            _listener = new TcpListener(IPAddress.Loopback, _requestedPort);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "ElasticsearchServer" };
+            _acceptThread.Start();
+        }
+
+        public void Stop()
+        {
+            if (_listener == null)
+            {
+                return;
+            }
+            _listener.Stop();
+            lock (_clients)
+            {
+                foreach (var client in _clients)
+                {
+                    client.Close();
+                }
+                _clients.Clear();
+            }
+            _acceptThread.Join(2000);
+            _listener = null;
+        }
+
+        // ---- HTTP
+
+        private void AcceptLoop()
+        {
+            var listener = _listener;
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = listener.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                lock (_clients)
+                {
+                    _clients.Add(client);
+                }
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            try
+            {
+                var stream = client.GetStream();
+                while (true)
+                {
+                    var line = ReadLine(stream);
+                    if (line == null)
+                    {
+                        return;
+                    }
+                    if (line.Length == 0)
+                    {
+                        continue;
+                    }
+                    var parts = line.Split(' ');
+                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    string header;
+                    while (!string.IsNullOrEmpty(header = ReadLine(stream)))
+                    {
+                        var colon = header.IndexOf(':');
+                        if (colon > 0)
+                        {
+                            headers[header.Substring(0, colon).Trim()] = header.Substring(colon + 1).Trim();
+                        }
+                    }
+                    string value;
+                    if (headers.TryGetValue("Expect", out value) && value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var proceed = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+                        stream.Write(proceed, 0, proceed.Length);
+                    }
+                    var body = Encoding.UTF8.GetString(ReadBody(stream, headers)).TrimStart('\uFEFF');
+                    var method = parts[0].ToUpperInvariant();
+                    var response = Handle(method, parts.Length > 1 ? parts[1] : "/", body);
+                    var keepAlive = !(headers.TryGetValue("Connection", out value) && value.Equals("close", StringComparison.OrdinalIgnoreCase))
+                        && !(parts.Length > 2 && parts[2] == "HTTP/1.0");
+                    var content = method == "HEAD" || response.Body == null ? new byte[0] : Encoding.UTF8.GetBytes(response.Body.ToString(Formatting.None));
+                    var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + response.Status + " " + ReasonPhrase(response.Status) + "\r\n"
+                        + "X-elastic-product: Elasticsearch\r\nContent-Type: application/json; charset=UTF-8\r\n"
+                        + "Content-Length: " + content.Length + "\r\n" + (keepAlive ? "" : "Connection: close\r\n") + "\r\n");
+                    var output = new byte[head.Length + content.Length];
+                    Buffer.BlockCopy(head, 0, output, 0, head.Length);
+                    Buffer.BlockCopy(content, 0, output, head.Length, content.Length);
+                    stream.Write(output, 0, output.Length);
+                    if (!keepAlive)
+                    {
+                        return;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // The connection was closed or broken; nothing to answer.
+            }
+            finally
+            {
+                client.Close();
+                lock (_clients)
+                {
+                    _clients.Remove(client);
+                }
+            }
+        }
+
+        private static byte[] ReadBody(Stream stream, Dictionary<string, string> headers)
+        {
+            string value;
+            if (headers.TryGetValue("Transfer-Encoding", out value) && value.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                var body = new MemoryStream();
+                while (true)
+                {
+                    var sizeLine = ReadLine(stream) ?? throw new IOException("Unexpected end of chunked body");
+                    var size = Convert.ToInt32(sizeLine.Split(';')[0].Trim(), 16);
+                    if (size == 0)
+                    {
+                        while (!string.IsNullOrEmpty(ReadLine(stream)))
+                        {
+                        }
+                        return body.ToArray();
+                    }
+                    body.Write(ReadExactly(stream, size), 0, size);
+                    ReadLine(stream);
+                }
+            }
+            return headers.TryGetValue("Content-Length", out value) ? ReadExactly(stream, int.Parse(value, CultureInfo.InvariantCulture)) : new byte[0];
+        }
+
+        private static string ReadLine(Stream stream)
+        {
+            var bytes = new List<byte>();
+            int b;
+            while ((b = stream.ReadByte()) >= 0 && b != '\n')
+            {
+                bytes.Add((byte)b);
+            }
+            return b < 0 && bytes.Count == 0 ? null : Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
+        }
+
+        private static byte[] ReadExactly(Stream stream, int count)
+        {
+            var result = new byte[count];
+            for (int done = 0, read; done < count; done += read)
+            {
+                if ((read = stream.Read(result, done, count - done)) <= 0)
+                {
+                    throw new IOException("Unexpected end of request body");
+                }
+            }
+            return result;
+        }
+
+        private static string ReasonPhrase(int status)
+        {
+            return status == 200 ? "OK" : status == 201 ? "Created" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : "Internal Server Error";
+        }
+
+        // ---- Routing
+
+        private Response Handle(string method, string target, string body)
+        {
+            try
+            {
+                var question = target.IndexOf('?');
+                var path = question >= 0 ? target.Substring(0, question) : target;
+                var segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+                lock (_sync)
+                {
+                    return Route(method, segments, body, path);
+                }
+            }
+            catch (Exception e)
+            {
+                var status = (e as EsException)?.Status ?? (e is JsonException ? 400 : 500);
+                var type = (e as EsException)?.Type ?? (e is JsonException ? "parse_exception" : "exception");
+                return new Response(status, ErrorBody(type, e.Message, status));
+            }
+        }
+
+        private Response Route(string method, string[] s, string body, string path)
+        {
+            var n = s.Length;
+            var head = method == "HEAD";
+            var write = method == "POST" || method == "PUT";
+            var read = method == "GET" || method == "POST";
+            if (n == 0 && (method == "GET" || head))
+            {
+                return Ok(Info());
+            }
+            if (n == 1 && s[0] == "_aliases" && write)
+            {
+                return UpdateAliases(Json(body));
+            }
+            if (n == 1 && s[0] == "_bulk" && write)
+            {
+                return Bulk(null, null, body);
+            }
+            if (n == 2 && s[0] == "_alias" && (head || method == "GET"))
+            {
+                return Exists(_aliases.ContainsKey(s[1]));
+            }
+            if (n > 0 && !s[0].StartsWith("_", StringComparison.Ordinal))
+            {
+                var op = n > 1 && s[n - 1].StartsWith("_", StringComparison.Ordinal) ? s[n - 1] : null;
+                if (n == 1 && head)
+                {
+                    return Exists(Resolve(s[0], false) != null);
+                }
+                if (n == 1 && method == "PUT")
+                {
+                    return CreateIndex(s[0], Json(body));
+                }
+                if (n == 2 && op == "_refresh" && read)
+                {
+                    Resolve(s[0], true);
+                    return Ok(new JObject { ["_shards"] = Shards() });
+                }
+                if (n == 3 && s[1] == "_alias" && (head || method == "GET"))
+                {
+                    Alias alias;
+                    return Exists(_aliases.TryGetValue(s[2], out alias) && s[0] == alias.Index.Name);
+                }
+                if (n == 3 && s[1] == "_mapping" && (head || method == "GET"))
+                {
+                    var target = Resolve(s[0], false);
+                    return Exists(target != null && (target.Index.Mappings.ContainsKey(s[2]) || target.Index.Docs.Values.Any(d => d.Type == s[2])));
+                }
+                if ((n == 2 || n == 3) && op != null && op != "_update")
+                {
+                    var response = Operation(method, s[0], n == 3 ? s[1] : null, op, body);
+                    if (response != null)
+                    {
+                        return response;
+                    }
+                }
+                if (n == 3 && op == null && (method == "GET" || method == "DELETE"))
+                {
+                    return method == "GET" ? GetDocument(s[0], s[1], s[2]) : DeleteDocument(s[0], s[1], s[2]);
+                }
+                if (n == 4 && s[3] == "_update" && method == "POST")
+                {
+                    return UpdateDocument(s[0], s[1], s[2], Json(body));
+                }
+            }
+            throw new EsException(400, "illegal_argument_exception", "no handler found for uri [" + path + "] and method [" + method + "]");
+        }
+
+        private Response Operation(string method, string indexName, string type, string op, string body)
+        {
+            var write = method == "POST" || method == "PUT";
+            var read = method == "GET" || method == "POST";
+            if (op == "_bulk" && write)
+            {
+                return Bulk(indexName, type, body);
+            }
+            if (op == "_search" && read)
+            {
+                return Search(Resolve(indexName, true), type, Json(body) ?? new JObject());
+            }
+            if (op == "_count" && read)
+            {
+                var hits = Find(Resolve(indexName, true), type, Json(body)?["query"], null);
+                return Ok(new JObject { ["count"] = hits.Count, ["_shards"] = Shards() });
+            }
+            if (op == "_delete_by_query" && method == "POST")
+            {
+                var target = Resolve(indexName, true);
+                var hits = Find(target, type, Json(body)?["query"], null);
+                foreach (var hit in hits)
+                {
+                    target.Index.Docs.Remove(Key(hit.Doc.Type, hit.Doc.Id));
+                }
+                return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["deleted"] = hits.Count, ["failures"] = new JArray() });
+            }
+            if (op == "_update_by_query" && method == "POST")
+            {
+                return UpdateByQuery(Resolve(indexName, true), type, Json(body));
+            }
+            return null;
+        }
+
+        private static JObject Info()
+        {
+            return new JObject
+            {
+                ["name"] = "node-1",
+                ["cluster_name"] = "elasticsearch",
+                ["version"] = new JObject
+                {
+                    ["number"] = "7.17.0",
+                    ["build_flavor"] = "default",
+                    ["lucene_version"] = "8.11.1",
+                    ["minimum_wire_compatibility_version"] = "6.8.0",
+                    ["minimum_index_compatibility_version"] = "6.0.0-beta1"
+                },
+                ["tagline"] = "You Know, for Search"
+            };
+        }
+
+        // ---- Indices and aliases
+
+        private Response CreateIndex(string name, JObject body)
+        {
+            if (_indices.ContainsKey(name))
+            {
+                throw new EsException(400, "index_already_exists_exception", "index [" + name + "] already exists");
+            }
+            var settings = body?["settings"] as JObject ?? new JObject();
+            var index = new Index(name) { Settings = settings, Analysis = settings["analysis"] as JObject ?? settings["index"]?["analysis"] as JObject };
+            foreach (var mapping in (body?["mappings"] as JObject ?? new JObject()).Properties())
+            {
+                index.Mappings[mapping.Name] = mapping.Value as JObject ?? new JObject();
+            }
+            _indices[name] = index;
+            return Ok(new JObject { ["acknowledged"] = true, ["shards_acknowledged"] = true, ["index"] = name });
+        }
+
+        private Response UpdateAliases(JObject body)
+        {
+            var adds = new List<JObject>();
+            foreach (var action in Clauses(body?["actions"]))
+            {
+                var add = action["add"] as JObject;
+                if (add == null)
+                {
+                    throw new EsException(400, "illegal_argument_exception", "unsupported alias action " + action.ToString(Formatting.None));
+                }
+                if ((string)add["index"] == null || (string)add["alias"] == null)
+                {
+                    throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: Alias action [add] requires an [index] and an [alias] to be set;");
+                }
+                if (!_indices.ContainsKey((string)add["index"]))
+                {
+                    throw new EsException(404, "index_not_found_exception", "no such index [" + add["index"] + "]");
+                }
+                adds.Add(add);
+            }
+            if (adds.Count == 0)
+            {
+                throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: No action specified;");
+            }
+            adds.ForEach(add => _aliases[(string)add["alias"]] = new Alias { Index = _indices[(string)add["index"]], Filter = add["filter"] });
+            return Ok(new JObject { ["acknowledged"] = true });
+        }
+
+        private Alias Resolve(string name, bool required)
+        {
+            Index index;
+            Alias alias;
+            if (_indices.TryGetValue(name, out index))
+            {
+                return new Alias { Index = index };
+            }
+            if (_aliases.TryGetValue(name, out alias))
+            {
+                return alias;
+            }
+            if (required)
+            {
+                throw new EsException(404, "index_not_found_exception", "no such index [" + name + "]");
+            }
+            return null;
+        }
+
+        private Index WriteIndex(string name)
+        {
+            var target = Resolve(name, false);
+            if (target != null)
+            {
+                return target.Index;
+            }
+            var index = new Index(name);
+            _indices[name] = index;
+            return index;
+        }
+
+        // ---- Documents
+
+        private Response GetDocument(string indexName, string type, string id)
+        {
+            var index = Resolve(indexName, true).Index;
+            var doc = FindDocument(index, type, id);
+            var result = DocumentHeader(index.Name, type, id);
+            result["found"] = doc != null;
+            if (doc == null)
+            {
+                return new Response(404, result);
+            }
+            result["_version"] = doc.Version;
+            result["_source"] = doc.Source.DeepClone();
+            return Ok(result);
+        }
+
+        private Response IndexDocument(string indexName, string type, string id, JObject source)
+        {
+            if (source == null)
+            {
+                throw new EsException(400, "mapper_parsing_exception", "failed to parse, document is empty");
+            }
+            var index = WriteIndex(indexName);
+            id = id ?? Guid.NewGuid().ToString("N").Substring(0, 20);
+            var old = FindDocument(index, type, id);
+            var doc = new Document { Type = type, Id = id, Version = (old?.Version ?? 0) + 1, Seq = old?.Seq ?? ++_sequence, Source = (JObject)source.DeepClone() };
+            index.Docs[Key(type, id)] = doc;
+            var result = DocumentHeader(index.Name, type, id);
+            result["_version"] = doc.Version;
+            result["result"] = old == null ? "created" : "updated";
+            return new Response(old == null ? 201 : 200, result);
+        }
+
+        private Response UpdateDocument(string indexName, string type, string id, JObject body)
+        {
+            var index = Resolve(indexName, false)?.Index;
+            var doc = index == null ? null : FindDocument(index, type, id);
+            var patch = body?["doc"] as JObject;
+            if (patch == null)
+            {
+                throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: script or doc is missing;");
+            }
+            if (doc == null)
+            {
+                throw new EsException(404, "document_missing_exception", "[" + type + "][" + id + "]: document missing");
+            }
+            Merge(doc.Source, patch);
+            var result = DocumentHeader(index.Name, type, id);
+            result["_version"] = ++doc.Version;
+            result["result"] = "updated";
+            return Ok(result);
+        }
+
+        private Response DeleteDocument(string indexName, string type, string id)
+        {
+            var index = Resolve(indexName, false)?.Index;
+            var doc = index == null ? null : FindDocument(index, type, id);
+            var result = DocumentHeader(index?.Name ?? indexName, type, id);
+            result["found"] = doc != null;
+            result["_version"] = (doc?.Version ?? 0) + 1;
+            result["result"] = doc == null ? "not_found" : "deleted";
+            if (doc == null)
+            {
+                return new Response(404, result);
+            }
+            index.Docs.Remove(Key(type, id));
+            return Ok(result);
+        }
+
+        private static Document FindDocument(Index index, string type, string id)
+        {
+            Document doc;
+            return index.Docs.TryGetValue(Key(type, id), out doc) ? doc : null;
+        }
+
+        private static JObject DocumentHeader(string index, string type, string id)
+        {
+            return new JObject { ["_index"] = index, ["_type"] = type, ["_id"] = id };
+        }
+
+        private static void Merge(JObject target, JObject patch)
+        {
+            foreach (var property in patch.Properties())
+            {
+                var inner = target[property.Name] as JObject;
+                if (inner != null && property.Value is JObject)
+                {
+                    Merge(inner, (JObject)property.Value);
+                }
+                else
+                {
+                    target[property.Name] = property.Value.DeepClone();
+                }
+            }
+        }
+
+        // Bulk actions "index" (followed by a source line) and "delete"; the action's _index and _type win over the URL's.
+        private Response Bulk(string urlIndex, string urlType, string body)
+        {
+            var lines = (body ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
+            var items = new JArray();
+            var errors = false;
+            for (var i = 0; i < lines.Count; i++)
+            {
+                var action = ParseJson(lines[i]) as JObject;
+                var op = action?.Properties().FirstOrDefault()?.Name;
+                if (op != "index" && op != "delete")
+                {
+                    throw new EsException(400, "illegal_argument_exception", "Malformed or unsupported action/metadata line [" + (i + 1) + "]");
+                }
+                var meta = action[op] as JObject ?? new JObject();
+                var source = op == "index" && ++i < lines.Count ? ParseJson(lines[i]) as JObject : null;
+                var indexName = (string)meta["_index"] ?? urlIndex;
+                var type = (string)meta["_type"] ?? urlType;
+                var id = (string)meta["_id"];
+                if (indexName == null || type == null || (id == null && op == "delete"))
+                {
+                    throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: index, type or id is missing;");
+                }
+                JObject item;
+                try
+                {
+                    var outcome = op == "delete" ? DeleteDocument(indexName, type, id) : IndexDocument(indexName, type, id, source);
+                    item = (JObject)outcome.Body;
+                    item["status"] = outcome.Status;
+                }
+                catch (EsException e)
+                {
+                    errors = true;
+                    item = DocumentHeader(indexName, type, id);
+                    item["status"] = e.Status;
+                    item["error"] = new JObject { ["type"] = e.Type, ["reason"] = e.Message };
+                }
+                items.Add(new JObject { [op] = item });
+            }
+            return Ok(new JObject { ["took"] = 1, ["errors"] = errors, ["items"] = items });
+        }
+
+        // ---- Search
+
+        private Response Search(Alias target, string types, JObject body)
+        {
+            var sorts = new List<SortSpec>();
+            foreach (var clause in Clauses(body["sort"]))
+            {
+                var property = (clause as JObject)?.Properties().FirstOrDefault();
+                var name = property?.Name ?? (string)clause;
+                var order = property == null ? null : property.Value.Type == JTokenType.String ? (string)property.Value : (string)property.Value["order"];
+                sorts.Add(new SortSpec { Field = name, Descending = order == null ? name == "_score" : order == "desc" });
+            }
+            var explicitSort = sorts.Count > 0;
+            if (!explicitSort)
+            {
+                sorts.Add(new SortSpec { Field = "_score", Descending = true });
+            }
+            var scored = !explicitSort || sorts.Any(s => s.Field == "_score") || (bool?)body["track_scores"] == true;
+            var hits = Find(target, types, body["query"], body["post_filter"]);
+            foreach (var hit in hits)
+            {
+                var ctx = new Context { Index = target.Index, Doc = hit.Doc };
+                hit.Keys = sorts.Select(s => s.Field == "_score" ? new JValue(hit.Score) : SortValue(ctx, s.Field, s.Descending)).ToArray();
+            }
+            hits.Sort((x, y) =>
+            {
+                for (var i = 0; i < sorts.Count; i++)
+                {
+                    var a = x.Keys[i];
+                    var b = y.Keys[i];
+                    if (a == null || b == null)
+                    {
+                        if (a != b)
+                        {
+                            return a == null ? 1 : -1;
+                        }
+                        continue;
+                    }
+                    var c = Compare(a, b);
+                    if (c != 0)
+                    {
+                        return sorts[i].Descending ? -c : c;
+                    }
+                }
+                return x.Doc.Seq.CompareTo(y.Doc.Seq);
+            });
+            var from = (int?)body["from"] ?? 0;
+            var size = (int?)body["size"] ?? 10;
+            var results = new JArray();
+            foreach (var hit in hits.Skip(Math.Max(from, 0)).Take(Math.Max(size, 0)))
+            {
+                var result = new JObject
+                {
+                    ["_index"] = target.Index.Name,
+                    ["_type"] = hit.Doc.Type,
+                    ["_id"] = hit.Doc.Id,
+                    ["_score"] = scored ? new JValue(hit.Score) : JValue.CreateNull(),
+                    ["_source"] = hit.Doc.Source.DeepClone()
+                };
+                if (explicitSort)
+                {
+                    result["sort"] = new JArray(hit.Keys.Select(k => k ?? JValue.CreateNull()));
+                }
+                results.Add(result);
+            }
+            return Ok(new JObject
+            {
+                ["took"] = 1,
+                ["timed_out"] = false,
+                ["_shards"] = Shards(),
+                ["hits"] = new JObject
+                {
+                    ["total"] = hits.Count,
+                    ["max_score"] = scored && hits.Count > 0 ? new JValue(hits.Max(h => h.Score)) : JValue.CreateNull(),
+                    ["hits"] = results
+                }
+            });
+        }
+
+        private List<Hit> Find(Alias target, string types, JToken query, JToken postFilter)
+        {
+            var typeSet = types == null || types == "_all" ? null : new HashSet<string>(types.Split(','));
+            var hits = new List<Hit>();
+            var matchAll = query == null || query.Type == JTokenType.Null || (query as JObject)?.Count == 0;
+            foreach (var doc in target.Index.Docs.Values.OrderBy(d => d.Seq).ToList())
+            {
+                if (typeSet != null && !typeSet.Contains(doc.Type))
+                {
+                    continue;
+                }
+                var ctx = new Context { Index = target.Index, Doc = doc };
+                var score = matchAll ? 1 : Evaluate(query, ctx);
+                if (score == null || (target.Filter != null && Evaluate(target.Filter, ctx) == null) || (postFilter != null && Evaluate(postFilter, ctx) == null))
+                {
+                    continue;
+                }
+                hits.Add(new Hit { Doc = doc, Score = score.Value });
+            }
+            return hits;
+        }
+
+        private JToken SortValue(Context ctx, string name, bool descending)
+        {
+            var field = ResolveField(ctx, name);
+            JToken best = null;
+            foreach (var value in Values(ctx, field).OfType<JValue>())
+            {
+                decimal number;
+                var key = KindOf(field, value) == Kind.Number && TryNumber(value, out number) ? NumberToken(number) : new JValue(TextOf(value));
+                if (best == null || Compare(key, best) * (descending ? -1 : 1) < 0)
+                {
+                    best = key;
+                }
+            }
+            return best;
+        }
+
+        private Response UpdateByQuery(Alias target, string types, JObject body)
+        {
+            var script = body?["script"];
+            var code = script?.Type == JTokenType.String ? (string)script : (string)(script?["source"] ?? script?["inline"]);
+            var lang = script is JObject ? (string)script["lang"] : null;
+            if (lang != null && lang != "painless")
+            {
+                throw new EsException(400, "illegal_argument_exception", "script_lang not supported [" + lang + "]");
+            }
+            var interpreter = code == null ? null : new Painless(code);
+            var hits = Find(target, types, body?["query"], null);
+            foreach (var hit in hits)
+            {
+                var doc = hit.Doc;
+                if (interpreter != null)
+                {
+                    var source = (JObject)doc.Source.DeepClone();
+                    interpreter.Run(source, (script as JObject)?["params"] as JObject);
+                    doc.Source = source;
+                }
+                doc.Version++;
+            }
+            return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["updated"] = hits.Count, ["failures"] = new JArray() });
+        }
+
+        // ---- Queries
+
+        private double? Evaluate(JToken query, Context ctx)
+        {
+            var property = (query as JObject)?.Properties().FirstOrDefault();
+            if (property == null)
+            {
+                throw new EsException(400, "parsing_exception", "query malformed, empty clause found");
+            }
+            var body = property.Value;
+            switch (property.Name)
+            {
+                case "match_all":
+                    return 1;
+                case "match":
+                {
+                    var pair = FieldAndValue(body);
+                    var and = string.Equals((string)(pair.Item2 as JObject)?["operator"], "and", StringComparison.OrdinalIgnoreCase);
+                    return MatchField(ctx, ResolveField(ctx, pair.Item1), QueryValue(pair.Item2, "query"), and);
+                }
+                case "multi_match":
+                    return MultiMatch(body, ctx);
+                case "term":
+                {
+                    var pair = FieldAndValue(body);
+                    return TermMatches(ctx, ResolveField(ctx, pair.Item1), QueryValue(pair.Item2, "value")) ? 1 : (double?)null;
+                }
+                case "terms":
+                {
+                    var list = (body as JObject)?.Properties().FirstOrDefault(p => p.Value is JArray);
+                    if (list == null)
+                    {
+                        throw new EsException(400, "parsing_exception", "[terms] query requires an array of terms");
+                    }
+                    var field = ResolveField(ctx, list.Name);
+                    return list.Value.Any(v => TermMatches(ctx, field, v)) ? 1 : (double?)null;
+                }
+                case "bool":
+                    return BoolQuery(body, ctx);
+                case "nested":
+                {
+                    var path = (string)body["path"];
+                    return Leaves(ctx, path).OfType<JObject>()
+                        .Select(element => Evaluate(body["query"], new Context { Index = ctx.Index, Doc = ctx.Doc, Parent = ctx, ScopePath = path, Scope = element }))
+                        .Max();
+                }
+                case "simple_query_string":
+                    return QueryString(body, ctx, false);
+                case "query_string":
+                    return QueryString(body, ctx, true);
+                default:
+                    throw new EsException(400, "parsing_exception", "no [query] registered for [" + property.Name + "]");
+            }
+        }
+
+        private double? BoolQuery(JToken body, Context ctx)
+        {
+            double score = 0;
+            foreach (var clause in Clauses(body["must"]))
+            {
+                var s = Evaluate(clause, ctx);
+                if (s == null)
+                {
+                    return null;
+                }
+                score += s.Value;
+            }
+            if (Clauses(body["filter"]).Any(c => Evaluate(c, ctx) == null) || Clauses(body["must_not"]).Any(c => Evaluate(c, ctx) != null))
+            {
+                return null;
+            }
+            var should = Clauses(body["should"]).ToList();
+            var matched = 0;
+            foreach (var clause in should)
+            {
+                var s = Evaluate(clause, ctx);
+                if (s != null)
+                {
+                    matched++;
+                    score += s.Value;
+                }
+            }
+            var required = body["minimum_should_match"] != null ? (int)body["minimum_should_match"]
+                : body["must"] == null && body["filter"] == null && should.Count > 0 ? 1 : 0;
+            return matched < required ? null : (double?)score;
+        }
+
+        private double? MultiMatch(JToken body, Context ctx)
+        {
+            var type = (string)body["type"] ?? "best_fields";
+            var and = string.Equals((string)body["operator"], "and", StringComparison.OrdinalIgnoreCase);
+            return FieldNames(body["fields"]).Select(name => ResolveField(ctx, name)).Select(field => type == "phrase" || type == "phrase_prefix"
+                ? PhraseField(ctx, field, body["query"], type == "phrase_prefix")
+                : MatchField(ctx, field, body["query"], and)).Max();
+        }
+
+        // Whitespace-separated terms combined by default_operator. A term with wildcards (query_string: * and ?,
+        // simple_query_string: a trailing *) is matched against the field's tokens, other terms are analyzed like match.
+        private double? QueryString(JToken body, Context ctx, bool full)
+        {
+            var fields = FieldNames(body["fields"] ?? body["default_field"]);
+            var and = string.Equals((string)body["default_operator"], "and", StringComparison.OrdinalIgnoreCase);
+            var matched = 0;
+            foreach (var text in ((string)body["query"] ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var wildcard = full ? text.IndexOfAny(new[] { '*', '?' }) >= 0 : text.EndsWith("*", StringComparison.Ordinal);
+                var pattern = new Regex("^" + Regex.Escape(text.ToLowerInvariant()).Replace("\\*", ".*").Replace("\\?", ".") + "$");
+                var found = fields.Any(name =>
+                {
+                    var field = ResolveField(ctx, name);
+                    return wildcard
+                        ? Values(ctx, field).Any(v => IndexTokens(ctx.Index, field, KindOf(field, v), v).Any(t => pattern.IsMatch(t.Term)))
+                        : MatchField(ctx, field, text, false) != null;
+                });
+                matched += found ? 1 : 0;
+                if (!found && and)
+                {
+                    return null;
+                }
+            }
+            return matched > 0 ? matched : (double?)null;
+        }
+
+        private double? MatchField(Context ctx, Field field, JToken text, bool and)
+        {
+            var wanted = new HashSet<string>();
+            var found = new HashSet<string>();
+            foreach (var value in Values(ctx, field))
+            {
+                var kind = KindOf(field, value);
+                var docTerms = new HashSet<string>(IndexTokens(ctx.Index, field, kind, value).Select(t => t.Term));
+                foreach (var token in QueryTokens(ctx.Index, field, kind, text))
+                {
+                    wanted.Add(token.Term);
+                    if (docTerms.Contains(token.Term))
+                    {
+                        found.Add(token.Term);
+                    }
+                }
+            }
+            return found.Count == 0 || (and && found.Count < wanted.Count) ? null : (double?)found.Count;
+        }
+
+        // The query's tokens must appear at consecutive positions (tokens sharing a position are alternatives).
+        private double? PhraseField(Context ctx, Field field, JToken text, bool prefix)
+        {
+            foreach (var value in Values(ctx, field))
+            {
+                var kind = KindOf(field, value);
+                var query = QueryTokens(ctx.Index, field, kind, text);
+                if (query.Count == 0)
+                {
+                    continue;
+                }
+                var doc = IndexTokens(ctx.Index, field, kind, value);
+                var first = query.Min(t => t.Position);
+                var last = query.Max(t => t.Position);
+                var groups = query.GroupBy(t => t.Position).ToList();
+                foreach (var start in doc.Select(t => t.Position).Distinct())
+                {
+                    var matches = groups.All(g => doc.Any(d => d.Position == start + g.Key - first
+                        && g.Any(q => q.Term == d.Term || (prefix && g.Key == last && d.Term.StartsWith(q.Term, StringComparison.Ordinal)))));
+                    if (matches)
+                    {
+                        return query.Count;
+                    }
+                }
+            }
+            return null;
+        }
+
+        // Term-level match: not analyzed; a text field's tokens compare case-sensitively, numbers compare as numbers.
+        private bool TermMatches(Context ctx, Field field, JToken term)
+        {
+            return Values(ctx, field).Any(value =>
+            {
+                var kind = KindOf(field, value);
+                var wanted = kind == Kind.Text ? TextOf(term) : TermOf(kind, term);
+                return IndexTokens(ctx.Index, field, kind, value).Any(t => t.Term == wanted);
+            });
+        }
+
+        private static Tuple<string, JToken> FieldAndValue(JToken body)
+        {
+            var property = (body as JObject)?.Properties().FirstOrDefault(p => p.Name != "boost" && p.Name != "_name");
+            if (property == null)
+            {
+                throw new EsException(400, "parsing_exception", "query does not name a field");
+            }
+            return Tuple.Create(property.Name, property.Value);
+        }
+
+        private static JToken QueryValue(JToken spec, string key)
+        {
+            return spec is JObject ? spec[key] : spec;
+        }
+
+        private static List<string> FieldNames(JToken fields)
+        {
+            var names = Names(fields).Select(f => f.Split('^')[0]).Select(f => f == "*" ? "_all" : f).ToList();
+            return names.Count == 0 ? new List<string> { "_all" } : names;
+        }
+
+        // ---- Fields, values and analysis
+
+        private static Field ResolveField(Context ctx, string name)
+        {
+            if (name == "_all")
+            {
+                return new Field { All = true };
+            }
+            var segments = name.Split('.');
+            var types = ctx.Index.Mappings.Keys.OrderBy(t => t == ctx.Doc.Type ? 0 : 1);
+            foreach (var type in types)
+            {
+                var current = ctx.Index.Mappings[type]["properties"] as JObject;
+                for (var i = 0; current != null && i < segments.Length; i++)
+                {
+                    var def = current[segments[i]] as JObject;
+                    if (def == null)
+                    {
+                        break;
+                    }
+                    if (i == segments.Length - 1)
+                    {
+                        return MappedField(name, def);
+                    }
+                    var next = def["properties"] as JObject;
+                    var sub = def["fields"]?[segments[i + 1]] as JObject;
+                    if (i == segments.Length - 2 && sub != null && next?[segments[i + 1]] == null)
+                    {
+                        return MappedField(string.Join(".", segments, 0, i + 1), sub);
+                    }
+                    current = next;
+                }
+            }
+            if (segments.Length > 1 && segments[segments.Length - 1] == "keyword")
+            {
+                return new Field { Path = name.Substring(0, name.Length - ".keyword".Length), Type = "keyword" };
+            }
+            return new Field { Path = name };
+        }
+
+        private static Field MappedField(string path, JObject def)
+        {
+            return new Field
+            {
+                Path = path,
+                Type = (string)def["type"] ?? (def["properties"] != null ? "object" : null),
+                Analyzer = (string)def["analyzer"],
+                SearchAnalyzer = (string)def["search_analyzer"] ?? (string)def["analyzer"]
+            };
+        }
+
+        private static Kind KindOf(Field field, JToken value)
+        {
+            if (!(value is JValue))
+            {
+                return Kind.Other;
+            }
+            if (field.All)
+            {
+                return Kind.Text;
+            }
+            switch (field.Type)
+            {
+                case null:
+                    return value.Type == JTokenType.String ? Kind.Text
+                        : value.Type == JTokenType.Integer || value.Type == JTokenType.Float ? Kind.Number
+                        : value.Type == JTokenType.Boolean ? Kind.Bool : Kind.Keyword;
+                case "text":
+                case "string":
+                    return Kind.Text;
+                case "boolean":
+                    return Kind.Bool;
+                case "object":
+                case "nested":
+                    return Kind.Other;
+                default:
+                    return NumericTypes.Contains(field.Type) ? Kind.Number : Kind.Keyword;
+            }
+        }
+
+        private static List<JToken> Values(Context ctx, Field field)
+        {
+            return field.All ? ctx.Doc.Source.Descendants().OfType<JValue>().Where(v => v.Type != JTokenType.Null).Cast<JToken>().ToList() : Leaves(ctx, field.Path);
+        }
+
+        // Values at a dotted path; inside a nested query, paths under the nested path start at the current element.
+        private static List<JToken> Leaves(Context ctx, string path)
+        {
+            var result = new List<JToken>();
+            for (var c = ctx; c != null; c = c.Parent)
+            {
+                if (c.ScopePath == null)
+                {
+                    Walk(c.Doc.Source, path.Split('.'), 0, result);
+                    break;
+                }
+                if (path == c.ScopePath || path.StartsWith(c.ScopePath + ".", StringComparison.Ordinal))
+                {
+                    var rest = path.Length == c.ScopePath.Length ? new string[0] : path.Substring(c.ScopePath.Length + 1).Split('.');
+                    Walk(c.Scope, rest, 0, result);
+                    break;
+                }
+            }
+            return result;
+        }
+
+        private static void Walk(JToken token, string[] segments, int i, List<JToken> result)
+        {
+            if (token == null || token.Type == JTokenType.Null)
+            {
+                return;
+            }
+            if (token is JArray)
+            {
+                foreach (var item in (JArray)token)
+                {
+                    Walk(item, segments, i, result);
+                }
+            }
+            else if (i == segments.Length)
+            {
+                result.Add(token);
+            }
+            else if (token is JObject)
+            {
+                Walk(token[segments[i]], segments, i + 1, result);
+            }
+        }
+
+        private static List<Token> IndexTokens(Index index, Field field, Kind kind, JToken value)
+        {
+            return Tokens(index, field.Analyzer, kind, value);
+        }
+
+        private static List<Token> QueryTokens(Index index, Field field, Kind kind, JToken text)
+        {
+            return Tokens(index, field.SearchAnalyzer, kind, text);
+        }
+
+        // Text is analyzed; other kinds give the whole value as one term (numbers normalized).
+        private static List<Token> Tokens(Index index, string analyzer, Kind kind, JToken value)
+        {
+            if (kind == Kind.Other || value == null)
+            {
+                return new List<Token>();
+            }
+            return kind == Kind.Text ? Analyze(index, analyzer, TextOf(value)) : new List<Token> { new Token(TermOf(kind, value), 0) };
+        }
+
+        // Built-in analyzers: keyword, anything else = standard (word runs, lowercased).
+        // Custom analyzers: standard or keyword tokenizer, then the lowercase and edge_ngram filters (others pass tokens through).
+        private static List<Token> Analyze(Index index, string name, string text)
+        {
+            var analysis = index.Analysis;
+            var analyzers = analysis?["analyzer"] as JObject;
+            name = name ?? (analyzers?["default"] != null ? "default" : "standard");
+            var def = analyzers?[name] as JObject;
+            var type = def == null ? name : (string)def["type"] ?? "custom";
+            var tokenizer = type == "custom" ? (string)def["tokenizer"] ?? "standard" : type;
+            var filters = type == "custom" ? Names(def["filter"]) : (type == "keyword" ? new List<string>() : new List<string> { "lowercase" });
+            var tokens = tokenizer == "keyword" ? new List<Token> { new Token(text, 0) }
+                : Regex.Matches(text, @"[\p{L}\p{N}\p{M}_]+").Cast<Match>().Select((word, i) => new Token(word.Value, i)).ToList();
+            foreach (var filter in filters)
+            {
+                var filterDef = analysis?["filter"]?[filter] as JObject;
+                var filterType = filterDef == null ? filter : (string)filterDef["type"];
+                if (filterType == "lowercase")
+                {
+                    tokens = tokens.Select(t => new Token(t.Term.ToLowerInvariant(), t.Position)).ToList();
+                }
+                else if (filterType == "edge_ngram" || filterType == "edgeNGram")
+                {
+                    var min = (int?)filterDef?["min_gram"] ?? 1;
+                    var max = (int?)filterDef?["max_gram"] ?? 2;
+                    tokens = tokens.SelectMany(t => Enumerable.Range(min, Math.Max(0, Math.Min(max, t.Term.Length) - min + 1))
+                        .Select(length => new Token(t.Term.Substring(0, length), t.Position))).ToList();
+                }
+            }
+            return tokens;
+        }
+
+        // ---- JSON helpers
+
+        private static JToken ParseJson(string text)
+        {
+            using (var reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
+            {
+                return JToken.ReadFrom(reader);
+            }
+        }
+
+        private static JObject Json(string body)
+        {
+            if (string.IsNullOrWhiteSpace(body))
+            {
+                return null;
+            }
+            var token = ParseJson(body) as JObject;
+            if (token == null)
+            {
+                throw new EsException(400, "parse_exception", "request body must be a JSON object");
+            }
+            return token;
+        }
+
+        private static IEnumerable<JToken> Clauses(JToken token)
+        {
+            if (token == null || token.Type == JTokenType.Null)
+            {
+                return Enumerable.Empty<JToken>();
+            }
+            return token is JArray ? (IEnumerable<JToken>)token : new[] { token };
+        }
+
+        private static List<string> Names(JToken token)
+        {
+            return Clauses(token).Select(t => (string)t).Where(t => !string.IsNullOrEmpty(t)).ToList();
+        }
+
+        private static bool IsNumber(JToken token)
+        {
+            return token != null && (token.Type == JTokenType.Integer || token.Type == JTokenType.Float);
+        }
+
+        private static bool TryNumber(JToken token, out decimal number)
+        {
+            number = 0;
+            if (IsNumber(token))
+            {
+                try
+                {
+                    number = Convert.ToDecimal(((JValue)token).Value, CultureInfo.InvariantCulture);
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+            return token != null && token.Type == JTokenType.String
+                && decimal.TryParse((string)token, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+        }
+
+        private static JValue NumberToken(decimal number)
+        {
+            var integral = number == decimal.Truncate(number) && number >= long.MinValue && number <= long.MaxValue;
+            return integral ? new JValue((long)number) : new JValue((double)number);
+        }
+
+        private static string TextOf(JToken token)
+        {
+            if (token == null || token.Type == JTokenType.Null)
+            {
+                return null;
+            }
+            if (token.Type == JTokenType.Boolean)
+            {
+                return (bool)token ? "true" : "false";
+            }
+            return IsNumber(token) ? TermOf(Kind.Number, token) : token is JValue ? (string)token : token.ToString(Formatting.None);
+        }
+
+        private static string TermOf(Kind kind, JToken token)
+        {
+            decimal number;
+            return kind == Kind.Number && TryNumber(token, out number) ? Normalize(number) : TextOf(token);
+        }
+
+        private static string Normalize(decimal number)
+        {
+            return (number / 1.000000000000000000000000000000000m).ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static int Compare(JToken a, JToken b)
+        {
+            decimal x, y;
+            if (IsNumber(a) && IsNumber(b) && TryNumber(a, out x) && TryNumber(b, out y))
+            {
+                return x.CompareTo(y);
+            }
+            return string.CompareOrdinal(TextOf(a), TextOf(b));
+        }
+
+        private static string Key(string type, string id)
+        {
+            return type + "\u0000" + id;
+        }
+
+        private static JObject Shards()
+        {
+            return new JObject { ["total"] = 1, ["successful"] = 1, ["failed"] = 0 };
+        }
+
+        private static Response Ok(JToken body)
+        {
+            return new Response(200, body);
+        }
+
+        private static Response Exists(bool exists)
+        {
+            return new Response(exists ? 200 : 404, null);
+        }
+
+        private static JObject ErrorBody(string type, string reason, int status)
+        {
+            var cause = new JObject { ["type"] = type, ["reason"] = reason };
+            return new JObject
+            {
+                ["error"] = new JObject { ["root_cause"] = new JArray(cause), ["type"] = type, ["reason"] = reason },
+                ["status"] = status
+            };
+        }
+
+        // ---- Painless
+
+        // Interprets the painless subset used by update-by-query: `def x = expr`, assignments to dotted paths
+        // rooted at ctx._source or a local, `if (cond) {...} else {...}` with `==`, `!=` and `&&`, literals and paths.
+        // It walks the tokens directly; a branch not taken is parsed without effect.
+        private sealed class Painless
+        {
+            private static readonly Regex TokenPattern = new Regex(@"(?<t>[A-Za-z_]\w*|\d+(?:\.\d+)?|'[^']*'|""[^""]*""|==|!=|&&|[=(){};.])|(?<bad>\S)");
+            private readonly List<string> _tokens = new List<string>();
+            private int _position;
+            private JObject _source;
+            private JObject _params;
+            private Dictionary<string, JToken> _locals;
+
+            public Painless(string code)
+            {
+                foreach (Match match in TokenPattern.Matches(code))
+                {
+                    if (match.Groups["bad"].Success)
+                    {
+                        throw Error("unexpected character [" + match.Value + "]");
+                    }
+                    _tokens.Add(match.Value);
+                }
+            }
+
+            public void Run(JObject source, JObject parameters)
+            {
+                _source = source;
+                _params = parameters ?? new JObject();
+                _locals = new Dictionary<string, JToken>();
+                _position = 0;
+                while (Peek() != null)
+                {
+                    Statement(true);
+                }
+            }
+
+            private void Statement(bool run)
+            {
+                if (Accept(";"))
+                {
+                    return;
+                }
+                if (Accept("{"))
+                {
+                    while (!Accept("}"))
+                    {
+                        if (Peek() == null)
+                        {
+                            throw Error("missing [}]");
+                        }
+                        Statement(run);
+                    }
+                    return;
+                }
+                if (Accept("if"))
+                {
+                    Expect("(");
+                    var condition = Expression(run);
+                    Expect(")");
+                    var taken = run && Truthy(condition);
+                    Statement(taken);
+                    if (Accept("else"))
+                    {
+                        Statement(run && !taken);
+                    }
+                    return;
+                }
+                var declaration = Peek() == "def";
+                var path = Path(declaration ? 1 : 0);
+                Expect("=");
+                var value = Expression(run);
+                if (run && declaration)
+                {
+                    _locals[path[0]] = value;
+                }
+                else if (run)
+                {
+                    Assign(path, value);
+                }
+                if (!Accept(";") && Peek() != "}" && Peek() != null)
+                {
+                    throw Error("unexpected token [" + Peek() + "], expected [;]");
+                }
+            }
+
+            private JToken Expression(bool run)
+            {
+                var left = Comparison(run);
+                while (Accept("&&"))
+                {
+                    var rest = run && Truthy(left);
+                    var right = Comparison(rest);
+                    left = run ? new JValue(rest && Truthy(right)) : null;
+                }
+                return left;
+            }
+
+            private JToken Comparison(bool run)
+            {
+                var left = Primary(run);
+                var op = Peek();
+                if (op != "==" && op != "!=")
+                {
+                    return left;
+                }
+                _position++;
+                var right = Primary(run);
+                return run ? new JValue(Same(left, right) == (op == "==")) : null;
+            }
+
+            private JToken Primary(bool run)
+            {
+                var token = Peek() ?? throw Error("unexpected end of script");
+                if (Accept("("))
+                {
+                    var value = Expression(run);
+                    Expect(")");
+                    return value;
+                }
+                if (token == "null" || token == "true" || token == "false")
+                {
+                    _position++;
+                    return token == "null" ? null : new JValue(token == "true");
+                }
+                if (char.IsDigit(token[0]))
+                {
+                    _position++;
+                    return new JValue(decimal.Parse(token, CultureInfo.InvariantCulture));
+                }
+                if (token[0] == '\'' || token[0] == '"')
+                {
+                    _position++;
+                    return new JValue(token.Substring(1, token.Length - 2));
+                }
+                var path = Path(0);
+                return run ? Read(path) : null;
+            }
+
+            // A dotted name after skipping `skip` tokens (1 for `def`).
+            private List<string> Path(int skip)
+            {
+                _position += skip;
+                var path = new List<string> { Name() };
+                while (Accept("."))
+                {
+                    path.Add(Name());
+                }
+                if (Peek() == "(")
+                {
+                    throw Error("method calls are not supported [" + string.Join(".", path) + "(...)]");
+                }
+                return path;
+            }
+
+            private JToken Root(List<string> path, out int used)
+            {
+                JToken local;
+                used = 2;
+                if (path[0] == "ctx" && path.Count > 1 && path[1] == "_source")
+                {
+                    return _source;
+                }
+                used = 1;
+                if (path[0] == "params")
+                {
+                    return _params;
+                }
+                if (_locals.TryGetValue(path[0], out local))
+                {
+                    return local;
+                }
+                throw Error("cannot resolve symbol [" + string.Join(".", path) + "]");
+            }
+
+            private JToken Read(List<string> path)
+            {
+                int used;
+                var current = Root(path, out used);
+                for (var i = used; i < path.Count && current != null; i++)
+                {
+                    current = (current as JObject)?[path[i]];
+                }
+                return current == null || current.Type == JTokenType.Null ? null : current;
+            }
+
+            // Assigns through the path; a missing or null intermediate object is created.
+            private void Assign(List<string> path, JToken value)
+            {
+                int used;
+                var current = Root(path, out used);
+                if (used == path.Count)
+                {
+                    if (path.Count > 1)
+                    {
+                        throw Error("cannot assign to [" + string.Join(".", path) + "]");
+                    }
+                    _locals[path[0]] = value;
+                    return;
+                }
+                for (var i = used; i < path.Count - 1 && current is JObject; i++)
+                {
+                    var next = current[path[i]];
+                    if (next == null || next.Type == JTokenType.Null)
+                    {
+                        current[path[i]] = next = new JObject();
+                    }
+                    current = next;
+                }
+                var target = current as JObject ?? throw Error("cannot assign [" + string.Join(".", path) + "] through a null or non-object value");
+                target[path[path.Count - 1]] = value == null ? JValue.CreateNull() : value.DeepClone();
+            }
+
+            private static bool Same(JToken a, JToken b)
+            {
+                if (a == null || b == null)
+                {
+                    return a == null && b == null;
+                }
+                return IsNumber(a) && IsNumber(b) ? Compare(a, b) == 0 : JToken.DeepEquals(a, b);
+            }
+
+            private bool Truthy(JToken value)
+            {
+                if (value == null || value.Type != JTokenType.Boolean)
+                {
+                    throw Error("cannot cast [" + (TextOf(value) ?? "null") + "] to boolean");
+                }
+                return (bool)value;
+            }
+
+            private string Name()
+            {
+                var token = Peek();
+                if (token == null || !(char.IsLetter(token[0]) || token[0] == '_'))
+                {
+                    throw Error("unexpected token [" + (token ?? "end of script") + "], expected a name");
+                }
+                _position++;
+                return token;
+            }
+
+            private string Peek()
+            {
+                return _position < _tokens.Count ? _tokens[_position] : null;
+            }
+
+            private bool Accept(string token)
+            {
+                if (Peek() != token)
+                {
+                    return false;
+                }
+                _position++;
+                return true;
+            }
+
+            private void Expect(string token)
+            {
+                if (!Accept(token))
+                {
+                    throw Error("unexpected token [" + (Peek() ?? "end of script") + "], expected [" + token + "]");
+                }
+            }
+
+            private static EsException Error(string message)
+            {
+                return new EsException(400, "script_exception", "painless: " + message);
+            }
+        }
+
+        // ---- Types
+
+        private enum Kind
+        {
+            Text,
+            Keyword,
+            Number,
+            Bool,
+            Other
+        }
+
+        private sealed class Index
+        {
+            public readonly Dictionary<string, JObject> Mappings = new Dictionary<string, JObject>();
+            public readonly Dictionary<string, Document> Docs = new Dictionary<string, Document>();
+            public readonly string Name;
+            public JObject Settings = new JObject();
+            public JObject Analysis;
+
+            public Index(string name)
+            {
+                Name = name;
+            }
+        }
+
+        private sealed class Document
+        {
+            public string Type;
+            public string Id;
+            public long Version;
+            public long Seq;
+            public JObject Source;
+        }
+
+        // An alias, or the plain index when Filter is null.
+        private sealed class Alias
+        {
+            public Index Index;
+            public JToken Filter;
+        }
+
+        private sealed class Field
+        {
+            public bool All;
+            public string Path;
+            public string Type;
+            public string Analyzer;
+            public string SearchAnalyzer;
+        }
+
+        private sealed class Context
+        {
+            public Index Index;
+            public Document Doc;
+            public Context Parent;
+            public string ScopePath;
+            public JToken Scope;
+        }
+
+        private sealed class Token
+        {
+            public readonly string Term;
+            public readonly int Position;
+
+            public Token(string term, int position)
+            {
+                Term = term;
+                Position = position;
+            }
+        }
+
+        private sealed class Hit
+        {
+            public Document Doc;
+            public double Score;
+            public JToken[] Keys;
+        }
+
+        private sealed class SortSpec
+        {
+            public string Field;
+            public bool Descending;
+        }
+
+        private sealed class Response
+        {
+            public readonly int Status;
+            public readonly JToken Body;
+
+            public Response(int status, JToken body)
+            {
+                Status = status;
+                Body = body;
+            }
+        }
+
+        private sealed class EsException : Exception
+        {
+            public readonly int Status;
+            public readonly string Type;
+
+            public EsException(int status, string type, string message)
+                : base(message)
+            {
+                Status = status;
+                Type = type;
+            }
+        }
+    }
+}
