@@ -46,7 +46,7 @@ namespace Dallanix.Elasticsearch
 
         public int GetHashCode(DocumentReferenceESModel obj)
         {
-            return obj.Id.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Id);
         }
     }
 }

@@ -3,6 +3,7 @@ using Dallanix.Elasticsearch.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Dallanix.Elasticsearch.Tests
@@ -58,16 +59,16 @@ namespace Dallanix.Elasticsearch.Tests
         }
 
         [Fact]
-        public void Delete_removes_by_ids_and_by_items()
+        public async Task Delete_removes_by_ids_and_by_items()
         {
-            Assert.True(_contacts.DeleteAsync(new long[] { 1, 2 }).Result);
-            Assert.True(_contacts.DeleteAsync(new List<ContactESModel> { Contact(3, null, null, ContactTypes.BOTH) }).Result);
+            Assert.True(await _contacts.DeleteAsync(new long[] { 1, 2 }));
+            Assert.True(await _contacts.DeleteAsync(new List<ContactESModel> { Contact(3, null, null, ContactTypes.BOTH) }));
 
             Assert.Equal("Delta Ship", Names(_contacts.GetList(new SimpleQuery())));
         }
 
         [Fact]
-        public void DeleteIndexAsync_removes_only_this_companys_contacts()
+        public async Task DeleteIndexAsync_removes_only_this_companys_contacts()
         {
             var otherCompany = ServersFixture.NewCompanyId();
             new ContactIndexingService(otherCompany, _servers.Elasticsearch.Client, _servers.Queue()).CreateIndex();
@@ -76,7 +77,7 @@ namespace Dallanix.Elasticsearch.Tests
             var products = new ProductESHandler(_servers.Elasticsearch, _companyId, _integrity);
             products.Add(new ProductESModel { Id = "1", CompanyId = _companyId, Name = "Kept" });
 
-            Assert.True(_contacts.DeleteIndexAsync().Result);
+            Assert.True(await _contacts.DeleteIndexAsync());
 
             Assert.Equal(0, _contacts.Count());
             Assert.Equal(1, otherContacts.Count());
@@ -202,13 +203,13 @@ namespace Dallanix.Elasticsearch.Tests
         }
 
         [Fact]
-        public void Company_zero_is_refused()
+        public async Task Company_zero_is_refused()
         {
             var contacts = new ContactESHandler(_servers.Elasticsearch, null);
 
             Assert.Throws<Exception>(() => contacts.Add(Contact(1, "x", "x", ContactTypes.PERSON)));
             Assert.Throws<Exception>(() => contacts.Update(Contact(1, "x", "x", ContactTypes.PERSON)));
-            Assert.Throws<Exception>(() => contacts.DeleteAsync(1).Result);
+            await Assert.ThrowsAsync<Exception>(() => contacts.DeleteAsync(1));
             Assert.Throws<Exception>(() => contacts.IsTakeEs());
             Assert.Throws<Exception>(() => contacts.Find(1));
         }
