@@ -25,7 +25,7 @@ namespace Dallanix.Elasticsearch.Tests
                 new ProductESModel { Id = "1", CompanyId = _companyId, Name = "Apple juice", ProductCode = "P1", SellPrice = 30, SellChartOfAccount = _sales, SellUnit = Option(1, "bottle"), Category = Option(11, "Drinks") },
                 new ProductESModel { Id = "2", CompanyId = _companyId, Name = "Banana bread", ProductCode = "P3", SellPrice = 10, BuyChartOfAccount = _sales, BuyUnit = Option(1, "bottle"), Category = Option(12, "Food") },
                 new ProductESModel { Id = "3", CompanyId = _companyId, Name = "Cherry pie", ProductCode = "P2", SellPrice = 20, SellChartOfAccount = new ChartOfAccountESModel { Id = 8, Code = "4100" }, BuyChartOfAccount = _sales },
-                new ProductESModel { Id = "4", CompanyId = _companyId, Name = "Juice apple mix", ProductCode = "P4", SellPrice = 25 }
+                new ProductESModel { Id = "4", CompanyId = _companyId, Name = "Juice apple mix", ProductCode = "P4", SellPrice = 25, SellChartOfAccount = _sales, BuyChartOfAccount = _sales }
             }));
         }
 
@@ -83,12 +83,13 @@ namespace Dallanix.Elasticsearch.Tests
         {
             Assert.True(_products.UpdateChart(new ChartOfAccountESModel { Id = 7, Code = "4001", NameLocal = "Sales new", NameForeign = "Sales EN" }));
 
-            var products = _products.Find(new long[] { 1, 2, 3 });
+            var products = _products.Find(new long[] { 1, 2, 3, 4 });
             Assert.Equal("Sales new", products[0].SellChartOfAccount.NameLocal);
             Assert.Equal("4001", products[1].BuyChartOfAccount.Code);
             Assert.Null(products[1].SellChartOfAccount);
             Assert.Equal("4100", products[2].SellChartOfAccount.Code);
             Assert.Equal("Sales EN", products[2].BuyChartOfAccount.NameForeign);
+            Assert.Equal("4001 4001", products[3].SellChartOfAccount.Code + " " + products[3].BuyChartOfAccount.Code);
         }
 
         [Fact]
