@@ -6,175 +6,60 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public class ElasticsearchServer
+    public class ElasticsearchServer : LoopbackServer
     {
-        private static readonly string[] NumericTypes = { "long", "integer", "short", "byte", "double", "float", "half_float", "scaled_float" };
+        private static readonly string[] NumericTypes = { "long", "integer", "double", "float" };
         private readonly object _sync = new object();
         private readonly Dictionary<string, Index> _indices = new Dictionary<string, Index>();
         private readonly Dictionary<string, Alias> _aliases = new Dictionary<string, Alias>();
-        private readonly List<TcpClient> _clients = new List<TcpClient>();
-        private readonly int _requestedPort;
-        private TcpListener _listener;
-        private Thread _acceptThread;
         private long _sequence;
 
         public ElasticsearchServer(int port)
+            : base(port)
         {
-            _requestedPort = port;
-        }
-
-        public int Port { get; private set; }
-
-        public void Start()
-        {
-            _listener = new TcpListener(IPAddress.Loopback, _requestedPort);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "ElasticsearchServer" };
-            _acceptThread.Start();
-        }
-
-        public void Stop()
-        {
-            if (_listener == null)
-            {
-                return;
-            }
-            _listener.Stop();
-            lock (_clients)
-            {
-                foreach (var client in _clients)
-                {
-                    client.Close();
-                }
-                _clients.Clear();
-            }
-            _acceptThread.Join(2000);
-            _listener = null;
         }
 
         // ---- HTTP
 
-        private void AcceptLoop()
+        // Keep-alive requests whose bodies come with a Content-Length, as Elasticsearch.Net sends them.
+        protected override void Serve(TcpClient client)
         {
-            var listener = _listener;
-            while (true)
+            var stream = client.GetStream();
+            string line;
+            while ((line = ReadLine(stream)) != null)
             {
-                TcpClient client;
-                try
+                if (line.Length == 0)
                 {
-                    client = listener.AcceptTcpClient();
+                    continue;
                 }
-                catch (Exception)
+                var parts = line.Split(' ');
+                var length = 0;
+                string header;
+                while (!string.IsNullOrEmpty(header = ReadLine(stream)))
                 {
-                    return;
+                    if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        length = int.Parse(header.Substring("Content-Length:".Length).Trim(), CultureInfo.InvariantCulture);
+                    }
                 }
-                lock (_clients)
-                {
-                    _clients.Add(client);
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                var body = Encoding.UTF8.GetString(ReadExactly(stream, length));
+                var method = parts[0].ToUpperInvariant();
+                var response = Handle(method, parts[1], body);
+                var content = method == "HEAD" || response.Body == null ? new byte[0] : Encoding.UTF8.GetBytes(response.Body.ToString(Formatting.None));
+                var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + response.Status + " " + ReasonPhrase(response.Status) + "\r\n"
+                    + "X-elastic-product: Elasticsearch\r\nContent-Type: application/json; charset=UTF-8\r\n"
+                    + "Content-Length: " + content.Length + "\r\n\r\n");
+                var output = head.Concat(content).ToArray();
+                stream.Write(output, 0, output.Length);
             }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            try
-            {
-                var stream = client.GetStream();
-                while (true)
-                {
-                    var line = ReadLine(stream);
-                    if (line == null)
-                    {
-                        return;
-                    }
-                    if (line.Length == 0)
-                    {
-                        continue;
-                    }
-                    var parts = line.Split(' ');
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    string header;
-                    while (!string.IsNullOrEmpty(header = ReadLine(stream)))
-                    {
-                        var colon = header.IndexOf(':');
-                        if (colon > 0)
-                        {
-                            headers[header.Substring(0, colon).Trim()] = header.Substring(colon + 1).Trim();
-                        }
-                    }
-                    string value;
-                    if (headers.TryGetValue("Expect", out value) && value.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-                    {
-                        var proceed = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
-                        stream.Write(proceed, 0, proceed.Length);
-                    }
-                    var body = Encoding.UTF8.GetString(ReadBody(stream, headers)).TrimStart('\uFEFF');
-                    var method = parts[0].ToUpperInvariant();
-                    var response = Handle(method, parts.Length > 1 ? parts[1] : "/", body);
-                    var keepAlive = !(headers.TryGetValue("Connection", out value) && value.Equals("close", StringComparison.OrdinalIgnoreCase))
-                        && !(parts.Length > 2 && parts[2] == "HTTP/1.0");
-                    var content = method == "HEAD" || response.Body == null ? new byte[0] : Encoding.UTF8.GetBytes(response.Body.ToString(Formatting.None));
-                    var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + response.Status + " " + ReasonPhrase(response.Status) + "\r\n"
-                        + "X-elastic-product: Elasticsearch\r\nContent-Type: application/json; charset=UTF-8\r\n"
-                        + "Content-Length: " + content.Length + "\r\n" + (keepAlive ? "" : "Connection: close\r\n") + "\r\n");
-                    var output = new byte[head.Length + content.Length];
-                    Buffer.BlockCopy(head, 0, output, 0, head.Length);
-                    Buffer.BlockCopy(content, 0, output, head.Length, content.Length);
-                    stream.Write(output, 0, output.Length);
-                    if (!keepAlive)
-                    {
-                        return;
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // The connection was closed or broken; nothing to answer.
-            }
-            finally
-            {
-                client.Close();
-                lock (_clients)
-                {
-                    _clients.Remove(client);
-                }
-            }
-        }
-
-        private static byte[] ReadBody(Stream stream, Dictionary<string, string> headers)
-        {
-            string value;
-            if (headers.TryGetValue("Transfer-Encoding", out value) && value.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
-            {
-                var body = new MemoryStream();
-                while (true)
-                {
-                    var sizeLine = ReadLine(stream) ?? throw new IOException("Unexpected end of chunked body");
-                    var size = Convert.ToInt32(sizeLine.Split(';')[0].Trim(), 16);
-                    if (size == 0)
-                    {
-                        while (!string.IsNullOrEmpty(ReadLine(stream)))
-                        {
-                        }
-                        return body.ToArray();
-                    }
-                    body.Write(ReadExactly(stream, size), 0, size);
-                    ReadLine(stream);
-                }
-            }
-            return headers.TryGetValue("Content-Length", out value) ? ReadExactly(stream, int.Parse(value, CultureInfo.InvariantCulture)) : new byte[0];
         }
 
         private static string ReadLine(Stream stream)
@@ -231,103 +116,104 @@ namespace Servers
         private Response Route(string method, string[] s, string body, string path)
         {
             var n = s.Length;
-            var head = method == "HEAD";
-            var write = method == "POST" || method == "PUT";
-            var read = method == "GET" || method == "POST";
-            if (n == 0 && (method == "GET" || head))
+            var op = n > 1 && s[n - 1].StartsWith("_", StringComparison.Ordinal) ? s[n - 1] : null;
+            if (n == 0 && method == "GET")
             {
                 return Ok(Info());
             }
-            if (n == 1 && s[0] == "_aliases" && write)
+            if (n == 1 && s[0] == "_aliases" && method == "POST")
             {
                 return UpdateAliases(Json(body));
             }
-            if (n == 1 && s[0] == "_bulk" && write)
-            {
-                return Bulk(null, null, body);
-            }
-            if (n == 2 && s[0] == "_alias" && (head || method == "GET"))
+            if (n == 2 && s[0] == "_alias" && method == "HEAD")
             {
                 return Exists(_aliases.ContainsKey(s[1]));
             }
-            if (n > 0 && !s[0].StartsWith("_", StringComparison.Ordinal))
+            if (n == 0 || s[0].StartsWith("_", StringComparison.Ordinal))
             {
-                var op = n > 1 && s[n - 1].StartsWith("_", StringComparison.Ordinal) ? s[n - 1] : null;
-                if (n == 1 && head)
+                throw NoHandler(method, path);
+            }
+            if (method == "HEAD" && n == 1)
+            {
+                return Exists(Resolve(s[0], false) != null);
+            }
+            if (method == "HEAD" && n == 3 && s[1] == "_alias")
+            {
+                Alias alias;
+                return Exists(_aliases.TryGetValue(s[2], out alias) && s[0] == alias.Index.Name);
+            }
+            if (method == "HEAD" && n == 3 && s[1] == "_mapping")
+            {
+                var target = Resolve(s[0], false);
+                return Exists(target != null && (target.Index.Mappings.ContainsKey(s[2]) || target.Index.Docs.Values.Any(d => d.Type == s[2])));
+            }
+            if (method == "PUT" && n == 1)
+            {
+                return CreateIndex(s[0], Json(body));
+            }
+            if ((method == "GET" || method == "DELETE") && n == 3 && op == null)
+            {
+                return method == "GET" ? GetDocument(s[0], s[1], s[2]) : DeleteDocument(s[0], s[1], s[2]);
+            }
+            if (method == "POST")
+            {
+                var response = Post(s, op, body);
+                if (response != null)
                 {
-                    return Exists(Resolve(s[0], false) != null);
-                }
-                if (n == 1 && method == "PUT")
-                {
-                    return CreateIndex(s[0], Json(body));
-                }
-                if (n == 2 && op == "_refresh" && read)
-                {
-                    Resolve(s[0], true);
-                    return Ok(new JObject { ["_shards"] = Shards() });
-                }
-                if (n == 3 && s[1] == "_alias" && (head || method == "GET"))
-                {
-                    Alias alias;
-                    return Exists(_aliases.TryGetValue(s[2], out alias) && s[0] == alias.Index.Name);
-                }
-                if (n == 3 && s[1] == "_mapping" && (head || method == "GET"))
-                {
-                    var target = Resolve(s[0], false);
-                    return Exists(target != null && (target.Index.Mappings.ContainsKey(s[2]) || target.Index.Docs.Values.Any(d => d.Type == s[2])));
-                }
-                if ((n == 2 || n == 3) && op != null && op != "_update")
-                {
-                    var response = Operation(method, s[0], n == 3 ? s[1] : null, op, body);
-                    if (response != null)
-                    {
-                        return response;
-                    }
-                }
-                if (n == 3 && op == null && (method == "GET" || method == "DELETE"))
-                {
-                    return method == "GET" ? GetDocument(s[0], s[1], s[2]) : DeleteDocument(s[0], s[1], s[2]);
-                }
-                if (n == 4 && s[3] == "_update" && method == "POST")
-                {
-                    return UpdateDocument(s[0], s[1], s[2], Json(body));
+                    return response;
                 }
             }
-            throw new EsException(400, "illegal_argument_exception", "no handler found for uri [" + path + "] and method [" + method + "]");
+            throw NoHandler(method, path);
         }
 
-        private Response Operation(string method, string indexName, string type, string op, string body)
+        // POST /{index}/_refresh, /{index}/{type}/_bulk, /{index}/{type}/{id}/_update and the search,
+        // count and by-query operations on /{index}[/{type}].
+        private Response Post(string[] s, string op, string body)
         {
-            var write = method == "POST" || method == "PUT";
-            var read = method == "GET" || method == "POST";
-            if (op == "_bulk" && write)
+            var n = s.Length;
+            if (n == 2 && op == "_refresh")
             {
-                return Bulk(indexName, type, body);
+                Resolve(s[0], true);
+                return Ok(new JObject { ["_shards"] = Shards() });
             }
-            if (op == "_search" && read)
+            if (n == 3 && op == "_bulk")
             {
-                return Search(Resolve(indexName, true), type, Json(body) ?? new JObject());
+                return Bulk(s[0], s[1], body);
             }
-            if (op == "_count" && read)
+            if (n == 4 && op == "_update")
             {
-                var hits = Find(Resolve(indexName, true), type, Json(body)?["query"], null);
+                return UpdateDocument(s[0], s[1], s[2], Json(body));
+            }
+            var type = n == 3 ? s[1] : null;
+            if (n > 3 || (op != "_search" && op != "_count" && op != "_delete_by_query" && op != "_update_by_query"))
+            {
+                return null;
+            }
+            var target = Resolve(s[0], true);
+            var json = Json(body);
+            if (op == "_search")
+            {
+                return Search(target, type, json);
+            }
+            if (op == "_update_by_query")
+            {
+                return UpdateByQuery(target, type, json);
+            }
+            var hits = Find(target, type, json["query"], null);
+            if (op == "_count")
+            {
                 return Ok(new JObject { ["count"] = hits.Count, ["_shards"] = Shards() });
             }
-            if (op == "_delete_by_query" && method == "POST")
+            foreach (var hit in hits)
             {
-                var target = Resolve(indexName, true);
-                var hits = Find(target, type, Json(body)?["query"], null);
-                foreach (var hit in hits)
-                {
-                    target.Index.Docs.Remove(Key(hit.Doc.Type, hit.Doc.Id));
-                }
-                return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["deleted"] = hits.Count, ["failures"] = new JArray() });
+                target.Index.Docs.Remove(Key(hit.Doc.Type, hit.Doc.Id));
             }
-            if (op == "_update_by_query" && method == "POST")
-            {
-                return UpdateByQuery(Resolve(indexName, true), type, Json(body));
-            }
-            return null;
+            return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["deleted"] = hits.Count, ["failures"] = new JArray() });
+        }
+
+        private static EsException NoHandler(string method, string path)
+        {
+            return new EsException(400, "illegal_argument_exception", "no handler found for uri [" + path + "] and method [" + method + "]");
         }
 
         private static JObject Info()
@@ -356,11 +242,10 @@ namespace Servers
             {
                 throw new EsException(400, "index_already_exists_exception", "index [" + name + "] already exists");
             }
-            var settings = body?["settings"] as JObject ?? new JObject();
-            var index = new Index(name) { Settings = settings, Analysis = settings["analysis"] as JObject ?? settings["index"]?["analysis"] as JObject };
+            var index = new Index(name) { Analysis = body?["settings"]?["analysis"] as JObject };
             foreach (var mapping in (body?["mappings"] as JObject ?? new JObject()).Properties())
             {
-                index.Mappings[mapping.Name] = mapping.Value as JObject ?? new JObject();
+                index.Mappings[mapping.Name] = (JObject)mapping.Value;
             }
             _indices[name] = index;
             return Ok(new JObject { ["acknowledged"] = true, ["shards_acknowledged"] = true, ["index"] = name });
@@ -368,8 +253,7 @@ namespace Servers
 
         private Response UpdateAliases(JObject body)
         {
-            var adds = new List<JObject>();
-            foreach (var action in Clauses(body?["actions"]))
+            foreach (var action in Items(body["actions"]))
             {
                 var add = action["add"] as JObject;
                 if (add == null)
@@ -380,17 +264,13 @@ namespace Servers
                 {
                     throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: Alias action [add] requires an [index] and an [alias] to be set;");
                 }
-                if (!_indices.ContainsKey((string)add["index"]))
+                Index index;
+                if (!_indices.TryGetValue((string)add["index"], out index))
                 {
                     throw new EsException(404, "index_not_found_exception", "no such index [" + add["index"] + "]");
                 }
-                adds.Add(add);
+                _aliases[(string)add["alias"]] = new Alias { Index = index, Filter = add["filter"] };
             }
-            if (adds.Count == 0)
-            {
-                throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: No action specified;");
-            }
-            adds.ForEach(add => _aliases[(string)add["alias"]] = new Alias { Index = _indices[(string)add["index"]], Filter = add["filter"] });
             return Ok(new JObject { ["acknowledged"] = true });
         }
 
@@ -444,10 +324,6 @@ namespace Servers
 
         private Response IndexDocument(string indexName, string type, string id, JObject source)
         {
-            if (source == null)
-            {
-                throw new EsException(400, "mapper_parsing_exception", "failed to parse, document is empty");
-            }
             var index = WriteIndex(indexName);
             id = id ?? Guid.NewGuid().ToString("N").Substring(0, 20);
             var old = FindDocument(index, type, id);
@@ -459,20 +335,16 @@ namespace Servers
             return new Response(old == null ? 201 : 200, result);
         }
 
+        // A partial update: the body's "doc" is merged into the stored source.
         private Response UpdateDocument(string indexName, string type, string id, JObject body)
         {
             var index = Resolve(indexName, false)?.Index;
             var doc = index == null ? null : FindDocument(index, type, id);
-            var patch = body?["doc"] as JObject;
-            if (patch == null)
-            {
-                throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: script or doc is missing;");
-            }
             if (doc == null)
             {
                 throw new EsException(404, "document_missing_exception", "[" + type + "][" + id + "]: document missing");
             }
-            Merge(doc.Source, patch);
+            Merge(doc.Source, (JObject)body["doc"]);
             var result = DocumentHeader(index.Name, type, id);
             result["_version"] = ++doc.Version;
             result["result"] = "updated";
@@ -522,67 +394,39 @@ namespace Servers
             }
         }
 
-        // Bulk actions "index" (followed by a source line) and "delete"; the action's _index and _type win over the URL's.
+        // Bulk "index" actions, each followed by its source line; the action's _index and _type win over the URL's.
         private Response Bulk(string urlIndex, string urlType, string body)
         {
-            var lines = (body ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
+            var lines = body.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseJson).ToList();
             var items = new JArray();
-            var errors = false;
-            for (var i = 0; i < lines.Count; i++)
+            for (var i = 0; i < lines.Count; i += 2)
             {
-                var action = ParseJson(lines[i]) as JObject;
-                var op = action?.Properties().FirstOrDefault()?.Name;
-                if (op != "index" && op != "delete")
+                var meta = (lines[i] as JObject)?["index"] as JObject;
+                if (meta == null || i + 1 == lines.Count)
                 {
                     throw new EsException(400, "illegal_argument_exception", "Malformed or unsupported action/metadata line [" + (i + 1) + "]");
                 }
-                var meta = action[op] as JObject ?? new JObject();
-                var source = op == "index" && ++i < lines.Count ? ParseJson(lines[i]) as JObject : null;
-                var indexName = (string)meta["_index"] ?? urlIndex;
-                var type = (string)meta["_type"] ?? urlType;
-                var id = (string)meta["_id"];
-                if (indexName == null || type == null || (id == null && op == "delete"))
-                {
-                    throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: index, type or id is missing;");
-                }
-                JObject item;
-                try
-                {
-                    var outcome = op == "delete" ? DeleteDocument(indexName, type, id) : IndexDocument(indexName, type, id, source);
-                    item = (JObject)outcome.Body;
-                    item["status"] = outcome.Status;
-                }
-                catch (EsException e)
-                {
-                    errors = true;
-                    item = DocumentHeader(indexName, type, id);
-                    item["status"] = e.Status;
-                    item["error"] = new JObject { ["type"] = e.Type, ["reason"] = e.Message };
-                }
-                items.Add(new JObject { [op] = item });
+                var outcome = IndexDocument((string)meta["_index"] ?? urlIndex, (string)meta["_type"] ?? urlType, (string)meta["_id"], (JObject)lines[i + 1]);
+                var item = (JObject)outcome.Body;
+                item["status"] = outcome.Status;
+                items.Add(new JObject { ["index"] = item });
             }
-            return Ok(new JObject { ["took"] = 1, ["errors"] = errors, ["items"] = items });
+            return Ok(new JObject { ["took"] = 1, ["errors"] = false, ["items"] = items });
         }
 
         // ---- Search
 
-        private Response Search(Alias target, string types, JObject body)
+        private Response Search(Alias target, string type, JObject body)
         {
-            var sorts = new List<SortSpec>();
-            foreach (var clause in Clauses(body["sort"]))
-            {
-                var property = (clause as JObject)?.Properties().FirstOrDefault();
-                var name = property?.Name ?? (string)clause;
-                var order = property == null ? null : property.Value.Type == JTokenType.String ? (string)property.Value : (string)property.Value["order"];
-                sorts.Add(new SortSpec { Field = name, Descending = order == null ? name == "_score" : order == "desc" });
-            }
+            var sorts = Items(body["sort"]).Select(clause => ((JObject)clause).Properties().First())
+                .Select(p => new SortSpec { Field = p.Name, Descending = (string)p.Value["order"] == "desc" }).ToList();
             var explicitSort = sorts.Count > 0;
             if (!explicitSort)
             {
                 sorts.Add(new SortSpec { Field = "_score", Descending = true });
             }
             var scored = !explicitSort || sorts.Any(s => s.Field == "_score") || (bool?)body["track_scores"] == true;
-            var hits = Find(target, types, body["query"], body["post_filter"]);
+            var hits = Find(target, type, body["query"], body["post_filter"]);
             foreach (var hit in hits)
             {
                 var ctx = new Context { Index = target.Index, Doc = hit.Doc };
@@ -643,19 +487,18 @@ namespace Servers
             });
         }
 
-        private List<Hit> Find(Alias target, string types, JToken query, JToken postFilter)
+        // Documents of the type (all types when null) that the query, the alias filter and the post filter match.
+        private List<Hit> Find(Alias target, string type, JToken query, JToken postFilter)
         {
-            var typeSet = types == null || types == "_all" ? null : new HashSet<string>(types.Split(','));
             var hits = new List<Hit>();
-            var matchAll = query == null || query.Type == JTokenType.Null || (query as JObject)?.Count == 0;
             foreach (var doc in target.Index.Docs.Values.OrderBy(d => d.Seq).ToList())
             {
-                if (typeSet != null && !typeSet.Contains(doc.Type))
+                if (type != null && doc.Type != type)
                 {
                     continue;
                 }
                 var ctx = new Context { Index = target.Index, Doc = doc };
-                var score = matchAll ? 1 : Evaluate(query, ctx);
+                var score = query == null ? 1 : Evaluate(query, ctx);
                 if (score == null || (target.Filter != null && Evaluate(target.Filter, ctx) == null) || (postFilter != null && Evaluate(postFilter, ctx) == null))
                 {
                     continue;
@@ -681,26 +524,17 @@ namespace Servers
             return best;
         }
 
-        private Response UpdateByQuery(Alias target, string types, JObject body)
+        private Response UpdateByQuery(Alias target, string type, JObject body)
         {
-            var script = body?["script"];
-            var code = script?.Type == JTokenType.String ? (string)script : (string)(script?["source"] ?? script?["inline"]);
-            var lang = script is JObject ? (string)script["lang"] : null;
-            if (lang != null && lang != "painless")
-            {
-                throw new EsException(400, "illegal_argument_exception", "script_lang not supported [" + lang + "]");
-            }
-            var interpreter = code == null ? null : new Painless(code);
-            var hits = Find(target, types, body?["query"], null);
+            var script = (JObject)body["script"];
+            var interpreter = new Painless((string)script["inline"]);
+            var hits = Find(target, type, body["query"], null);
             foreach (var hit in hits)
             {
                 var doc = hit.Doc;
-                if (interpreter != null)
-                {
-                    var source = (JObject)doc.Source.DeepClone();
-                    interpreter.Run(source, (script as JObject)?["params"] as JObject);
-                    doc.Source = source;
-                }
+                var source = (JObject)doc.Source.DeepClone();
+                interpreter.Run(source, script["params"] as JObject);
+                doc.Source = source;
                 doc.Version++;
             }
             return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["updated"] = hits.Count, ["failures"] = new JArray() });
@@ -708,40 +542,29 @@ namespace Servers
 
         // ---- Queries
 
+        // The forms the client writes: {"match":{"f":{"query":q}}}, {"term":{"f":{"value":v}}}, {"terms":{"f":[...]}},
+        // multi_match (best_fields or phrase), bool (must, should), nested, query_string and simple_query_string.
         private double? Evaluate(JToken query, Context ctx)
         {
-            var property = (query as JObject)?.Properties().FirstOrDefault();
-            if (property == null)
-            {
-                throw new EsException(400, "parsing_exception", "query malformed, empty clause found");
-            }
+            var property = ((JObject)query).Properties().First();
             var body = property.Value;
+            var first = (body as JObject)?.Properties().FirstOrDefault();
             switch (property.Name)
             {
                 case "match_all":
                     return 1;
                 case "match":
-                {
-                    var pair = FieldAndValue(body);
-                    var and = string.Equals((string)(pair.Item2 as JObject)?["operator"], "and", StringComparison.OrdinalIgnoreCase);
-                    return MatchField(ctx, ResolveField(ctx, pair.Item1), QueryValue(pair.Item2, "query"), and);
-                }
+                    return MatchField(ctx, ResolveField(ctx, first.Name), first.Value["query"]);
                 case "multi_match":
-                    return MultiMatch(body, ctx);
+                    return FieldNames(body["fields"]).Select(name => ResolveField(ctx, name)).Select(field => (string)body["type"] == "phrase"
+                        ? PhraseField(ctx, field, body["query"])
+                        : MatchField(ctx, field, body["query"])).Max();
                 case "term":
-                {
-                    var pair = FieldAndValue(body);
-                    return TermMatches(ctx, ResolveField(ctx, pair.Item1), QueryValue(pair.Item2, "value")) ? 1 : (double?)null;
-                }
+                    return TermMatches(ctx, ResolveField(ctx, first.Name), first.Value["value"]) ? 1 : (double?)null;
                 case "terms":
                 {
-                    var list = (body as JObject)?.Properties().FirstOrDefault(p => p.Value is JArray);
-                    if (list == null)
-                    {
-                        throw new EsException(400, "parsing_exception", "[terms] query requires an array of terms");
-                    }
-                    var field = ResolveField(ctx, list.Name);
-                    return list.Value.Any(v => TermMatches(ctx, field, v)) ? 1 : (double?)null;
+                    var field = ResolveField(ctx, first.Name);
+                    return first.Value.Any(v => TermMatches(ctx, field, v)) ? 1 : (double?)null;
                 }
                 case "bool":
                     return BoolQuery(body, ctx);
@@ -761,10 +584,11 @@ namespace Servers
             }
         }
 
+        // Every must clause has to match; without must, at least one should clause.
         private double? BoolQuery(JToken body, Context ctx)
         {
             double score = 0;
-            foreach (var clause in Clauses(body["must"]))
+            foreach (var clause in Items(body["must"]))
             {
                 var s = Evaluate(clause, ctx);
                 if (s == null)
@@ -773,11 +597,11 @@ namespace Servers
                 }
                 score += s.Value;
             }
-            if (Clauses(body["filter"]).Any(c => Evaluate(c, ctx) == null) || Clauses(body["must_not"]).Any(c => Evaluate(c, ctx) != null))
+            if (Items(body["filter"]).Any(clause => Evaluate(clause, ctx) == null))
             {
                 return null;
             }
-            var should = Clauses(body["should"]).ToList();
+            var should = Items(body["should"]).ToList();
             var matched = 0;
             foreach (var clause in should)
             {
@@ -788,28 +612,18 @@ namespace Servers
                     score += s.Value;
                 }
             }
-            var required = body["minimum_should_match"] != null ? (int)body["minimum_should_match"]
-                : body["must"] == null && body["filter"] == null && should.Count > 0 ? 1 : 0;
-            return matched < required ? null : (double?)score;
+            return body["must"] == null && body["filter"] == null && should.Count > 0 && matched == 0 ? null : (double?)score;
         }
 
-        private double? MultiMatch(JToken body, Context ctx)
-        {
-            var type = (string)body["type"] ?? "best_fields";
-            var and = string.Equals((string)body["operator"], "and", StringComparison.OrdinalIgnoreCase);
-            return FieldNames(body["fields"]).Select(name => ResolveField(ctx, name)).Select(field => type == "phrase" || type == "phrase_prefix"
-                ? PhraseField(ctx, field, body["query"], type == "phrase_prefix")
-                : MatchField(ctx, field, body["query"], and)).Max();
-        }
-
-        // Whitespace-separated terms combined by default_operator. A term with wildcards (query_string: * and ?,
-        // simple_query_string: a trailing *) is matched against the field's tokens, other terms are analyzed like match.
+        // Whitespace-separated terms, any of which may match (the default operator "or"). A term with wildcards
+        // (query_string: * and ?, simple_query_string: a trailing *) is matched against the field's tokens, other terms
+        // are analyzed like match.
         private double? QueryString(JToken body, Context ctx, bool full)
         {
-            var fields = FieldNames(body["fields"] ?? body["default_field"]);
-            var and = string.Equals((string)body["default_operator"], "and", StringComparison.OrdinalIgnoreCase);
+            var fields = FieldNames(body["fields"]);
             var matched = 0;
-            foreach (var text in ((string)body["query"] ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            var terms = ((string)body["query"]).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var text in terms)
             {
                 var wildcard = full ? text.IndexOfAny(new[] { '*', '?' }) >= 0 : text.EndsWith("*", StringComparison.Ordinal);
                 var pattern = new Regex("^" + Regex.Escape(text.ToLowerInvariant()).Replace("\\*", ".*").Replace("\\?", ".") + "$");
@@ -818,39 +632,28 @@ namespace Servers
                     var field = ResolveField(ctx, name);
                     return wildcard
                         ? Values(ctx, field).Any(v => IndexTokens(ctx.Index, field, KindOf(field, v), v).Any(t => pattern.IsMatch(t.Term)))
-                        : MatchField(ctx, field, text, false) != null;
+                        : MatchField(ctx, field, text) != null;
                 });
                 matched += found ? 1 : 0;
-                if (!found && and)
-                {
-                    return null;
-                }
             }
-            return matched > 0 ? matched : (double?)null;
+            var all = (string)body["default_operator"] == "and";
+            return matched > 0 && (!all || matched == terms.Length) ? matched : (double?)null;
         }
 
-        private double? MatchField(Context ctx, Field field, JToken text, bool and)
+        private double? MatchField(Context ctx, Field field, JToken text)
         {
-            var wanted = new HashSet<string>();
             var found = new HashSet<string>();
             foreach (var value in Values(ctx, field))
             {
                 var kind = KindOf(field, value);
                 var docTerms = new HashSet<string>(IndexTokens(ctx.Index, field, kind, value).Select(t => t.Term));
-                foreach (var token in QueryTokens(ctx.Index, field, kind, text))
-                {
-                    wanted.Add(token.Term);
-                    if (docTerms.Contains(token.Term))
-                    {
-                        found.Add(token.Term);
-                    }
-                }
+                found.UnionWith(QueryTokens(ctx.Index, field, kind, text).Select(t => t.Term).Where(docTerms.Contains));
             }
-            return found.Count == 0 || (and && found.Count < wanted.Count) ? null : (double?)found.Count;
+            return found.Count == 0 ? null : (double?)found.Count;
         }
 
         // The query's tokens must appear at consecutive positions (tokens sharing a position are alternatives).
-        private double? PhraseField(Context ctx, Field field, JToken text, bool prefix)
+        private double? PhraseField(Context ctx, Field field, JToken text)
         {
             foreach (var value in Values(ctx, field))
             {
@@ -862,13 +665,10 @@ namespace Servers
                 }
                 var doc = IndexTokens(ctx.Index, field, kind, value);
                 var first = query.Min(t => t.Position);
-                var last = query.Max(t => t.Position);
                 var groups = query.GroupBy(t => t.Position).ToList();
                 foreach (var start in doc.Select(t => t.Position).Distinct())
                 {
-                    var matches = groups.All(g => doc.Any(d => d.Position == start + g.Key - first
-                        && g.Any(q => q.Term == d.Term || (prefix && g.Key == last && d.Term.StartsWith(q.Term, StringComparison.Ordinal)))));
-                    if (matches)
+                    if (groups.All(g => doc.Any(d => d.Position == start + g.Key - first && g.Any(q => q.Term == d.Term))))
                     {
                         return query.Count;
                     }
@@ -888,25 +688,9 @@ namespace Servers
             });
         }
 
-        private static Tuple<string, JToken> FieldAndValue(JToken body)
-        {
-            var property = (body as JObject)?.Properties().FirstOrDefault(p => p.Name != "boost" && p.Name != "_name");
-            if (property == null)
-            {
-                throw new EsException(400, "parsing_exception", "query does not name a field");
-            }
-            return Tuple.Create(property.Name, property.Value);
-        }
-
-        private static JToken QueryValue(JToken spec, string key)
-        {
-            return spec is JObject ? spec[key] : spec;
-        }
-
         private static List<string> FieldNames(JToken fields)
         {
-            var names = Names(fields).Select(f => f.Split('^')[0]).Select(f => f == "*" ? "_all" : f).ToList();
-            return names.Count == 0 ? new List<string> { "_all" } : names;
+            return Items(fields).Select(t => (string)t).ToList();
         }
 
         // ---- Fields, values and analysis
@@ -951,13 +735,7 @@ namespace Servers
 
         private static Field MappedField(string path, JObject def)
         {
-            return new Field
-            {
-                Path = path,
-                Type = (string)def["type"] ?? (def["properties"] != null ? "object" : null),
-                Analyzer = (string)def["analyzer"],
-                SearchAnalyzer = (string)def["search_analyzer"] ?? (string)def["analyzer"]
-            };
+            return new Field { Path = path, Type = (string)def["type"], Analyzer = (string)def["analyzer"], SearchAnalyzer = (string)def["search_analyzer"] };
         }
 
         private static Kind KindOf(Field field, JToken value)
@@ -977,13 +755,9 @@ namespace Servers
                         : value.Type == JTokenType.Integer || value.Type == JTokenType.Float ? Kind.Number
                         : value.Type == JTokenType.Boolean ? Kind.Bool : Kind.Keyword;
                 case "text":
-                case "string":
                     return Kind.Text;
                 case "boolean":
                     return Kind.Bool;
-                case "object":
-                case "nested":
-                    return Kind.Other;
                 default:
                     return NumericTypes.Contains(field.Type) ? Kind.Number : Kind.Keyword;
             }
@@ -1058,31 +832,24 @@ namespace Servers
             return kind == Kind.Text ? Analyze(index, analyzer, TextOf(value)) : new List<Token> { new Token(TermOf(kind, value), 0) };
         }
 
-        // Built-in analyzers: keyword, anything else = standard (word runs, lowercased).
-        // Custom analyzers: standard or keyword tokenizer, then the lowercase and edge_ngram filters (others pass tokens through).
+        // Word runs, then a custom analyzer's lowercase and edge_ngram filters (others pass tokens through);
+        // any analyzer the index doesn't define is standard: word runs, lowercased.
         private static List<Token> Analyze(Index index, string name, string text)
         {
-            var analysis = index.Analysis;
-            var analyzers = analysis?["analyzer"] as JObject;
-            name = name ?? (analyzers?["default"] != null ? "default" : "standard");
-            var def = analyzers?[name] as JObject;
-            var type = def == null ? name : (string)def["type"] ?? "custom";
-            var tokenizer = type == "custom" ? (string)def["tokenizer"] ?? "standard" : type;
-            var filters = type == "custom" ? Names(def["filter"]) : (type == "keyword" ? new List<string>() : new List<string> { "lowercase" });
-            var tokens = tokenizer == "keyword" ? new List<Token> { new Token(text, 0) }
-                : Regex.Matches(text, @"[\p{L}\p{N}\p{M}_]+").Cast<Match>().Select((word, i) => new Token(word.Value, i)).ToList();
-            foreach (var filter in filters)
+            var def = name == null ? null : index.Analysis?["analyzer"]?[name] as JObject;
+            var tokens = Regex.Matches(text, @"[\p{L}\p{N}\p{M}_]+").Cast<Match>().Select((word, i) => new Token(word.Value, i)).ToList();
+            foreach (var filter in def == null ? new List<string> { "lowercase" } : Items(def["filter"]).Select(f => (string)f).ToList())
             {
-                var filterDef = analysis?["filter"]?[filter] as JObject;
+                var filterDef = index.Analysis?["filter"]?[filter] as JObject;
                 var filterType = filterDef == null ? filter : (string)filterDef["type"];
                 if (filterType == "lowercase")
                 {
                     tokens = tokens.Select(t => new Token(t.Term.ToLowerInvariant(), t.Position)).ToList();
                 }
-                else if (filterType == "edge_ngram" || filterType == "edgeNGram")
+                else if (filterType == "edge_ngram")
                 {
-                    var min = (int?)filterDef?["min_gram"] ?? 1;
-                    var max = (int?)filterDef?["max_gram"] ?? 2;
+                    var min = (int)filterDef["min_gram"];
+                    var max = (int)filterDef["max_gram"];
                     tokens = tokens.SelectMany(t => Enumerable.Range(min, Math.Max(0, Math.Min(max, t.Term.Length) - min + 1))
                         .Select(length => new Token(t.Term.Substring(0, length), t.Position))).ToList();
                 }
@@ -1102,30 +869,12 @@ namespace Servers
 
         private static JObject Json(string body)
         {
-            if (string.IsNullOrWhiteSpace(body))
-            {
-                return null;
-            }
-            var token = ParseJson(body) as JObject;
-            if (token == null)
-            {
-                throw new EsException(400, "parse_exception", "request body must be a JSON object");
-            }
-            return token;
+            return string.IsNullOrWhiteSpace(body) ? null : (JObject)ParseJson(body);
         }
 
-        private static IEnumerable<JToken> Clauses(JToken token)
+        private static IEnumerable<JToken> Items(JToken array)
         {
-            if (token == null || token.Type == JTokenType.Null)
-            {
-                return Enumerable.Empty<JToken>();
-            }
-            return token is JArray ? (IEnumerable<JToken>)token : new[] { token };
-        }
-
-        private static List<string> Names(JToken token)
-        {
-            return Clauses(token).Select(t => (string)t).Where(t => !string.IsNullOrEmpty(t)).ToList();
+            return (IEnumerable<JToken>)(array as JArray) ?? Enumerable.Empty<JToken>();
         }
 
         private static bool IsNumber(JToken token)
@@ -1224,12 +973,12 @@ namespace Servers
 
         // ---- Painless
 
-        // Interprets the painless subset used by update-by-query: `def x = expr`, assignments to dotted paths
-        // rooted at ctx._source or a local, `if (cond) {...} else {...}` with `==`, `!=` and `&&`, literals and paths.
-        // It walks the tokens directly; a branch not taken is parsed without effect.
+        // Interprets the painless subset of this library's update-by-query scripts: `def x = expr;`, assignments to
+        // dotted paths rooted at ctx._source or a local, `if (cond) {...}` with `==`, `!=` and `&&`, null and paths.
+        // It walks the tokens directly; a branch not taken is parsed without effect. Anything else is a script error.
         private sealed class Painless
         {
-            private static readonly Regex TokenPattern = new Regex(@"(?<t>[A-Za-z_]\w*|\d+(?:\.\d+)?|'[^']*'|""[^""]*""|==|!=|&&|[=(){};.])|(?<bad>\S)");
+            private static readonly Regex TokenPattern = new Regex(@"(?<t>[A-Za-z_]\w*|==|!=|&&|[=(){};.])|(?<bad>\S)");
             private readonly List<string> _tokens = new List<string>();
             private int _position;
             private JObject _source;
@@ -1262,10 +1011,6 @@ namespace Servers
 
             private void Statement(bool run)
             {
-                if (Accept(";"))
-                {
-                    return;
-                }
                 if (Accept("{"))
                 {
                     while (!Accept("}"))
@@ -1283,12 +1028,7 @@ namespace Servers
                     Expect("(");
                     var condition = Expression(run);
                     Expect(")");
-                    var taken = run && Truthy(condition);
-                    Statement(taken);
-                    if (Accept("else"))
-                    {
-                        Statement(run && !taken);
-                    }
+                    Statement(run && Truthy(condition));
                     return;
                 }
                 var declaration = Peek() == "def";
@@ -1336,27 +1076,9 @@ namespace Servers
 
             private JToken Primary(bool run)
             {
-                var token = Peek() ?? throw Error("unexpected end of script");
-                if (Accept("("))
+                if (Accept("null"))
                 {
-                    var value = Expression(run);
-                    Expect(")");
-                    return value;
-                }
-                if (token == "null" || token == "true" || token == "false")
-                {
-                    _position++;
-                    return token == "null" ? null : new JValue(token == "true");
-                }
-                if (char.IsDigit(token[0]))
-                {
-                    _position++;
-                    return new JValue(decimal.Parse(token, CultureInfo.InvariantCulture));
-                }
-                if (token[0] == '\'' || token[0] == '"')
-                {
-                    _position++;
-                    return new JValue(token.Substring(1, token.Length - 2));
+                    return null;
                 }
                 var path = Path(0);
                 return run ? Read(path) : null;
@@ -1370,10 +1092,6 @@ namespace Servers
                 while (Accept("."))
                 {
                     path.Add(Name());
-                }
-                if (Peek() == "(")
-                {
-                    throw Error("method calls are not supported [" + string.Join(".", path) + "(...)]");
                 }
                 return path;
             }
@@ -1416,12 +1134,7 @@ namespace Servers
                 var current = Root(path, out used);
                 if (used == path.Count)
                 {
-                    if (path.Count > 1)
-                    {
-                        throw Error("cannot assign to [" + string.Join(".", path) + "]");
-                    }
-                    _locals[path[0]] = value;
-                    return;
+                    throw Error("cannot assign to [" + string.Join(".", path) + "]");
                 }
                 for (var i = used; i < path.Count - 1 && current is JObject; i++)
                 {
@@ -1510,7 +1223,6 @@ namespace Servers
             public readonly Dictionary<string, JObject> Mappings = new Dictionary<string, JObject>();
             public readonly Dictionary<string, Document> Docs = new Dictionary<string, Document>();
             public readonly string Name;
-            public JObject Settings = new JObject();
             public JObject Analysis;
 
             public Index(string name)
