@@ -52,9 +52,11 @@ namespace Nest
 
     public static class Infer
     {
+        private static readonly NamingStrategy CamelCase = new CamelCaseNamingStrategy();
+
         internal static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
         {
-            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
+            ContractResolver = new DefaultContractResolver { NamingStrategy = CamelCase },
             NullValueHandling = NullValueHandling.Ignore
         };
 
@@ -76,7 +78,7 @@ namespace Nest
         internal static string PropertyName(MemberInfo member)
         {
             var attribute = member.GetCustomAttribute<JsonPropertyAttribute>();
-            return attribute?.PropertyName ?? new CamelCaseNamingStrategy().GetPropertyName(member.Name, false);
+            return attribute?.PropertyName ?? CamelCase.GetPropertyName(member.Name, false);
         }
 
         private static string FieldName(Expression expression)
