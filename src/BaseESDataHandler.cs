@@ -85,7 +85,7 @@ namespace Dallanix.Elasticsearch
                 // so documents indexed here must carry this company's id or they vanish from
                 // searches.
                 _result = _db.Alias(a =>
-                                    a.Add(add => add.Alias(_companyId.ToString())
+                                    a.Add(add => add.Index("companies").Alias(_companyId.ToString())
                                                     .Routing(_companyId.ToString())
                                                     .Filter<T>(f => f.Term(t => t.CompanyId, _companyId.ToString())))).IsValid;
             }
@@ -143,7 +143,7 @@ namespace Dallanix.Elasticsearch
             if (getAlias.IsValid && !getAlias.Exists)
             {
                 _result = _db.Alias(a =>
-                                    a.Add(add => add.Alias(_companyId.ToString())
+                                    a.Add(add => add.Index("companies").Alias(_companyId.ToString())
                                                     .Routing(_companyId.ToString())
                                                     .Filter<T>(f => f.Term(t => t.CompanyId, _companyId.ToString())))).IsValid;
             }
@@ -220,7 +220,7 @@ namespace Dallanix.Elasticsearch
             if (getAlias.IsValid && !getAlias.Exists)
             {
                 aliasResult = _db.Alias(a =>
-                                        a.Add(add => add.Alias(_companyId.ToString())
+                                        a.Add(add => add.Index("companies").Alias(_companyId.ToString())
                                                         .Routing(_companyId.ToString())
                                                         .Filter<T>(f => f.Term(t => t.CompanyId, _companyId.ToString())))).IsValid;
             }
@@ -262,7 +262,7 @@ namespace Dallanix.Elasticsearch
             if (getAlias.IsValid && !getAlias.Exists)
             {
                 _result = _db.Alias(a =>
-                                        a.Add(add => add.Alias(_companyId.ToString())
+                                        a.Add(add => add.Index("companies").Alias(_companyId.ToString())
                                                         .Routing(_companyId.ToString())
                                                         .Filter<T>(f => f.Term(t => t.CompanyId, _companyId.ToString())))).IsValid;
             }

@@ -449,7 +449,7 @@ namespace Dallanix.Elasticsearch
 
         protected virtual bool UpdateNestedObject(IScript script, QueryContainer query)
         {
-            IUpdateByQueryRequest request = new UpdateByQueryRequest(GetIndexPath()){
+            IUpdateByQueryRequest request = new UpdateByQueryRequest(GetIndexPath(), typeof(ContactESModel)){
                 Script = script,
                 Query = query
                

@@ -74,7 +74,7 @@ namespace Dallanix.Elasticsearch
             // created and the delete is skipped.
             if (response.IsValid && !response.Exists)
             {
-                isCreatedAlias = this._db.Alias(a => a.Add(add => add
+                isCreatedAlias = this._db.Alias(a => a.Add(add => add.Index("companies")
                 .Alias(this._companyId.ToString()).Routing(this._companyId.ToString())
                 .Filter<DocumentESModel>(f => f.Term(t => t.Field(new Field("companyId")).Value(this._companyId.ToString())))
                 )).IsValid;

@@ -314,7 +314,7 @@ namespace Dallanix.Elasticsearch
         /// </summary>
         protected virtual bool UpdateNestedObject(IScript script, QueryContainer query,string type = "")
         {
-            var request = new UpdateByQueryRequest(GetIndexPath())
+            var request = new UpdateByQueryRequest(GetIndexPath(), typeof(ProductESModel))
             {
                 Script = script,
                 Query = query,

@@ -49,13 +49,25 @@ namespace Dallanix.Elasticsearch.Tests
         [Fact]
         public void Update_merges_into_the_stored_contact()
         {
+            new ProductESHandler(_servers.Elasticsearch, _companyId, _integrity).Add(new ProductESModel { Id = "1", CompanyId = _companyId, Name = "Same id" });
             Assert.True(_contacts.UpdateMedia(1, new List<MediaESModel> { new MediaESModel { Id = 5, Url = "http://media.test/5" } }));
+            Assert.Null(_servers.Elasticsearch.Client.Get<ContactESModel>(new Nest.GetRequest("companies", "productesmodel", "1")).Source.Media);
 
             Assert.True(_contacts.Update(Contact(1, "Alpha Company", "C001", ContactTypes.SUPPLIER)));
 
             var contact = _contacts.Find(1);
             Assert.Equal("Alpha Company", contact.NameLocal);
             Assert.Equal("http://media.test/5", contact.Media.Single().Url);
+        }
+
+        [Fact]
+        public void Add_creates_the_alias_of_a_company_that_has_none()
+        {
+            var company = ServersFixture.NewCompanyId();
+            var contacts = new ContactESHandler(_servers.Elasticsearch, company, _integrity);
+
+            Assert.True(contacts.Add(new ContactESModel { Id = "1", CompanyId = company, NameLocal = "New Co" }));
+            Assert.Equal("New Co", Names(contacts.GetList(new SimpleQuery())));
         }
 
         [Fact]
