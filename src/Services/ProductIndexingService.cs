@@ -1,4 +1,5 @@
 using Dallanix.Elasticsearch.Handlers.Mongo;
+using Dallanix.Elasticsearch.Models;
 using Dallanix.Elasticsearch.Models.Mongo;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Nest;
@@ -98,6 +99,11 @@ namespace Dallanix.Elasticsearch.Services
                         .Analyzer("autocomplete")
                         .SearchAnalyzer("standard")
                         .Name("name")
+                        .Fields(fe => fe
+                            .Keyword(ke => ke
+                                .Name("keyword")
+                            )
+                        )
                         )
                        .Text(te => te
                         .Analyzer("autocomplete_thai")
@@ -108,6 +114,21 @@ namespace Dallanix.Elasticsearch.Services
                         .Analyzer("autocomplete")
                         .SearchAnalyzer("standard")
                         .Name("suggest")
+                      )
+                       .Nested<ChartOfAccountESModel>(ne => ne
+                        .Name("sellChartOfAccount")
+                      )
+                       .Nested<ChartOfAccountESModel>(ne => ne
+                        .Name("buyChartOfAccount")
+                      )
+                       .Nested<ItemOptionESModel>(ne => ne
+                        .Name("sellUnit")
+                      )
+                       .Nested<ItemOptionESModel>(ne => ne
+                        .Name("buyUnit")
+                      )
+                       .Nested<ItemOptionESModel>(ne => ne
+                        .Name("category")
                       )
                      )
                      .AutoMap(2)

@@ -50,7 +50,7 @@ namespace Servers
                         length = int.Parse(header.Substring("Content-Length:".Length).Trim(), CultureInfo.InvariantCulture);
                     }
                 }
-                var body = Encoding.UTF8.GetString(ReadExactly(stream, length));
+                var body = Encoding.UTF8.GetString(ReadExactly(stream, length) ?? throw new IOException("Unexpected end of request body"));
                 var method = parts[0].ToUpperInvariant();
                 var response = Handle(method, parts[1], body);
                 var content = method == "HEAD" || response.Body == null ? new byte[0] : Encoding.UTF8.GetBytes(response.Body.ToString(Formatting.None));
@@ -71,19 +71,6 @@ namespace Servers
                 bytes.Add((byte)b);
             }
             return b < 0 && bytes.Count == 0 ? null : Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
-        }
-
-        private static byte[] ReadExactly(Stream stream, int count)
-        {
-            var result = new byte[count];
-            for (int done = 0, read; done < count; done += read)
-            {
-                if ((read = stream.Read(result, done, count - done)) <= 0)
-                {
-                    throw new IOException("Unexpected end of request body");
-                }
-            }
-            return result;
         }
 
         private static string ReasonPhrase(int status)
@@ -145,7 +132,7 @@ namespace Servers
             if (method == "HEAD" && n == 3 && s[1] == "_mapping")
             {
                 var target = Resolve(s[0], false);
-                return Exists(target != null && (target.Index.Mappings.ContainsKey(s[2]) || target.Index.Docs.Values.Any(d => d.Type == s[2])));
+                return Exists(target != null && target.Index.Mappings.ContainsKey(s[2]));
             }
             if (method == "PUT" && n == 1)
             {
@@ -216,6 +203,8 @@ namespace Servers
             return new EsException(400, "illegal_argument_exception", "no handler found for uri [" + path + "] and method [" + method + "]");
         }
 
+        // Elasticsearch.Net 7 checks the product with GET / before its first request and refuses a node older than 6.0,
+        // so this 5.x node answers that call as 7.17.0, and sends the X-elastic-product header that 7.14 on needs.
         private static JObject Info()
         {
             return new JObject
@@ -328,6 +317,7 @@ namespace Servers
             id = id ?? Guid.NewGuid().ToString("N").Substring(0, 20);
             var old = FindDocument(index, type, id);
             var doc = new Document { Type = type, Id = id, Version = (old?.Version ?? 0) + 1, Seq = old?.Seq ?? ++_sequence, Source = (JObject)source.DeepClone() };
+            MapDynamic(index, type, doc.Source);
             index.Docs[Key(type, id)] = doc;
             var result = DocumentHeader(index.Name, type, id);
             result["_version"] = doc.Version;
@@ -345,6 +335,7 @@ namespace Servers
                 throw new EsException(404, "document_missing_exception", "[" + type + "][" + id + "]: document missing");
             }
             Merge(doc.Source, (JObject)body["doc"]);
+            MapDynamic(index, type, doc.Source);
             var result = DocumentHeader(index.Name, type, id);
             result["_version"] = ++doc.Version;
             result["result"] = "updated";
@@ -394,10 +385,52 @@ namespace Servers
             }
         }
 
+        // Dynamic mapping: the fields a document brings that its type's mapping lacks are added to it. A string that
+        // reads as a date becomes a date, any other text with a keyword subfield; numbers become long or float, and an
+        // object (or nested) mapping takes the fields of the objects below it.
+        private static void MapDynamic(Index index, string type, JObject source)
+        {
+            JObject mapping;
+            if (!index.Mappings.TryGetValue(type, out mapping))
+            {
+                index.Mappings[type] = mapping = new JObject();
+            }
+            MapProperties(mapping, source);
+        }
+
+        private static void MapProperties(JObject def, JObject source)
+        {
+            var properties = def["properties"] as JObject ?? (JObject)(def["properties"] = new JObject());
+            foreach (var property in source.Properties())
+            {
+                foreach (var value in property.Value as JArray ?? new JArray(property.Value))
+                {
+                    var existing = properties[property.Name] as JObject;
+                    var kind = (string)existing?["type"];
+                    if (value is JObject && (kind == null || kind == "object" || kind == "nested"))
+                    {
+                        MapProperties(existing ?? (JObject)(properties[property.Name] = new JObject()), (JObject)value);
+                    }
+                    else if (existing == null && value is JValue && value.Type != JTokenType.Null)
+                    {
+                        properties[property.Name] = value.Type == JTokenType.Integer ? new JObject { ["type"] = "long" }
+                            : value.Type == JTokenType.Float ? new JObject { ["type"] = "float" }
+                            : value.Type == JTokenType.Boolean ? new JObject { ["type"] = "boolean" }
+                            : Regex.IsMatch((string)value, @"^\d{4}-\d\d-\d\d(T\d\d(:\d\d(:\d\d(\.\d{1,9})?)?)?(Z|[+-]\d\d(:?\d\d)?)?)?$") ? new JObject { ["type"] = "date" }
+                            : JObject.FromObject(new { type = "text", fields = new { keyword = new { type = "keyword", ignore_above = 256 } } });
+                    }
+                }
+            }
+        }
+
         // Bulk "index" actions, each followed by its source line; the action's _index and _type win over the URL's.
         private Response Bulk(string urlIndex, string urlType, string body)
         {
             var lines = body.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseJson).ToList();
+            if (lines.Count == 0)
+            {
+                throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: no requests added;");
+            }
             var items = new JArray();
             for (var i = 0; i < lines.Count; i += 2)
             {
@@ -425,12 +458,24 @@ namespace Servers
             {
                 sorts.Add(new SortSpec { Field = "_score", Descending = true });
             }
+            foreach (var sort in sorts.Where(s => s.Field != "_score" && s.Field != "_doc"))
+            {
+                var field = ResolveField(target.Index, type, sort.Field);
+                if (field == null)
+                {
+                    throw new EsException(400, "query_shard_exception", "No mapping found for [" + sort.Field + "] in order to sort on");
+                }
+                if (field.Type == "text")
+                {
+                    throw new EsException(400, "illegal_argument_exception", "Fielddata is disabled on text fields by default. Set fielddata=true on [" + field.Path + "] in order to load fielddata in memory by uninverting the inverted index.");
+                }
+            }
             var scored = !explicitSort || sorts.Any(s => s.Field == "_score") || (bool?)body["track_scores"] == true;
             var hits = Find(target, type, body["query"], body["post_filter"]);
             foreach (var hit in hits)
             {
                 var ctx = new Context { Index = target.Index, Doc = hit.Doc };
-                hit.Keys = sorts.Select(s => s.Field == "_score" ? new JValue(hit.Score) : SortValue(ctx, s.Field, s.Descending)).ToArray();
+                hit.Keys = sorts.Select(s => s.Field == "_score" ? new JValue(hit.Score) : s.Field == "_doc" ? new JValue(hit.Doc.Seq) : SortValue(ctx, s.Field, s.Descending)).ToArray();
             }
             hits.Sort((x, y) =>
             {
@@ -487,9 +532,19 @@ namespace Servers
             });
         }
 
-        // Documents of the type (all types when null) that the query, the alias filter and the post filter match.
+        // Documents of the type (all types when null) that the query, the alias filter and the post filter match. A
+        // nested query's path must be mapped nested, whether or not any document is there.
         private List<Hit> Find(Alias target, string type, JToken query, JToken postFilter)
         {
+            foreach (var path in new[] { query, postFilter }.Where(q => q != null).SelectMany(q => q.SelectTokens("$..nested.path")).Select(p => (string)p))
+            {
+                var field = ResolveField(target.Index, type, path);
+                if (field?.Type != "nested")
+                {
+                    throw new EsException(400, "query_shard_exception", field == null ? "[nested] failed to find nested object under path [" + path + "]"
+                        : "[nested] nested object under path [" + path + "] is not of nested type");
+                }
+            }
             var hits = new List<Hit>();
             foreach (var doc in target.Index.Docs.Values.OrderBy(d => d.Seq).ToList())
             {
@@ -535,6 +590,7 @@ namespace Servers
                 var source = (JObject)doc.Source.DeepClone();
                 interpreter.Run(source, script["params"] as JObject);
                 doc.Source = source;
+                MapDynamic(target.Index, doc.Type, source);
                 doc.Version++;
             }
             return Ok(new JObject { ["took"] = 1, ["timed_out"] = false, ["total"] = hits.Count, ["updated"] = hits.Count, ["failures"] = new JArray() });
@@ -543,7 +599,8 @@ namespace Servers
         // ---- Queries
 
         // The forms the client writes: {"match":{"f":{"query":q}}}, {"term":{"f":{"value":v}}}, {"terms":{"f":[...]}},
-        // multi_match (best_fields or phrase), bool (must, should), nested, query_string and simple_query_string.
+        // multi_match of type phrase, bool (must, should), nested, query_string and simple_query_string. A field that no
+        // mapping holds matches nothing.
         private double? Evaluate(JToken query, Context ctx)
         {
             var property = ((JObject)query).Properties().First();
@@ -556,9 +613,7 @@ namespace Servers
                 case "match":
                     return MatchField(ctx, ResolveField(ctx, first.Name), first.Value["query"]);
                 case "multi_match":
-                    return FieldNames(body["fields"]).Select(name => ResolveField(ctx, name)).Select(field => (string)body["type"] == "phrase"
-                        ? PhraseField(ctx, field, body["query"])
-                        : MatchField(ctx, field, body["query"])).Max();
+                    return FieldNames(body["fields"]).Select(name => PhraseField(ctx, ResolveField(ctx, name), body["query"])).Max();
                 case "term":
                     return TermMatches(ctx, ResolveField(ctx, first.Name), first.Value["value"]) ? 1 : (double?)null;
                 case "terms":
@@ -597,10 +652,6 @@ namespace Servers
                 }
                 score += s.Value;
             }
-            if (Items(body["filter"]).Any(clause => Evaluate(clause, ctx) == null))
-            {
-                return null;
-            }
             var should = Items(body["should"]).ToList();
             var matched = 0;
             foreach (var clause in should)
@@ -612,7 +663,7 @@ namespace Servers
                     score += s.Value;
                 }
             }
-            return body["must"] == null && body["filter"] == null && should.Count > 0 && matched == 0 ? null : (double?)score;
+            return body["must"] == null && should.Count > 0 && matched == 0 ? null : (double?)score;
         }
 
         // Whitespace-separated terms, any of which may match (the default operator "or"). A term with wildcards
@@ -636,8 +687,7 @@ namespace Servers
                 });
                 matched += found ? 1 : 0;
             }
-            var all = (string)body["default_operator"] == "and";
-            return matched > 0 && (!all || matched == terms.Length) ? matched : (double?)null;
+            return matched > 0 ? matched : (double?)null;
         }
 
         private double? MatchField(Context ctx, Field field, JToken text)
@@ -697,15 +747,16 @@ namespace Servers
 
         private static Field ResolveField(Context ctx, string name)
         {
-            if (name == "_all")
-            {
-                return new Field { All = true };
-            }
+            return ResolveField(ctx.Index, ctx.Doc.Type, name);
+        }
+
+        // The field as a mapping of the index holds it (the type's own mapping first), or null where none does.
+        private static Field ResolveField(Index index, string type, string name)
+        {
             var segments = name.Split('.');
-            var types = ctx.Index.Mappings.Keys.OrderBy(t => t == ctx.Doc.Type ? 0 : 1);
-            foreach (var type in types)
+            foreach (var mapping in index.Mappings.OrderBy(m => m.Key == type ? 0 : 1).Select(m => m.Value))
             {
-                var current = ctx.Index.Mappings[type]["properties"] as JObject;
+                var current = mapping["properties"] as JObject;
                 for (var i = 0; current != null && i < segments.Length; i++)
                 {
                     var def = current[segments[i]] as JObject;
@@ -726,11 +777,7 @@ namespace Servers
                     current = next;
                 }
             }
-            if (segments.Length > 1 && segments[segments.Length - 1] == "keyword")
-            {
-                return new Field { Path = name.Substring(0, name.Length - ".keyword".Length), Type = "keyword" };
-            }
-            return new Field { Path = name };
+            return null;
         }
 
         private static Field MappedField(string path, JObject def)
@@ -744,16 +791,8 @@ namespace Servers
             {
                 return Kind.Other;
             }
-            if (field.All)
-            {
-                return Kind.Text;
-            }
             switch (field.Type)
             {
-                case null:
-                    return value.Type == JTokenType.String ? Kind.Text
-                        : value.Type == JTokenType.Integer || value.Type == JTokenType.Float ? Kind.Number
-                        : value.Type == JTokenType.Boolean ? Kind.Bool : Kind.Keyword;
                 case "text":
                     return Kind.Text;
                 case "boolean":
@@ -765,7 +804,7 @@ namespace Servers
 
         private static List<JToken> Values(Context ctx, Field field)
         {
-            return field.All ? ctx.Doc.Source.Descendants().OfType<JValue>().Where(v => v.Type != JTokenType.Null).Cast<JToken>().ToList() : Leaves(ctx, field.Path);
+            return field == null ? new List<JToken>() : Leaves(ctx, field.Path);
         }
 
         // Values at a dotted path; inside a nested query, paths under the nested path start at the current element.
@@ -1249,7 +1288,6 @@ namespace Servers
 
         private sealed class Field
         {
-            public bool All;
             public string Path;
             public string Type;
             public string Analyzer;

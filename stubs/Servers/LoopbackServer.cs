@@ -3,6 +3,7 @@
 // thread per connection, and a Stop that closes the listener and every open connection.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -53,6 +54,22 @@ namespace Servers
 
         // Answers the requests of one connection until the peer closes it; an exception drops the connection.
         protected abstract void Serve(TcpClient client);
+
+        // Exactly count bytes, or null when the stream ends first.
+        protected static byte[] ReadExactly(Stream stream, int count)
+        {
+            var buffer = new byte[count];
+            for (var read = 0; read < count;)
+            {
+                var n = stream.Read(buffer, read, count - read);
+                if (n <= 0)
+                {
+                    return null;
+                }
+                read += n;
+            }
+            return buffer;
+        }
 
         private void AcceptLoop(object listener)
         {

@@ -3,19 +3,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Nest
 {
     public interface IBulkAllResponse
     {
-        long Page { get; }
     }
 
     public class BulkAllResponse : IBulkAllResponse
     {
-        public long Page { get; internal set; }
     }
 
     public class BulkAllDescriptor<T>
@@ -61,34 +58,23 @@ namespace Nest
         public void OnCompleted() => _onCompleted?.Invoke();
     }
 
-    public class BulkAllObservable<T> : IObservable<IBulkAllResponse>, IDisposable where T : class
+    public class BulkAllObservable<T> : IObservable<IBulkAllResponse> where T : class
     {
         private readonly ElasticClient _client;
         private readonly List<T> _documents;
         private readonly BulkAllDescriptor<T> _descriptor;
-        private readonly CancellationTokenSource _cancellation;
 
-        internal BulkAllObservable(ElasticClient client, IEnumerable<T> documents, BulkAllDescriptor<T> descriptor, CancellationToken cancellationToken)
+        internal BulkAllObservable(ElasticClient client, IEnumerable<T> documents, BulkAllDescriptor<T> descriptor)
         {
             _client = client;
             _documents = documents.ToList();
             _descriptor = descriptor;
-            _cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         }
 
         /// <summary>
         /// Returns at once; the batches are sent in the background.
         /// </summary>
-        public IDisposable Subscribe(IObserver<IBulkAllResponse> observer)
-        {
-            Task.Run(() => Run(observer));
-            return this;
-        }
-
-        public void Dispose()
-        {
-            _cancellation.Cancel();
-        }
+        public IDisposable Subscribe(IObserver<IBulkAllResponse> observer) => Task.Run(() => Run(observer));
 
         private void Run(IObserver<IBulkAllResponse> observer)
         {
@@ -96,13 +82,12 @@ namespace Nest
             {
                 for (var page = 0; page * _descriptor.BatchSize < _documents.Count; page++)
                 {
-                    _cancellation.Token.ThrowIfCancellationRequested();
                     var response = _client.IndexMany(_documents.Skip(page * _descriptor.BatchSize).Take(_descriptor.BatchSize), _descriptor.IndexName);
                     if (!response.IsValid)
                     {
                         throw new Exception("BulkAll failed on page " + page + ": " + response.DebugInformation, response.OriginalException);
                     }
-                    observer.OnNext(new BulkAllResponse { Page = page });
+                    observer.OnNext(new BulkAllResponse());
                 }
                 if (_descriptor.Refresh)
                 {

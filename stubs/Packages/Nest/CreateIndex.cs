@@ -10,8 +10,7 @@ namespace Nest
 {
     public enum EdgeNGramSide
     {
-        Front,
-        Back
+        Front
     }
 
     /// <summary>
@@ -78,9 +77,9 @@ namespace Nest
         }
 
         /// <summary>
-        /// One word such as "_thai_" names a predefined list.
+        /// A name such as "_thai_" names a predefined list.
         /// </summary>
-        public StopTokenFilterDescriptor StopWords(params string[] words) => Set("stopwords", words.Length == 1 ? (JToken)words[0] : new JArray(words));
+        public StopTokenFilterDescriptor StopWords(string words) => Set("stopwords", words);
         public StopTokenFilterDescriptor RemoveTrailing(bool removeTrailing = true) => Set("remove_trailing", removeTrailing);
     }
 
@@ -139,18 +138,21 @@ namespace Nest
     {
         public PropertiesDescriptor<T> Text(Func<TextPropertyDescriptor<T>, TextPropertyDescriptor<T>> property) => Add(property(new TextPropertyDescriptor<T>()));
         public PropertiesDescriptor<T> Completion(Func<CompletionPropertyDescriptor<T>, CompletionPropertyDescriptor<T>> property) => Add(property(new CompletionPropertyDescriptor<T>()));
+        public PropertiesDescriptor<T> Keyword(Func<KeywordPropertyDescriptor<T>, KeywordPropertyDescriptor<T>> property) => Add(property(new KeywordPropertyDescriptor<T>()));
+        public PropertiesDescriptor<T> Nested<TChild>(Func<NestedPropertyDescriptor<T, TChild>, NestedPropertyDescriptor<T, TChild>> property) => Add(property(new NestedPropertyDescriptor<T, TChild>()));
 
         /// <summary>
-        /// Maps T's public properties, objects down to maxRecursion levels; properties named
-        /// explicitly keep what they say.
+        /// Maps T's public properties, objects down to maxRecursion levels; a property named
+        /// explicitly replaces the inferred one whole.
         /// </summary>
         public PropertiesDescriptor<T> AutoMap(int maxRecursion = 0)
         {
-            var merged = AutoProperties(typeof(T), maxRecursion, 0);
-            merged.Merge(Json);
-            foreach (var property in merged.Properties())
+            foreach (var property in AutoProperties(typeof(T), maxRecursion, 0).Properties())
             {
-                Json[property.Name] = property.Value;
+                if (Json[property.Name] == null)
+                {
+                    Json[property.Name] = property.Value;
+                }
             }
             return this;
         }
@@ -223,6 +225,25 @@ namespace Nest
     public class TextPropertyDescriptor<T> : PropertyDescriptorBase<TextPropertyDescriptor<T>>
     {
         public TextPropertyDescriptor() : base("text")
+        {
+        }
+
+        public TextPropertyDescriptor<T> Fields(Func<PropertiesDescriptor<T>, PropertiesDescriptor<T>> fields) => Set("fields", fields(new PropertiesDescriptor<T>()).Json);
+    }
+
+    public class KeywordPropertyDescriptor<T> : PropertyDescriptorBase<KeywordPropertyDescriptor<T>>
+    {
+        public KeywordPropertyDescriptor() : base("keyword")
+        {
+        }
+    }
+
+    /// <summary>
+    /// Without properties of its own, a nested object's fields are mapped dynamically.
+    /// </summary>
+    public class NestedPropertyDescriptor<TParent, TChild> : PropertyDescriptorBase<NestedPropertyDescriptor<TParent, TChild>>
+    {
+        public NestedPropertyDescriptor() : base("nested")
         {
         }
     }

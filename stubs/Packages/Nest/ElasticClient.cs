@@ -132,7 +132,7 @@ namespace Nest
             Send<Response>(HttpMethod.POST, "/" + selector(new DeleteByQueryDescriptor<T>()).IndexName + "/" + TypeOf<T>() + "/_delete_by_query", QueryBody(null));
 
         public ISearchResponse<T> Search<T>(SearchRequest<T> request) where T : class =>
-            Send<Response<T>>(HttpMethod.POST, "/" + (request.Index?.ToString() ?? "_all") + "/" + TypeOf<T>() + "/_search", request.ToJson());
+            Send<Response<T>>(HttpMethod.POST, "/" + request.Index + "/" + TypeOf<T>() + "/_search", request.ToJson());
 
         public ISearchResponse<T> Search<T>(Func<SearchDescriptor<T>, SearchDescriptor<T>> selector) where T : class => Search(selector(new SearchDescriptor<T>()).Request);
 
@@ -154,7 +154,7 @@ namespace Nest
         public BulkAllObservable<T> BulkAll<T>(IEnumerable<T> documents, Func<BulkAllDescriptor<T>, BulkAllDescriptor<T>> selector,
             CancellationToken cancellationToken = default(CancellationToken)) where T : class
         {
-            return new BulkAllObservable<T>(this, documents, selector(new BulkAllDescriptor<T>()), cancellationToken);
+            return new BulkAllObservable<T>(this, documents, selector(new BulkAllDescriptor<T>()));
         }
 
         internal IResponse Refresh(string index) => Send<Response>(HttpMethod.POST, "/" + index + "/_refresh");

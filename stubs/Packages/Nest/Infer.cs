@@ -23,11 +23,6 @@ namespace Nest
         {
             return name == null ? null : new Field(name);
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public class Fields
@@ -145,11 +140,6 @@ namespace Nest
             return new Indices(name);
         }
 
-        public static implicit operator Indices(IndexName index)
-        {
-            return Index(index);
-        }
-
         public override string ToString()
         {
             return _names;
@@ -194,11 +184,6 @@ namespace Nest
         }
 
         public static implicit operator Types(Type type)
-        {
-            return new Types(type);
-        }
-
-        public static implicit operator Types(TypeName type)
         {
             return new Types(type);
         }

@@ -10,13 +10,11 @@ namespace Nest
 {
     public enum TextQueryType
     {
-        BestFields,
         Phrase
     }
 
     public enum Operator
     {
-        And,
         Or
     }
 
@@ -191,14 +189,12 @@ namespace Nest
     {
         public IEnumerable<QueryContainer> Must { get; set; }
         public IEnumerable<QueryContainer> Should { get; set; }
-        public IEnumerable<QueryContainer> Filter { get; set; }
 
         internal override JObject ToJson()
         {
             var body = new JObject();
             Add(body, "must", Must);
             Add(body, "should", Should);
-            Add(body, "filter", Filter);
             return body.Count == 0 ? null : Wrap("bool", body);
         }
 
@@ -270,7 +266,6 @@ namespace Nest
     public class TermQueryDescriptor<T> : QueryDescriptorBase<TermQueryDescriptor<T>, TermQuery>
     {
         public TermQueryDescriptor<T> Field(Field field) => Assign(q => q.Field = field);
-        public TermQueryDescriptor<T> Field(Expression<Func<T, object>> field) => Field(Infer.Field(field));
         public TermQueryDescriptor<T> Value(object value) => Assign(q => q.Value = value);
     }
 

@@ -207,11 +207,6 @@ namespace Nest
 
     public class UpdateByQueryRequest : IUpdateByQueryRequest
     {
-        public UpdateByQueryRequest(Indices indices)
-        {
-            Path = "/" + indices + "/_update_by_query";
-        }
-
         public UpdateByQueryRequest(Indices indices, Types types)
         {
             Path = "/" + indices + "/" + types + "/_update_by_query";
