@@ -403,7 +403,7 @@ namespace Servers
             var properties = def["properties"] as JObject ?? (JObject)(def["properties"] = new JObject());
             foreach (var property in source.Properties())
             {
-                foreach (var value in property.Value as JArray ?? new JArray(property.Value))
+                foreach (var value in property.Value as JArray ?? (IEnumerable<JToken>)new[] { property.Value })
                 {
                     var existing = properties[property.Name] as JObject;
                     var kind = (string)existing?["type"];
