@@ -92,8 +92,8 @@ namespace Dallanix.Elasticsearch
 
             if (_result)
             {
-                // Bulk failures are only logged; the method still returns true once the alias is
-                // in place, so true does not mean every item was indexed.
+                // A bulk failure is logged and returned as false, so true means every item was
+                // indexed.
                 IBulkResponse _response = _db.IndexMany<T>(items, GetIndexPath());
 
                 if (!_response.IsValid)
@@ -101,7 +101,7 @@ namespace Dallanix.Elasticsearch
                     Logger.Write("Elastic Add: " + _response.DebugInformation);
                 }
 
-                return true;
+                return _response.IsValid;
             }
 
             return false;
@@ -151,7 +151,7 @@ namespace Dallanix.Elasticsearch
             if (_result)
             {
                 // One request per item, sent in order; a failed item is logged and the loop goes
-                // on, and the result stays true.
+                // on, and the result turns false.
                 foreach (T item in items)
                 {
                     // A partial update merges the item into the stored document instead of
@@ -163,10 +163,11 @@ namespace Dallanix.Elasticsearch
                     if (!_response.IsValid)
                     {
                         Logger.Write("elastic [Update] - Item: " + item + ", Error: " + _response.DebugInformation);
+                        _result = false;
                     }
                 }
 
-                return true;
+                return _result;
             }
 
             return false;
@@ -183,7 +184,7 @@ namespace Dallanix.Elasticsearch
         [Obsolete("use DeleteAsync(IEnumerable<long> id)")]
         public virtual async Task<bool> DeleteAsync(List<T> items)
         {
-            return await Task.Run((() => { Delete(items); return true; }));
+            return await Task.Run((() => Delete(items)));
         }
 
         public virtual Task<bool> DeleteAsync(long id)
@@ -227,12 +228,13 @@ namespace Dallanix.Elasticsearch
 
             if (aliasResult)
             {
+                _result = true;
                 foreach (T item in items)
                 {
                     DeleteRequest deleteRequest = new DeleteRequest(new IndexName() { Name = _companyId.ToString() }, typeof(T), item.Id);
 
-                    // Only the last item's outcome is returned; earlier failures are overwritten.
-                    _result = _db.Delete(deleteRequest).IsValid;
+                    // Every item is deleted; one failure makes the result false.
+                    _result &= _db.Delete(deleteRequest).IsValid;
                 }
 
 
@@ -288,7 +290,7 @@ namespace Dallanix.Elasticsearch
 
         public virtual async Task<bool> DeleteIndexAsync()
         {
-            return await Task.Run((() => { DeleteIndex(); return true; }));
+            return await Task.Run((() => DeleteIndex()));
         }
 
         protected virtual bool DeleteIndex()

@@ -194,6 +194,7 @@ namespace Dallanix.Elasticsearch
         public bool LinkDocumentESReference(ref DocumentESModel _doc, List<DocumentReferenceESModel> documentReferences)
         {
             bool isSuccess = false;
+            bool isFailed = false;
 
             foreach (var item in documentReferences)
             {
@@ -204,19 +205,20 @@ namespace Dallanix.Elasticsearch
                 {
                     _docRef.ReferencedToMe.Add(item);
                     isSuccess = this.Update(_docRef);
+                    isFailed = isFailed || !isSuccess;
                 }
                 else
                     isSuccess = true;
 
             }
 
-            return isSuccess;
+            return isSuccess && !isFailed;
         }
         /// <summary>
         /// With no filter, every reference in both directions is removed. With a filter, only the
         /// references matching by DocumentReferenceComparer are removed. Counterpart documents are
-        /// updated here, but the passed document is only changed in memory. A null document returns
-        /// false.
+        /// updated here, but the passed document is only changed in memory. A null document, or a
+        /// counterpart that fails to update, returns false.
         /// </summary>
         public bool UnlinkDocumentESReference(ref DocumentESModel _doc, List<DocumentReferenceESModel> documentReferences = null)
         {
@@ -226,12 +228,13 @@ namespace Dallanix.Elasticsearch
                 // iterating.
                 List<DocumentReferenceESModel> toDelete = _doc.ReferencedToMe != null ? new List<DocumentReferenceESModel>(_doc.ReferencedToMe) : new List<DocumentReferenceESModel>();
                 List<DocumentReferenceESModel> toDeleteRE = _doc.ReferencedByMe != null ? new List<DocumentReferenceESModel>(_doc.ReferencedByMe) : new List<DocumentReferenceESModel>();
+                bool isSuccess = true;
 
                 //filter
                 if (documentReferences != null)
                 {
-                    toDelete = _doc.ReferencedToMe.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
-                    toDeleteRE = _doc.ReferencedByMe.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
+                    toDelete = toDelete.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
+                    toDeleteRE = toDeleteRE.Intersect(documentReferences, new DocumentReferenceComparer()).ToList();
                 }
 
                 //Remove reference to document
@@ -244,7 +247,7 @@ namespace Dallanix.Elasticsearch
                     if (_docRefTo != null)
                     {
                         _docRefTo.ReferencedByMe.RemoveAll(r => r.ReferenceId == refEs.ReferenceId);
-                        this.Update(_docRefTo);
+                        isSuccess &= this.Update(_docRefTo);
                     }
                 }
 
@@ -257,11 +260,11 @@ namespace Dallanix.Elasticsearch
                     if (_docRefBy != null)
                     {
                         _docRefBy.ReferencedToMe.RemoveAll(r => r.DocumentId == refEs.DocumentId);
-                        this.Update(_docRefBy);
+                        isSuccess &= this.Update(_docRefBy);
                     }
                 }
 
-                return true;
+                return isSuccess;
             }
             return false;
         }

@@ -170,12 +170,10 @@ namespace Dallanix.Elasticsearch
         public override Task<bool> AddAsync(IntegrityCheckESModel item)
         {
             // Wraps the single item and runs Add synchronously. The returned task is already
-            // completed with true whatever Add returned.
+            // completed with what Add returned.
             var items = new List<IntegrityCheckESModel>(){ item };
 
-            Add(items);
-
-            return Task.FromResult(true);
+            return Task.FromResult(Add(items));
 
         }
 
@@ -214,12 +212,11 @@ namespace Dallanix.Elasticsearch
 
         public virtual Task<bool> UpdateAsync(IntegrityCheckESModel item)
         {
-            // Runs Update synchronously. The returned task is already completed with true.
+            // Runs Update synchronously. The returned task is already completed with what Update
+            // returned.
             List<IntegrityCheckESModel> items = new List<IntegrityCheckESModel>() { item };
 
-            Update(items);
-
-            return Task.FromResult(true);
+            return Task.FromResult(Update(items));
         }
 
         public override bool Update(IEnumerable<IntegrityCheckESModel> items)
@@ -238,17 +235,17 @@ namespace Dallanix.Elasticsearch
 
             if (isValid)
             {
-                // Each item is sent as a partial document keyed by its Id. Individual update
-                // responses are not checked, so true is returned once the exists call succeeded.
+                // Each item is sent as a partial document keyed by its Id; one failed update makes
+                // the result false.
                 foreach (var item in items)
                 {
-                    _db.Update<IntegrityCheckESModel>(new UpdateRequest<IntegrityCheckESModel, IntegrityCheckESModel>(new IndexName() { Name = indexName }, typeof(IntegrityCheckESModel), new Id(item.Id))
+                    isValid &= _db.Update<IntegrityCheckESModel>(new UpdateRequest<IntegrityCheckESModel, IntegrityCheckESModel>(new IndexName() { Name = indexName }, typeof(IntegrityCheckESModel), new Id(item.Id))
                     {
                         Doc = item
-                    });
+                    }).IsValid;
                 }
 
-                return true;
+                return isValid;
             }
 
             return false;
@@ -318,7 +315,7 @@ namespace Dallanix.Elasticsearch
                 // With a limit of 3, a request can run at most 4 times: the first try plus 3
                 // retries.
                 if (retry && retryRound < maxRetryRound
-                    && ((HttpWebResponse)((WebException)response.OriginalException).Response).StatusCode == HttpStatusCode.Conflict)
+                    && ((response.OriginalException as WebException)?.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Conflict)
                 {
                     retryRound++;
 

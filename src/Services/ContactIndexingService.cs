@@ -45,8 +45,7 @@ namespace Dallanix.Elasticsearch.Services
                 if (!indexExistsResponse.Exists)
                 {
                     // One shared index for every company, created only when absent, so later
-                    // changes to these settings or mappings never reach an index that already
-                    // exists.
+                    // changes to these settings never reach an index that already exists.
                     IsSuccess = this._client.CreateIndex(indexName, s => s.Settings(settings => settings.NumberOfReplicas(1).NumberOfShards(1)
                     .Analysis(az => az.TokenFilters(tf => tf.EdgeNGram("autocomplete_filter", se => se.MinGram(1).MaxGram(20).Side(EdgeNGramSide.Front))
                                                            .Stop("thai_stop", se => se.StopWords("_thai_").RemoveTrailing(false)))
@@ -54,8 +53,13 @@ namespace Dallanix.Elasticsearch.Services
                                                          .Filters("lowercase", "autocomplete_filter", "thai_stop"))
                                                          .Custom("autocomplete_thai", se => se.Tokenizer("icu_tokenizer").Filters("lowercase", "autocomplete_filter", "thai_stop"))))
                     )
-                    .Mappings(mapping =>
-                            mapping.Map<ContactESModel>(m => m
+                    ).IsValid;
+                }
+
+                // The shared index may come from another service, so this type's mapping is put
+                // on it whichever service made it.
+                IsSuccess = IsSuccess && this._client.Map<ContactESModel>(m => m
+                                .Index(indexName)
                                 .AllField(af => af.Enabled()
                                                   .Store())
                                 .Properties(pe => pe
@@ -71,22 +75,18 @@ namespace Dallanix.Elasticsearch.Services
                                             .SearchAnalyzer("standard")
                                             .Name("suggest")
                                     )
-                                .AutoMap(2)))
-                                )).IsValid;
-                }
+                                .AutoMap(2))).IsValid;
             }
 
 
 
-            // Kept in a field because MarkIndexAsError reads its OriginalException, so CreateIndex
-            // must run first.
+            // Kept in a field because MarkIndexAsError reads its OriginalException.
             aliasExistsResponse = _client.AliasExists(s => s.Index(indexName)
                                                           .Name(_companyId.ToString()));
 
 
-            // Overwrites the index result, so a failed index creation is not reported when the
-            // alias check succeeds.
-            IsSuccess = aliasExistsResponse.IsValid;
+            // A failed index or mapping step stays reported whatever the alias steps give.
+            IsSuccess &= aliasExistsResponse.IsValid;
 
             if (aliasExistsResponse.IsValid)
             {
@@ -95,7 +95,7 @@ namespace Dallanix.Elasticsearch.Services
                     // The alias is named after the company id, routes writes to that id and
                     // filters reads on the companyId term, so each company sees only its own rows
                     // in the shared index.
-                    IsSuccess = _client.Alias(a => a.Add(add => add
+                    IsSuccess &= _client.Alias(a => a.Add(add => add
                             .Index(indexName)
                             .Alias(_companyId.ToString())
                             .Routing(_companyId.ToString())
@@ -162,8 +162,8 @@ namespace Dallanix.Elasticsearch.Services
                     }
                     else
                     {
-                        // With no queue entry, completion saves a new Progress entry, not Success.
-                        AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Contact = new Index(null) { Status = IndexStatus.Progress, CreatedOn = DateTime.Now } };
+                        // With no queue entry, completion saves a new Success entry.
+                        AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Contact = new Index(null) { Status = IndexStatus.Success, CreatedOn = DateTime.Now } };
                         _queueHandler.SaveDocument(autoIndex);
                     }
                 });
@@ -192,19 +192,18 @@ namespace Dallanix.Elasticsearch.Services
             if (q != null && q.Contact.Status == IndexStatus.Progress)
             {
                 q.Contact.Status = IndexStatus.Error;
-                // Throws if CreateIndex has not run, or if the last response carries no
-                // OriginalException.
-                q.Contact.Message = aliasExistsResponse.OriginalException.ToString();
+                // Empty when CreateIndex has not run or its alias check carried no exception.
+                q.Contact.Message = Convert.ToString(aliasExistsResponse?.OriginalException);
                 _queueHandler.UpdateDocument(_companyId, q);
             }
             else if (q == null)
             {
-                AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Contact = new Index(null) { Message = aliasExistsResponse.OriginalException.ToString(), Status = IndexStatus.Error, CreatedOn = DateTime.Now } };
+                AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Contact = new Index(null) { Message = Convert.ToString(aliasExistsResponse?.OriginalException), Status = IndexStatus.Error, CreatedOn = DateTime.Now } };
                 _queueHandler.SaveDocument(autoIndex);
 
             }
             Logger.Write("Some error has occured along the way");
-            Logger.Write(aliasExistsResponse.OriginalException.ToString());
+            Logger.Write(Convert.ToString(aliasExistsResponse?.OriginalException));
         }
     }
 }

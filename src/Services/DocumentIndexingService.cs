@@ -44,8 +44,8 @@ namespace Dallanix.Elasticsearch.Services
             {
                 if (!indexExistsResponse.Exists)
                 {
-                    // Created only when the shared index is absent; if the contact service created
-                    // it first, this DocumentESModel mapping is never applied.
+                    // Created only when the shared index is absent; the DocumentESModel mapping is
+                    // put on it below.
                     IsSuccess = this._client.CreateIndex(indexName, s => s.Settings(settings => settings.NumberOfReplicas(1).NumberOfShards(1)
                     .Analysis(az => az.TokenFilters(tf => tf.EdgeNGram("autocomplete_filter", se => se.MinGram(1).MaxGram(20).Side(EdgeNGramSide.Front))
                                                            .Stop("thai_stop", se => se.StopWords("_thai_").RemoveTrailing(false)))
@@ -53,8 +53,13 @@ namespace Dallanix.Elasticsearch.Services
                                                          .Filters("lowercase", "autocomplete_filter", "thai_stop"))
                                                          .Custom("autocomplete_thai", se => se.Tokenizer("icu_tokenizer").Filters("lowercase", "autocomplete_filter", "thai_stop"))))
                     )
-                    .Mappings(mapping =>
-                            mapping.Map<DocumentESModel>(m => m
+                    ).IsValid;
+                }
+
+                // The shared index may come from another service, so this type's mapping is put
+                // on it whichever service made it.
+                IsSuccess = IsSuccess && this._client.Map<DocumentESModel>(m => m
+                                .Index(indexName)
                                 .AllField(af => af.Enabled()
                                                   .Store())
                                 .Properties(pe => pe
@@ -70,21 +75,18 @@ namespace Dallanix.Elasticsearch.Services
                                             .SearchAnalyzer("standard")
                                             .Name("suggest")
                                     )
-                                .AutoMap(2)))
-                                )).IsValid;
-                }
+                                .AutoMap(2))).IsValid;
             }
 
            
 
-            // Kept in a field because MarkIndexAsError reads its OriginalException, so CreateIndex
-            // must run first.
+            // Kept in a field because MarkIndexAsError reads its OriginalException.
             aliasExistsResponse = _client.AliasExists(s => s.Index(indexName)
                                                           .Name(_companyId.ToString()));
             
 
-            // Overwrites the index result, so only the alias step decides the returned value.
-            IsSuccess = aliasExistsResponse.IsValid;
+            // A failed index or mapping step stays reported whatever the alias steps give.
+            IsSuccess &= aliasExistsResponse.IsValid;
 
             if (aliasExistsResponse.IsValid)
             {
@@ -92,7 +94,7 @@ namespace Dallanix.Elasticsearch.Services
                 {
                     // The same company alias as the contact service; it is added only when
                     // missing, so whichever service runs first defines it.
-                    IsSuccess = _client.Alias(a => a.Add(add => add
+                    IsSuccess &= _client.Alias(a => a.Add(add => add
                             .Index(indexName)
                             .Alias(_companyId.ToString())
                             .Routing(_companyId.ToString())
@@ -156,8 +158,8 @@ namespace Dallanix.Elasticsearch.Services
                     }
                     else
                     {
-                        // With no queue entry, completion saves a new Progress entry, not Success.
-                        AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Document = new DocumentIndex(null) { Status = IndexStatus.Progress, CreatedOn = DateTime.Now } };
+                        // With no queue entry, completion saves a new Success entry.
+                        AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Document = new DocumentIndex(null) { Status = IndexStatus.Success, CreatedOn = DateTime.Now } };
                         _queueHandler.SaveDocument(autoIndex);
                     }
                 });
@@ -182,19 +184,18 @@ namespace Dallanix.Elasticsearch.Services
             if(q != null && q.Document.Status == IndexStatus.Progress)
             {
                 q.Document.Status = IndexStatus.Error;
-                // Throws if CreateIndex has not run, or if the last response carries no
-                // OriginalException.
-                q.Document.Message = aliasExistsResponse.OriginalException.ToString();
+                // Empty when CreateIndex has not run or its alias check carried no exception.
+                q.Document.Message = Convert.ToString(aliasExistsResponse?.OriginalException);
                 _queueHandler.UpdateDocument(_companyId, q);
             }
             else if(q == null)
             {
-                AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Document = new DocumentIndex(null) { Status = IndexStatus.Error, Message = aliasExistsResponse.OriginalException.ToString(), CreatedOn = DateTime.Now } };
+                AutoIndex autoIndex = new AutoIndex(null) { CompanyId = _companyId, Document = new DocumentIndex(null) { Status = IndexStatus.Error, Message = Convert.ToString(aliasExistsResponse?.OriginalException), CreatedOn = DateTime.Now } };
                 _queueHandler.SaveDocument(autoIndex);
                 
             }
             Logger.Write("Some error has occured along the way");
-            Logger.Write(aliasExistsResponse.OriginalException.ToString());
+            Logger.Write(Convert.ToString(aliasExistsResponse?.OriginalException));
         }
     }
 }

@@ -33,14 +33,13 @@ namespace Dallanix.Elasticsearch.Services
         private string typeName = "productesmodel";
         private IExistsResponse aliasExistsResponse;
         /// <summary>
-        /// Returns the validity of the last call made, so a failed index creation is overwritten by
-        /// the alias check result.
+        /// Returns false when any step fails: the index, the mapping, the alias check or the alias.
         /// </summary>
         public bool CreateIndex()
         {
             bool isSucceed = false;
             // The index is shared by all companies, so it is created only once; later calls go
-            // straight to the alias step.
+            // straight to the mapping and alias steps.
             var res = _client.IndexExists(Indices.Index(new IndexName() { Name = indexName }));
             isSucceed = res.IsValid;
             if (res.IsValid && !res.Exists)
@@ -88,8 +87,13 @@ namespace Dallanix.Elasticsearch.Services
                         )
                      )
                   )
-                .Mappings(mapping => mapping
-                    .Map<ProductESModel>(m => m
+            ).IsValid;
+
+            }
+            // The shared index may come from another service, so this type's mapping is put on it
+            // whichever service made it.
+            isSucceed = isSucceed && _client.Map<ProductESModel>(m => m
+                    .Index(indexName)
                     .AllField(af => af
                         .Enabled(true)
                         .Store(true)
@@ -132,20 +136,16 @@ namespace Dallanix.Elasticsearch.Services
                       )
                      )
                      .AutoMap(2)
-                   )
-                 )
             ).IsValid;
-
-            }
             // The response is kept in a field because MarkIndexAsError reads its
-            // OriginalException; call CreateIndex before MarkIndexAsError or that field is null.
+            // OriginalException.
             aliasExistsResponse = _client.AliasExists(s => s.Index(indexName).Name(_companyId.ToString()));
-            isSucceed = aliasExistsResponse.IsValid;
+            isSucceed &= aliasExistsResponse.IsValid;
             if (aliasExistsResponse.IsValid && !aliasExistsResponse.Exists)
             {
                 // The alias is named by the company id, routes writes by that id and filters reads
                 // on the companyId term, so each company sees only its own documents.
-                isSucceed = _client.Alias(a => a.Add(add => add
+                isSucceed &= _client.Alias(a => a.Add(add => add
                 .Index(indexName)
                 .Alias(_companyId.ToString())
                 .Routing(_companyId.ToString())
@@ -200,7 +200,7 @@ namespace Dallanix.Elasticsearch.Services
                 onCompleted: () =>
                 {
                     // On completion an existing record becomes Success; without one, a new record
-                    // is saved as Progress rather than Success.
+                    // is saved as Success.
                     var index = _queueHandler.FindByCompanyId(_companyId);
 
                     if (index != null)
@@ -210,7 +210,7 @@ namespace Dallanix.Elasticsearch.Services
                     }
                     else
                     {
-                        AutoIndex autoIndex = new AutoIndex() { CompanyId = _companyId, Product = new Models.Mongo.Index() { Status = IndexStatus.Progress, CreatedOn = DateTime.Now } };
+                        AutoIndex autoIndex = new AutoIndex() { CompanyId = _companyId, Product = new Models.Mongo.Index() { Status = IndexStatus.Success, CreatedOn = DateTime.Now } };
                         _queueHandler.SaveDocument(autoIndex);
                     }
                 }
@@ -235,8 +235,8 @@ namespace Dallanix.Elasticsearch.Services
         }
 
         /// <summary>
-        /// Reads the exception from the last alias-exists call, which is null if that call did not
-        /// fail.
+        /// Reads the exception from the last alias-exists call; the message is empty if that call
+        /// did not fail or CreateIndex has not run.
         /// </summary>
         public void MarkIndexAsError()
         {
@@ -244,16 +244,16 @@ namespace Dallanix.Elasticsearch.Services
             if (index != null && index.Product.Status == IndexStatus.Progress)
             {
                 index.Product.Status = IndexStatus.Error;
-                index.Product.Message = aliasExistsResponse.OriginalException.ToString();
+                index.Product.Message = Convert.ToString(aliasExistsResponse?.OriginalException);
                 _queueHandler.UpdateDocument(_companyId, index);
             }
             else if (index == null)
             {
-                AutoIndex autoIndex = new AutoIndex() { CompanyId = _companyId, Product = new Models.Mongo.Index() { Status = IndexStatus.Error, Message = aliasExistsResponse.OriginalException.ToString(), CreatedOn = DateTime.Now } };
+                AutoIndex autoIndex = new AutoIndex() { CompanyId = _companyId, Product = new Models.Mongo.Index() { Status = IndexStatus.Error, Message = Convert.ToString(aliasExistsResponse?.OriginalException), CreatedOn = DateTime.Now } };
                 _queueHandler.SaveDocument(autoIndex);
             }
             Logger.Write("Some error has occured along the way");
-            Logger.Write(aliasExistsResponse.OriginalException.ToString());
+            Logger.Write(Convert.ToString(aliasExistsResponse?.OriginalException));
         }
     }
 }

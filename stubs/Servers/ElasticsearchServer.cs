@@ -17,6 +17,7 @@ namespace Servers
     public class ElasticsearchServer : LoopbackServer
     {
         private static readonly string[] NumericTypes = { "long", "integer", "double", "float" };
+        private static readonly Regex DatePattern = new Regex(@"^\d{4}-\d\d-\d\d(T\d\d(:\d\d(:\d\d(\.\d{1,9})?)?)?(Z|[+-]\d\d(:?\d\d)?)?)?$");
         private readonly object _sync = new object();
         private readonly Dictionary<string, Index> _indices = new Dictionary<string, Index>();
         private readonly Dictionary<string, Alias> _aliases = new Dictionary<string, Alias>();
@@ -138,6 +139,10 @@ namespace Servers
             {
                 return CreateIndex(s[0], Json(body));
             }
+            if (method == "PUT" && n == 3 && s[1] == "_mapping")
+            {
+                return PutMapping(s[0], s[2], Json(body));
+            }
             if ((method == "GET" || method == "DELETE") && n == 3 && op == null)
             {
                 return method == "GET" ? GetDocument(s[0], s[1], s[2]) : DeleteDocument(s[0], s[1], s[2]);
@@ -240,6 +245,47 @@ namespace Servers
             return Ok(new JObject { ["acknowledged"] = true, ["shards_acknowledged"] = true, ["index"] = name });
         }
 
+        // A type's mapping takes the fields given; a field that a mapping of the index holds with another type or
+        // analyzer is refused, as Elasticsearch 5 does.
+        private Response PutMapping(string indexName, string type, JObject body)
+        {
+            var index = Resolve(indexName, true).Index;
+            foreach (var mapping in index.Mappings.Values)
+            {
+                CheckMapping(mapping, body, "");
+            }
+            JObject existing;
+            if (!index.Mappings.TryGetValue(type, out existing))
+            {
+                index.Mappings[type] = existing = new JObject();
+            }
+            Merge(existing, body);
+            return Ok(new JObject { ["acknowledged"] = true });
+        }
+
+        private static void CheckMapping(JObject current, JObject merged, string prefix)
+        {
+            foreach (var property in (merged["properties"] as JObject ?? new JObject()).Properties().Concat((merged["fields"] as JObject ?? new JObject()).Properties()))
+            {
+                var was = current["properties"]?[property.Name] as JObject ?? current["fields"]?[property.Name] as JObject;
+                var now = (JObject)property.Value;
+                if (was == null)
+                {
+                    continue;
+                }
+                var name = prefix + property.Name;
+                if (((string)was["type"] ?? "object") != ((string)now["type"] ?? "object"))
+                {
+                    throw new EsException(400, "illegal_argument_exception", "mapper [" + name + "] of different type, current_type [" + ((string)was["type"] ?? "object") + "], merged_type [" + ((string)now["type"] ?? "object") + "]");
+                }
+                if ((string)was["analyzer"] != (string)now["analyzer"] || (string)(was["search_analyzer"] ?? was["analyzer"]) != (string)(now["search_analyzer"] ?? now["analyzer"]))
+                {
+                    throw new EsException(400, "illegal_argument_exception", "Mapper for [" + name + "] conflicts with existing mapping:\n[mapper [" + name + "] has different [analyzer]]");
+                }
+                CheckMapping(was, now, name + ".");
+            }
+        }
+
         private Response UpdateAliases(JObject body)
         {
             foreach (var action in Items(body["actions"]))
@@ -317,6 +363,8 @@ namespace Servers
             id = id ?? Guid.NewGuid().ToString("N").Substring(0, 20);
             var old = FindDocument(index, type, id);
             var doc = new Document { Type = type, Id = id, Version = (old?.Version ?? 0) + 1, Seq = old?.Seq ?? ++_sequence, Source = (JObject)source.DeepClone() };
+            JObject mapping;
+            CheckValues(index.Mappings.TryGetValue(type, out mapping) ? mapping : null, source, "");
             MapDynamic(index, type, doc.Source);
             index.Docs[Key(type, id)] = doc;
             var result = DocumentHeader(index.Name, type, id);
@@ -334,6 +382,7 @@ namespace Servers
             {
                 throw new EsException(404, "document_missing_exception", "[" + type + "][" + id + "]: document missing");
             }
+            CheckValues(index.Mappings[type], (JObject)body["doc"], "");
             Merge(doc.Source, (JObject)body["doc"]);
             MapDynamic(index, type, doc.Source);
             var result = DocumentHeader(index.Name, type, id);
@@ -395,10 +444,42 @@ namespace Servers
             {
                 index.Mappings[type] = mapping = new JObject();
             }
-            MapProperties(mapping, source);
+            MapProperties(mapping, source, index.Mappings.Where(other => other.Key != type).Select(other => other.Value).ToList());
         }
 
-        private static void MapProperties(JObject def, JObject source)
+        // A value that its field's mapping can't read fails the document, as mapper_parsing_exception.
+        private static void CheckValues(JObject def, JObject source, string prefix)
+        {
+            foreach (var property in source.Properties())
+            {
+                var field = def?["properties"]?[property.Name] as JObject;
+                var kind = (string)field?["type"];
+                foreach (var value in property.Value as JArray ?? (IEnumerable<JToken>)new[] { property.Value })
+                {
+                    if (value is JObject && (kind == null || kind == "object" || kind == "nested"))
+                    {
+                        CheckValues(field, (JObject)value, prefix + property.Name + ".");
+                    }
+                    else if (value is JObject || !Reads(kind, value))
+                    {
+                        throw new EsException(400, "mapper_parsing_exception", "failed to parse [" + prefix + property.Name + "]");
+                    }
+                }
+            }
+        }
+
+        private static bool Reads(string kind, JToken value)
+        {
+            double number;
+            return value.Type == JTokenType.Null || kind == null || kind == "text" || kind == "keyword" || kind == "completion"
+                || (NumericTypes.Contains(kind) && double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                || (kind == "date" && (value.Type == JTokenType.Integer || DatePattern.IsMatch((string)value)))
+                || (kind == "boolean" && ((string)value == "true" || (string)value == "false" || value.Type == JTokenType.Boolean));
+        }
+
+        // A field that another type of the index maps already is mapped alike, as Elasticsearch 5 keeps one mapping per
+        // field name.
+        private static void MapProperties(JObject def, JObject source, List<JObject> others)
         {
             var properties = def["properties"] as JObject ?? (JObject)(def["properties"] = new JObject());
             foreach (var property in source.Properties())
@@ -407,23 +488,26 @@ namespace Servers
                 {
                     var existing = properties[property.Name] as JObject;
                     var kind = (string)existing?["type"];
+                    var shared = others.Select(other => other["properties"]?[property.Name] as JObject).Where(field => field != null).ToList();
                     if (value is JObject && (kind == null || kind == "object" || kind == "nested"))
                     {
-                        MapProperties(existing ?? (JObject)(properties[property.Name] = new JObject()), (JObject)value);
+                        MapProperties(existing ?? (JObject)(properties[property.Name] = new JObject()), (JObject)value, shared);
                     }
                     else if (existing == null && value is JValue && value.Type != JTokenType.Null)
                     {
-                        properties[property.Name] = value.Type == JTokenType.Integer ? new JObject { ["type"] = "long" }
+                        properties[property.Name] = shared.Count > 0 && shared[0]["properties"] == null ? shared[0].DeepClone()
+                            : value.Type == JTokenType.Integer ? new JObject { ["type"] = "long" }
                             : value.Type == JTokenType.Float ? new JObject { ["type"] = "float" }
                             : value.Type == JTokenType.Boolean ? new JObject { ["type"] = "boolean" }
-                            : Regex.IsMatch((string)value, @"^\d{4}-\d\d-\d\d(T\d\d(:\d\d(:\d\d(\.\d{1,9})?)?)?(Z|[+-]\d\d(:?\d\d)?)?)?$") ? new JObject { ["type"] = "date" }
+                            : DatePattern.IsMatch((string)value) ? new JObject { ["type"] = "date" }
                             : JObject.FromObject(new { type = "text", fields = new { keyword = new { type = "keyword", ignore_above = 256 } } });
                     }
                 }
             }
         }
 
-        // Bulk "index" actions, each followed by its source line; the action's _index and _type win over the URL's.
+        // Bulk "index" actions, each followed by its source line; the action's _index and _type win over the URL's. A
+        // document that fails gets its error in its item.
         private Response Bulk(string urlIndex, string urlType, string body)
         {
             var lines = body.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseJson).ToList();
@@ -432,6 +516,7 @@ namespace Servers
                 throw new EsException(400, "action_request_validation_exception", "Validation Failed: 1: no requests added;");
             }
             var items = new JArray();
+            var errors = false;
             for (var i = 0; i < lines.Count; i += 2)
             {
                 var meta = (lines[i] as JObject)?["index"] as JObject;
@@ -439,12 +524,21 @@ namespace Servers
                 {
                     throw new EsException(400, "illegal_argument_exception", "Malformed or unsupported action/metadata line [" + (i + 1) + "]");
                 }
-                var outcome = IndexDocument((string)meta["_index"] ?? urlIndex, (string)meta["_type"] ?? urlType, (string)meta["_id"], (JObject)lines[i + 1]);
-                var item = (JObject)outcome.Body;
-                item["status"] = outcome.Status;
+                JObject item;
+                try
+                {
+                    var outcome = IndexDocument((string)meta["_index"] ?? urlIndex, (string)meta["_type"] ?? urlType, (string)meta["_id"], (JObject)lines[i + 1]);
+                    item = (JObject)outcome.Body;
+                    item["status"] = outcome.Status;
+                }
+                catch (EsException e)
+                {
+                    item = ErrorBody(e.Type, e.Message, e.Status);
+                    errors = true;
+                }
                 items.Add(new JObject { ["index"] = item });
             }
-            return Ok(new JObject { ["took"] = 1, ["errors"] = false, ["items"] = items });
+            return Ok(new JObject { ["took"] = 1, ["errors"] = errors, ["items"] = items });
         }
 
         // ---- Search

@@ -58,6 +58,7 @@ namespace Dallanix.Elasticsearch.Tests
             var contact = _contacts.Find(1);
             Assert.Equal("Alpha Company", contact.NameLocal);
             Assert.Equal("http://media.test/5", contact.Media.Single().Url);
+            Assert.False(_contacts.Update(Contact(99, "Ghost", "C099", ContactTypes.PERSON)));
         }
 
         [Fact]
@@ -71,12 +72,24 @@ namespace Dallanix.Elasticsearch.Tests
         }
 
         [Fact]
+        public void Add_is_false_when_the_index_refuses_a_document()
+        {
+            var documents = new DocumentESHandler(_servers.Elasticsearch, _companyId, _integrity);
+
+            // With no document mapping on the index, a first value that reads as a date maps the field as a date.
+            Assert.True(documents.Add(new DocumentESModel { Id = "3_1", CompanyId = _companyId, PaymentRemarks = "2024-01-31" }));
+            Assert.False(documents.Add(new DocumentESModel { Id = "3_2", CompanyId = _companyId, PaymentRemarks = "paid in cash" }));
+        }
+
+        [Fact]
         public async Task Delete_removes_by_ids_and_by_items()
         {
             Assert.True(await _contacts.DeleteAsync(new long[] { 1, 2 }));
             Assert.True(await _contacts.DeleteAsync(new List<ContactESModel> { Contact(3, null, null, ContactTypes.BOTH) }));
 
             Assert.Equal("Delta Ship", Names(_contacts.GetList(new SimpleQuery())));
+            Assert.False(await _contacts.DeleteAsync(new List<ContactESModel> { Contact(98, null, null, ContactTypes.BOTH), Contact(4, null, null, ContactTypes.BOTH) }));
+            Assert.Empty(_contacts.GetList(new SimpleQuery()));
         }
 
         [Fact]
@@ -94,6 +107,7 @@ namespace Dallanix.Elasticsearch.Tests
             Assert.Equal(0, _contacts.Count());
             Assert.Equal(1, otherContacts.Count());
             Assert.Equal("Kept", products.Find(1).Name);
+            Assert.False(await new ContactESHandler(_servers.Elasticsearch, ServersFixture.NewCompanyId(), null).DeleteIndexAsync());
         }
 
         [Theory]

@@ -109,6 +109,8 @@ namespace Dallanix.Elasticsearch.Tests
             Assert.True(_documents.UnlinkDocumentESReference(ref invoice, new List<DocumentReferenceESModel> { new DocumentReferenceESModel { Id = "R1" } }));
             Assert.Empty(invoice.ReferencedByMe);
             Assert.Empty(_documents.FindByDocumentId(DocumentTypes.BillingNote, 5).ReferencedToMe);
+            var unlinked = new DocumentESModel { ReferencedToMe = null };
+            Assert.True(_documents.UnlinkDocumentESReference(ref unlinked, new List<DocumentReferenceESModel> { link }));
         }
 
         [Fact]

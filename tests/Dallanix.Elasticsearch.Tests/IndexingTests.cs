@@ -1,3 +1,4 @@
+using Dallanix.Elasticsearch.Models;
 using Dallanix.Elasticsearch.Models.Mongo;
 using Dallanix.Elasticsearch.Services;
 using System;
@@ -126,7 +127,7 @@ namespace Dallanix.Elasticsearch.Tests
         [InlineData("Contact")]
         [InlineData("Product")]
         [InlineData("Document")]
-        public void BulkIndex_without_a_record_saves_one_in_Progress(string kind)
+        public void BulkIndex_without_a_record_saves_one_as_Success(string kind)
         {
             var service = For(kind, _companyId);
             service.CreateIndex();
@@ -134,7 +135,7 @@ namespace Dallanix.Elasticsearch.Tests
             service.BulkIndex(new long[] { 1, 2 });
 
             ServersFixture.WaitFor(() => Status(service, _companyId) != null);
-            Assert.Equal(IndexStatus.Progress, Status(service, _companyId));
+            Assert.Equal(IndexStatus.Success, Status(service, _companyId));
             Assert.Equal(2, service.Found(new long[] { 1, 2 }));
         }
 
@@ -175,6 +176,30 @@ namespace Dallanix.Elasticsearch.Tests
             Assert.Contains("404", service.Section(queue.FindByCompanyId(_companyId)).Message);
             Assert.Equal(IndexStatus.Error, Status(newService, newCompany));
             Assert.Contains("404", newService.Section(queue.FindByCompanyId(newCompany)).Message);
+
+            // Before any CreateIndex, and after an alias check that found the alias, no exception is at hand.
+            var unindexed = ServersFixture.NewCompanyId();
+            For(kind, unindexed).MarkIndexAsError();
+            Assert.Equal(IndexStatus.Error, Status(service, unindexed));
+            service.CreateIndex();
+            service.MarkIndexAsError();
+            Assert.Equal(IndexStatus.Error, Status(service, _companyId));
+        }
+
+        [Fact]
+        public void CreateIndex_puts_its_mapping_on_an_index_that_another_service_made()
+        {
+            using (var servers = new ServersFixture())
+            {
+                Assert.True(new ContactIndexingService(_companyId, servers.Elasticsearch.Client, servers.Queue()).CreateIndex());
+                Assert.True(new ProductIndexingService(_companyId, servers.Elasticsearch.Client, servers.Queue()).CreateIndex());
+                var products = new ProductESHandler(servers.Elasticsearch, _companyId, new IntegrityCheckESHandler(servers.Elasticsearch, _companyId));
+                products.Add(new ProductESModel { Id = "1", CompanyId = _companyId, Name = "Apple juice", SellChartOfAccount = new ChartOfAccountESModel { Id = 7, Code = "4000" } });
+
+                // Both need the product mapping: the nested accounts and the keyword subfield of name.
+                Assert.True(products.UpdateChart(new ChartOfAccountESModel { Id = 7, Code = "4001" }));
+                Assert.Equal("Apple juice", products.SearchProduct("ap").Single().Name);
+            }
         }
     }
 }

@@ -87,13 +87,14 @@ namespace Dallanix.Elasticsearch.Tests
         }
 
         [Fact]
-        public void UpdateReadyStatus_fails_without_retrying_when_the_index_is_missing()
+        public void UpdateReadyStatus_fails_without_retrying_when_the_index_is_missing_or_the_server_is_down()
         {
             var emptyServers = new ServersFixture();
             using (emptyServers)
             {
                 Assert.False(new IntegrityCheckESHandler(emptyServers.Elasticsearch, _companyId).UpdateReadyStatus(IndexDocumentType.ContactEsModel));
             }
+            Assert.False(new IntegrityCheckESHandler(emptyServers.Elasticsearch, _companyId).UpdateReadyStatus(IndexDocumentType.ContactEsModel));
         }
 
         [Fact]

@@ -207,6 +207,11 @@ namespace Dallanix.Elasticsearch.Tests
             var stored = StoredJob(_companyId);
             Assert.Equal(QueueStatus.Succeed, stored.Status);
             AssertClose(job.CompletedOn.Value, stored.CompletedOn.Value);
+
+            // A job added after that one finished is a record of its own.
+            _jobs.AddQueue(new QueueData<ContactESModel>(_companyId) { Message = "next" });
+            _jobs.SetExecuteQueue(_jobs.Find(q => q.CompanyId == _companyId && q.Status == QueueStatus.Pending).Single());
+            Assert.Equal("Succeed,Processing", ServersFixture.Join(_jobs.Find(q => q.CompanyId == _companyId), q => q.Status.ToString()));
         }
 
         [Fact]

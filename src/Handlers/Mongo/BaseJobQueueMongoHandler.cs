@@ -12,8 +12,8 @@ using Dallanix.Elasticsearch.Interfaces.Mongo;
 namespace Dallanix.Elasticsearch.Handlers.Mongo
 {
     /// <summary>
-    /// Generic store for per-company job queue records; each record is matched by CompanyId, so one
-    /// collection holds at most one live record per company for updates.
+    /// Generic store for per-company job queue records; a company has at most one Pending record,
+    /// and each update replaces the record that carries the queue's Id.
     /// </summary>
     public class BaseJobQueueMongoHandler<TQueue, TData> : IJobQueueMongoHandler<TQueue, TData>
       where TQueue : IQueueData<TData>
@@ -60,9 +60,11 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
                 var statusList = new List<QueueStatus> { QueueStatus.Pending };
                 // When the company already has a pending record, the incoming one replaces it
                 // instead of adding a second, and its CreatedOn and Status are kept as passed in.
-                if (Find(c => c.CompanyId == queue.CompanyId && statusList.Contains(c.Status)).Count() > 0)
+                var pending = Find(c => c.CompanyId == queue.CompanyId && statusList.Contains(c.Status));
+                if (pending.Count() > 0)
                 {
-                  UpdateQueue(queue);
+                  queue.Id = pending.First().Id;
+                  success = UpdateQueue(queue);
                 }
                 else
                 {
@@ -72,10 +74,8 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
                     queue.Status = QueueStatus.Pending;
                     queue.CompletedOn = default(DateTime?);
                     _context.Database.GetCollection<TQueue>(_collection).InsertOne(queue);
+                    success = true;
                 }
-                // Reports true even if the replace path matched nothing, because UpdateQueue's
-                // result is ignored here.
-                success = true;
             }
             catch (System.Exception ex)
             {
@@ -86,8 +86,8 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
         }
 
         /// <summary>
-        /// Replaces the whole record matched by CompanyId; returns true only when exactly one
-        /// record matched, and false on any exception after logging it.
+        /// Replaces the whole record matched by Id; returns true only when exactly one record
+        /// matched, and false on any exception after logging it.
         /// </summary>
         public virtual bool UpdateQueue(TQueue queue)
         {
@@ -97,7 +97,7 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
                 var companyCollection = _context.Database.GetCollection<TQueue>(_collection);
                 queue.ModifiedOn = DateTime.Now;
                 success = companyCollection
-                                        .ReplaceOne(fl => fl.CompanyId == queue.CompanyId, queue)
+                                        .ReplaceOne(fl => fl.Id == queue.Id, queue)
                                         .MatchedCount == 1;
             }
             catch (System.Exception ex)

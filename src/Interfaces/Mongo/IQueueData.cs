@@ -1,4 +1,5 @@
 using Dallanix.Elasticsearch.Models.Mongo;
+using MongoDB.Bson;
 using System;
 
 namespace Dallanix.Elasticsearch.Interfaces.Mongo
@@ -8,6 +9,8 @@ namespace Dallanix.Elasticsearch.Interfaces.Mongo
     /// </summary>
     public interface IQueueData<T> where T : class
     {
+        ObjectId Id { get; set; }
+
         QueueStatus Status { get; set; }
 
         DateTime CreatedOn { get; set; }

@@ -1,4 +1,5 @@
 using Dallanix.Elasticsearch.Interfaces.Mongo;
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 using System;
 
@@ -21,6 +22,7 @@ namespace Dallanix.Elasticsearch.Models.Mongo
             this.CompanyId = companyId;
             Data = null;
         }
+        public ObjectId Id { get; set; }
         public QueueStatus Status { get; set; }
         public DateTime CreatedOn { get; set; }
         public DateTime ModifiedOn { get; set; }

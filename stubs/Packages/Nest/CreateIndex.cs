@@ -1,5 +1,5 @@
-// Part of the replacement for NEST 5.x: index creation with settings, analysis and typed
-// mappings, and AutoMap of a model's public properties.
+// Part of the replacement for NEST 5.x: index creation with settings and analysis, typed
+// mappings put on an index, and AutoMap of a model's public properties.
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
@@ -35,7 +35,6 @@ namespace Nest
     public class CreateIndexDescriptor : JsonDescriptor<CreateIndexDescriptor>
     {
         public CreateIndexDescriptor Settings(Func<IndexSettingsDescriptor, IndexSettingsDescriptor> settings) => Set("settings", Build(settings));
-        public CreateIndexDescriptor Mappings(Func<MappingsDescriptor, MappingsDescriptor> mappings) => Set("mappings", Build(mappings));
     }
 
     public class IndexSettingsDescriptor : JsonDescriptor<IndexSettingsDescriptor>
@@ -99,29 +98,32 @@ namespace Nest
         public CustomAnalyzerDescriptor Filters(params string[] filters) => Set("filter", new JArray(filters));
     }
 
-    public class MappingsDescriptor : JsonDescriptor<MappingsDescriptor>
-    {
-        public MappingsDescriptor Map<T>(Func<TypeMappingDescriptor<T>, TypeMappingDescriptor<T>> mapping) => Set(((TypeName)typeof(T)).Name, Build(mapping));
-    }
-
-    public class TypeMappingDescriptor<T> : JsonDescriptor<TypeMappingDescriptor<T>>
+    public class PutMappingDescriptor<T> : JsonDescriptor<PutMappingDescriptor<T>>
     {
         private readonly PropertiesDescriptor<T> _properties = new PropertiesDescriptor<T>();
 
-        public TypeMappingDescriptor()
+        public PutMappingDescriptor()
         {
             Set("properties", _properties.Json);
         }
 
-        public TypeMappingDescriptor<T> AllField(Func<AllFieldDescriptor, AllFieldDescriptor> allField) => Set("_all", Build(allField));
+        internal string IndexName { get; private set; }
 
-        public TypeMappingDescriptor<T> Properties(Func<PropertiesDescriptor<T>, PropertiesDescriptor<T>> properties)
+        public PutMappingDescriptor<T> Index(Indices index)
+        {
+            IndexName = index.ToString();
+            return this;
+        }
+
+        public PutMappingDescriptor<T> AllField(Func<AllFieldDescriptor, AllFieldDescriptor> allField) => Set("_all", Build(allField));
+
+        public PutMappingDescriptor<T> Properties(Func<PropertiesDescriptor<T>, PropertiesDescriptor<T>> properties)
         {
             properties(_properties);
             return this;
         }
 
-        public TypeMappingDescriptor<T> AutoMap(int maxRecursion = 0)
+        public PutMappingDescriptor<T> AutoMap(int maxRecursion = 0)
         {
             _properties.AutoMap(maxRecursion);
             return this;

@@ -95,6 +95,12 @@ namespace Nest
 
         public IResponse CreateIndex(IndexName index, Func<CreateIndexDescriptor, CreateIndexDescriptor> selector) => Send<Response>(HttpMethod.PUT, "/" + index, selector(new CreateIndexDescriptor()).Json);
 
+        public IResponse Map<T>(Func<PutMappingDescriptor<T>, PutMappingDescriptor<T>> selector) where T : class
+        {
+            var mapping = selector(new PutMappingDescriptor<T>());
+            return Send<Response>(HttpMethod.PUT, "/" + mapping.IndexName + "/_mapping/" + TypeOf<T>(), mapping.Json);
+        }
+
         public IResponse Alias(Func<BulkAliasDescriptor, BulkAliasDescriptor> selector) =>
             Send<Response>(HttpMethod.POST, "/_aliases", new JObject(new JProperty("actions", selector(new BulkAliasDescriptor()).Actions)));
 
