@@ -274,9 +274,11 @@ namespace Servers
                     continue;
                 }
                 var name = prefix + property.Name;
-                if (((string)was["type"] ?? "object") != ((string)now["type"] ?? "object"))
+                var wasType = (string)was["type"] ?? "object";
+                var nowType = (string)now["type"] ?? "object";
+                if (wasType != nowType)
                 {
-                    throw new EsException(400, "illegal_argument_exception", "mapper [" + name + "] of different type, current_type [" + ((string)was["type"] ?? "object") + "], merged_type [" + ((string)now["type"] ?? "object") + "]");
+                    throw new EsException(400, "illegal_argument_exception", "mapper [" + name + "] of different type, current_type [" + wasType + "], merged_type [" + nowType + "]");
                 }
                 if ((string)was["analyzer"] != (string)now["analyzer"] || (string)(was["search_analyzer"] ?? was["analyzer"]) != (string)(now["search_analyzer"] ?? now["analyzer"]))
                 {
@@ -484,11 +486,11 @@ namespace Servers
             var properties = def["properties"] as JObject ?? (JObject)(def["properties"] = new JObject());
             foreach (var property in source.Properties())
             {
+                var shared = others.Select(other => other["properties"]?[property.Name] as JObject).Where(field => field != null).ToList();
                 foreach (var value in property.Value as JArray ?? (IEnumerable<JToken>)new[] { property.Value })
                 {
                     var existing = properties[property.Name] as JObject;
                     var kind = (string)existing?["type"];
-                    var shared = others.Select(other => other["properties"]?[property.Name] as JObject).Where(field => field != null).ToList();
                     if (value is JObject && (kind == null || kind == "object" || kind == "nested"))
                     {
                         MapProperties(existing ?? (JObject)(properties[property.Name] = new JObject()), (JObject)value, shared);
