@@ -184,7 +184,7 @@ namespace Dallanix.Elasticsearch
         [Obsolete("use DeleteAsync(IEnumerable<long> id)")]
         public virtual async Task<bool> DeleteAsync(List<T> items)
         {
-            return await Task.Run((() => Delete(items)));
+            return await Task.Run(() => Delete(items));
         }
 
         public virtual Task<bool> DeleteAsync(long id)
@@ -290,7 +290,7 @@ namespace Dallanix.Elasticsearch
 
         public virtual async Task<bool> DeleteIndexAsync()
         {
-            return await Task.Run((() => DeleteIndex()));
+            return await Task.Run(() => DeleteIndex());
         }
 
         protected virtual bool DeleteIndex()
@@ -466,7 +466,7 @@ namespace Dallanix.Elasticsearch
                 throw new Exception("Dallanix.Elasticsearch: companyid = 0");
             }
 
-            return $"{_companyId.ToString()}";
+            return _companyId.ToString();
         }
 
         protected virtual int GetFromQuery(SimpleQuery option)
@@ -477,7 +477,7 @@ namespace Dallanix.Elasticsearch
             {
                 // Pages are 1-based: page 3 with size 20 gives From = 40. Page 0 or less gives a
                 // negative offset.
-                int _pageSize = (option.PageSize != null ? option.PageSize.GetValueOrDefault() : this.PageSize);
+                int _pageSize = option.PageSize ?? this.PageSize;
                 _result = (option.CurrentPage.Value - 1) * _pageSize;
             }
 

@@ -423,7 +423,7 @@ namespace Dallanix.Elasticsearch
 
             // The script replaces the whole media array, so callers must pass the complete list,
             // not just added items. An empty list clears it.
-            var source = $"ctx._source.media = params.media";
+            var source = "ctx._source.media = params.media";
 
             // The media is passed as a script parameter rather than written into the script text.
             // This keeps the script source the same on every call.

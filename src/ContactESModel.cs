@@ -160,7 +160,7 @@ namespace Dallanix.Elasticsearch
             // The index path is just the company id in decimal, with no prefix or suffix. For
             // example, company 42 gives "42". ProductESModel.GetIndexPath returns the same string,
             // so both resolve to the same path for one company.
-            return $"{companyId.ToString()}";
+            return companyId.ToString();
         }
     }
 }

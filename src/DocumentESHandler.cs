@@ -182,7 +182,7 @@ namespace Dallanix.Elasticsearch
             var docid = ((int)type).ToString() + "_" + id.ToString();
             // Reads directly from the index named by the company id, using the lowercased index
             // type name as the document type.
-            var getrequest = new GetRequest(string.Format("{0}", this._companyId.ToString()), IndexDocumentType.DocumentEsModel.ToString().ToLower(), docid);
+            var getrequest = new GetRequest(this._companyId.ToString(), IndexDocumentType.DocumentEsModel.ToString().ToLower(), docid);
             return this._db.Get<DocumentESModel>(getrequest).Source;
         }
 

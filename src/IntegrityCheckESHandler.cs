@@ -189,8 +189,6 @@ namespace Dallanix.Elasticsearch
 
             var isValid = response.IsValid;
 
-            var exists = response.IsValid ? response.Exists : false;
-
             // Writes only when the index-exists call itself succeeded. If that call failed, the
             // method returns false.
             if (isValid)
@@ -230,8 +228,6 @@ namespace Dallanix.Elasticsearch
             var response = _db.IndexExists(Indices.Index(new IndexName() { Name = indexName }));
 
             var isValid = response.IsValid;
-
-            var exists = response.IsValid ? response.Exists : false;
 
             if (isValid)
             {
@@ -287,7 +283,7 @@ namespace Dallanix.Elasticsearch
 
             // The script and its parameter are sent separately, so isReady travels as a value
             // rather than being pasted into the script text.
-            var updateRequest = new UpdateByQueryRequest("integritycheck", "integritycheckesmodel")
+            var updateRequest = new UpdateByQueryRequest(indexName, "integritycheckesmodel")
             {
                 Script = new InlineScript(scriptCommand)
                 {

@@ -124,7 +124,7 @@ namespace Dallanix.Elasticsearch
         {
             // Same format as ContactESModel.GetIndexPath: the bare company id, for example 42
             // gives "42".
-            return $"{companyId.ToString()}";
+            return companyId.ToString();
         }
     }
 }

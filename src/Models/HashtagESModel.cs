@@ -38,7 +38,7 @@ namespace Dallanix.Elasticsearch.Models
         /// </summary>
         public static string GetIndexPath(long companyId)
         {
-            return string.Format("{0}", companyId.ToString());
+            return companyId.ToString();
         }
 
     }

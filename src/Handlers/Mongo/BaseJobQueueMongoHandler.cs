@@ -72,7 +72,7 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
                     // caller set.
                     queue.CreatedOn = DateTime.Now;
                     queue.Status = QueueStatus.Pending;
-                    queue.CompletedOn = default(DateTime?);
+                    queue.CompletedOn = null;
                     _context.Database.GetCollection<TQueue>(_collection).InsertOne(queue);
                     success = true;
                 }
