@@ -427,7 +427,7 @@ namespace Dallanix.Elasticsearch
 
             // The media is passed as a script parameter rather than written into the script text.
             // This keeps the script source the same on every call.
-            var Parameters = new Dictionary<string, object>()
+            var parameters = new Dictionary<string, object>()
             {
                 {"media", media}
             };
@@ -441,7 +441,7 @@ namespace Dallanix.Elasticsearch
 
             IScript script = new InlineScript(source)
             {
-                Params = Parameters
+                Params = parameters
             };
 
             return UpdateNestedObject(script, query);

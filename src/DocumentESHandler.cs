@@ -107,13 +107,13 @@ namespace Dallanix.Elasticsearch
                      }
                 };
 
-                var response0 = this._db.DeleteByQuery(dbrequest);
+                var deleteResponse = this._db.DeleteByQuery(dbrequest);
 
-                if (!response0.IsValid)
+                if (!deleteResponse.IsValid)
                 {
-                    Logger.Write("Elastic search Delete item error: " + response0.DebugInformation);
+                    Logger.Write("Elastic search Delete item error: " + deleteResponse.DebugInformation);
                 }
-                return response0.IsValid;
+                return deleteResponse.IsValid;
             }
             return false;
         }
@@ -161,18 +161,18 @@ namespace Dallanix.Elasticsearch
                 );
             }
 
-            List<DocumentESModel> documentESsModels = new List<DocumentESModel>();
+            List<DocumentESModel> documentESModels = new List<DocumentESModel>();
             // A failed search is logged and an empty list is returned instead of throwing.
             if (response.IsValid)
             {
-                documentESsModels = response.Documents.ToList();
+                documentESModels = response.Documents.ToList();
             }
             else
             {
                 Logger.Write(response.OriginalException);
             }
 
-            return documentESsModels;
+            return documentESModels;
         }
 
         public DocumentESModel FindByDocumentId(DocumentTypes type, long id)
@@ -297,12 +297,12 @@ namespace Dallanix.Elasticsearch
             //1.Check if alias(by companyId) exists
             var response = this._db.AliasExists(s => s.Name(this._companyId.ToString()));
 
-            bool isCreatedAlias = response.IsValid && response.Exists;
+            bool isAliasExist = response.IsValid && response.Exists;
 
             //2. If index exists
-            bool isReady = this.IsTypeExist(IndexDocumentType.DocumentEsModel);
+            bool isTypeExist = this.IsTypeExist(IndexDocumentType.DocumentEsModel);
 
-            return isCreatedAlias && isReady && this.IsReady(_documentTypes);
+            return isAliasExist && isTypeExist && this.IsReady(_documentTypes);
         }
 
         /// <summary>

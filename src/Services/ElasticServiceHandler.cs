@@ -25,9 +25,9 @@ namespace Dallanix.Elasticsearch.Services
         {
             // Checks only that the company alias exists on any index; the document type is not
             // used and does not affect the result.
-            var asyncResponse = client.AliasExists(s => s.Name(companyId.ToString()));
+            var aliasExistsResponse = client.AliasExists(s => s.Name(companyId.ToString()));
 
-            return asyncResponse.IsValid && asyncResponse.Exists;
+            return aliasExistsResponse.IsValid && aliasExistsResponse.Exists;
         }
     }
 }

@@ -93,12 +93,12 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
         {
             try
             {
-                var _updatedDocument = _context.Database.GetCollection<AutoIndex>(QueueMongoDBCollection.IndexQueueAdvanceCollection.ToString())
+                var result = _context.Database.GetCollection<AutoIndex>(QueueMongoDBCollection.IndexQueueAdvanceCollection.ToString())
                                                          .ReplaceOne(fl => fl.CompanyId == _companyId, _indexQueue);
 
                 // Matching no record, or anything other than one, counts as failure, so an update
                 // for an unknown company throws instead of inserting.
-                if (_updatedDocument.MatchedCount != 1)
+                if (result.MatchedCount != 1)
                     throw new Exception("Insert into Mongo Failed with error");
 
 
@@ -171,8 +171,8 @@ namespace Dallanix.Elasticsearch.Handlers.Mongo
         {
             var collection = _context.Database.GetCollection<AutoIndex>(QueueMongoDBCollection.IndexQueueAdvanceCollection.ToString());
             // Returns null when the company has no record.
-            var update = Builders<AutoIndex>.Filter.Eq(eq => eq.CompanyId, companyId);
-            return collection.Find(update).FirstOrDefault();
+            var filter = Builders<AutoIndex>.Filter.Eq(eq => eq.CompanyId, companyId);
+            return collection.Find(filter).FirstOrDefault();
         }
 
         public void Dispose()
